@@ -5,6 +5,7 @@ using Prompt.Library.DataReader;
 using System.Data;
 using OfficeOpenXml;
 using System.IO;
+using Prompt.Library;
 
 namespace Prompt.Import
 {

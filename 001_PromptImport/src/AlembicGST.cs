@@ -1,6 +1,7 @@
 using System;
 using Prompt.Library.DataReader;
 using System.Data;
+using Prompt.Library;
 
 namespace Prompt.Import
 {

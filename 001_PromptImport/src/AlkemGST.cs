@@ -6,6 +6,7 @@ namespace Prompt.Import
     using System.IO;
     using OfficeOpenXml;
     using Prompt.Library.DataReader;
+    using Prompt.Library;
 
     /// <summary>
     /// Reads the comma-separated invoice layout. Columns are located by header text in the first

@@ -6,6 +6,7 @@ namespace Prompt.Import
     using System.Linq;
     using System.IO;
     using OfficeOpenXml;
+    using Prompt.Library;
 
     /// <summary>
     /// Reads the tab-separated invoice layout into the standard GST purchase table. Columns are

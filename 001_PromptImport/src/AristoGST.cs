@@ -4,6 +4,7 @@ namespace Prompt.Import
     using System;
     using System.Data;
     using System.Linq;
+    using Prompt.Library;
 
     /// <summary>
     /// Reads the comma-separated record-typed layout by fixed position. Column 0 marks H header, T

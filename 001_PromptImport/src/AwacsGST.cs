@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using Prompt.Library.DataReader;
+using Prompt.Library;
 
 namespace Prompt.Import
 {

@@ -14,7 +14,7 @@ namespace Prompt.Import
 
         public CiplaGST()
         {
-            dtInvoice = Prompt.Library.Invoice.BlankGSTInvoice;
+            dtInvoice = Invoice.BlankGSTInvoice;
         }
 
         public DataTable Read(string inFile, string partyCode, string partyName)

@@ -2,6 +2,7 @@ namespace Prompt.Import {
     using System;
     using System.Data;
     using System.IO;
+    using Prompt.Library;
 
     /// <summary>
     /// Maps a fixed-position CSV layout of at least 65 columns onto the standard GST invoice table,

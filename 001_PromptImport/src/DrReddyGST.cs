@@ -16,7 +16,7 @@ namespace Prompt.Import
         
         public DrReddyGST()
         {
-            dtInvoice = Prompt.Library.Invoice.BlankGSTInvoice;
+            dtInvoice = Invoice.BlankGSTInvoice;
         }
 
         public DataTable Read(string inFile, string partyCode, string partyName)

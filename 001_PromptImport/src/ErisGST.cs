@@ -15,7 +15,7 @@ namespace Prompt.Import
 
         public ErisGST()
         {
-            dtInvoice = Prompt.Library.Invoice.BlankGSTInvoice;
+            dtInvoice = Invoice.BlankGSTInvoice;
         }
         
         public DataTable Read(string inFile, string partyCode, string partyName)

@@ -17,7 +17,7 @@ namespace Prompt.Import
         public HimalayaGST()
         {
             // Rows from every Read call build up in this single table.
-            dtInvoice = Prompt.Library.Invoice.BlankGSTInvoice;
+            dtInvoice = Invoice.BlankGSTInvoice;
         }
 
         int ColumnIndex(DataTable dt, string columnName)

@@ -4,7 +4,6 @@ using System.IO;
 using System.Data;
 using Prompt.Library;
 using Prompt.Library.DataReader;
-using NTier.EFuelUtilities;
 
 namespace Prompt.Import
 {

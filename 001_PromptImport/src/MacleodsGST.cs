@@ -16,7 +16,7 @@ namespace Prompt.Import
         public MacleodsGST()
         {
             // Each instance fills its own table, so one instance should read only one file.
-            dtInvoice = Prompt.Library.Invoice.BlankGSTInvoice;
+            dtInvoice = Invoice.BlankGSTInvoice;
         }
 
         public DataTable Read(string inFile, string partyCode, string partyName)

@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.IO;
 using System.Text.RegularExpressions;
+using Prompt.Library;
 
 namespace Prompt.Import {
     /// <summary>

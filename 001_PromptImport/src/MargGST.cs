@@ -2,6 +2,7 @@ namespace Prompt.Import {
     using System;
     using System.Data;
     using System.IO;
+    using Prompt.Library;
 
     /// <summary>
     /// Maps an H/T/F record CSV onto the standard GST invoice table, using the file's own taxable

@@ -19,7 +19,7 @@ namespace Prompt.Import
         public MargGST2()
         {
             // Rows from every Read call build up in this single table.
-            dtInvoice = Prompt.Library.Invoice.BlankGSTInvoice;
+            dtInvoice = Invoice.BlankGSTInvoice;
         }
 
         public DataTable Read(string inFile, string partyCode, string partyName)

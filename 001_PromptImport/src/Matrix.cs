@@ -2,6 +2,7 @@ namespace Prompt.Import {
     using System;
     using System.Data;
     using System.IO;
+    using Prompt.Library;
 
     /// <summary>
     /// Maps an H/T CSV with fixed item columns onto the standard GST invoice table. Each T line

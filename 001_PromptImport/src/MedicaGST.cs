@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.IO;
 using Prompt.Library.DataReader;
+using Prompt.Library;
 
 namespace Prompt.Import {
     /// <summary>

@@ -20,7 +20,7 @@ namespace Prompt.Import
         {
             // Every row produced by Read is added to this table, so one instance collects the rows
             // of every file it reads.
-            dtInvoice = Prompt.Library.Invoice.BlankGSTInvoice;
+            dtInvoice = Invoice.BlankGSTInvoice;
         }
 
         /// <summary>

@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using Prompt.Library.DataReader;
 using System.IO;
+using Prompt.Library;
 
 namespace Prompt.Import
 {

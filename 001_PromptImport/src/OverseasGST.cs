@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using Prompt.Library;
 
 namespace Prompt.Import
 {

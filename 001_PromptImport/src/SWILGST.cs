@@ -2,6 +2,7 @@ namespace Prompt.Import {
     using System;
     using System.Data;
     using System.IO;
+    using Prompt.Library;
 
     /// <summary>
     /// Maps a record-typed CSV where the first column marks each line as H (header), T (item) or F

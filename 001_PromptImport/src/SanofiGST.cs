@@ -4,6 +4,7 @@ using System.IO;
 using System.Xml;
 
 using Prompt.Library.DataReader;
+using Prompt.Library;
 
 namespace Prompt.Import
 {

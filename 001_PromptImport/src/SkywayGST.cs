@@ -3,6 +3,7 @@ using System;
 using System.Data;
 using System.IO;
 using System.Text.RegularExpressions;
+using Prompt.Library;
 
 namespace Prompt.Import
 {

@@ -3,6 +3,7 @@ using System.IO;
 using System.Data;
 using Prompt;
 using Prompt.Library.DataReader;
+using Prompt.Library;
 
 namespace Prompt.Import
 {

@@ -5,6 +5,7 @@ using Prompt.Library.DataReader;
 using System.Data;
 using System.IO;
 using OfficeOpenXml;
+using Prompt.Library;
 
 namespace Prompt.Import
 {

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using OfficeOpenXml;
 using Prompt.Library.DataReader;
+using Prompt.Library;
 
 namespace Prompt.Import
 {

@@ -3,6 +3,7 @@ using System.Data;
 using System.Linq;
 using Prompt.Library.DataReader;
 using System.IO;
+using Prompt.Library;
 
 namespace Prompt.Import
 {
