@@ -84,7 +84,7 @@ namespace Prompt.Library.DataReader
         /// <summary>
         /// Reads every remaining record into a table of string columns, as many as the widest
         /// record has; shorter records leave their last cells null. With headerRow the first record
-        /// names the columns (trimmed); a blank or repeated name, or a column past the header, is
+        /// names the columns; a blank or repeated name, or a column past the header, is
         /// named "Column" and its position from 1.
         /// </summary>
         public DataTable CreateDataTable(bool headerRow)
@@ -101,7 +101,7 @@ namespace Prompt.Library.DataReader
 
             for (int i = 0; i < width; i++)
             {
-                string name = header != null && i < header.Count ? header[i].ToString().Trim() : string.Empty;
+                string name = header != null && i < header.Count ? header[i].ToString() : string.Empty;
                 if (name.Length == 0 || table.Columns.Contains(name))
                     name = "Column" + (i + 1);
                 table.Columns.Add(name, typeof(string));

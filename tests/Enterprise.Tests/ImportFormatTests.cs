@@ -1,0 +1,94 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using OfficeOpenXml;
+using Prompt;
+using Xunit;
+
+namespace Enterprise.Tests
+{
+    /// <summary>
+    /// Each format's sample (Samples/) holds two invoice lines of that reader's own layout. A
+    /// sample named "X.xlsx.csv" is written into the workbook "X.xlsx" first: a dd/MM/yyyy cell
+    /// becomes a date cell and a number a number cell.
+    /// </summary>
+    public class ImportFormatTests
+    {
+        internal static string Folder()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "import-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+
+        private static string Workbook(string sample, string folder)
+        {
+            string file = Path.Combine(folder, Path.GetFileNameWithoutExtension(sample));
+            using (var package = new ExcelPackage())
+            {
+                var sheet = package.Workbook.Worksheets.Add("Invoice");
+                string[] lines = File.ReadAllLines(sample);
+                for (int row = 0; row < lines.Length; row++)
+                {
+                    string[] cells = lines[row].Split(',');
+                    for (int col = 0; col < cells.Length; col++)
+                    {
+                        DateTime date;
+                        double number;
+                        var cell = sheet.Cells[row + 1, col + 1];
+                        if (DateTime.TryParseExact(cells[col], "dd/MM/yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out date))
+                        {
+                            cell.Value = date;
+                            cell.Style.Numberformat.Format = "dd/MM/yyyy";
+                        }
+                        else if (double.TryParse(cells[col], NumberStyles.Float, CultureInfo.InvariantCulture, out number))
+                            cell.Value = number;
+                        else if (cells[col].Length > 0)
+                            cell.Value = cells[col];
+                    }
+                }
+                package.SaveAs(new FileInfo(file));
+            }
+            return file;
+        }
+
+        /// <summary>
+        /// Each check is "Column=first line's value|second line's value" (or one value, for the
+        /// first line alone), as the output file writes it.
+        /// </summary>
+        [Theory]
+        [InlineData("sun (gst)", "SunGST.csv", "BillNumber=INV42", "BillDate=05/03/2024 00:00:00", "Expiry=31/12/2026 00:00:00|01/06/2027 00:00:00", "Amount=250|400", "AddlDiscountAmount=5|8")]
+        [InlineData("pdc", "PDC.csv", "BillNumber=PD-1", "BillDate=10/01/2024 00:00:00", "Expiry=31/12/2026 00:00:00|30/06/2027 00:00:00", "Amount=205|400")]
+        [InlineData("medica", "Medica.csv", "BillNumber=PD-1", "Qty=10|4", "Amount=199|400")]
+        [InlineData("mohan", "Mohan.csv", "BillNumber=M-501", "BillDate=14/02/2024 00:00:00", "Amount=205|400", "VATON=MRP")]
+        [InlineData("abbott", "Abbott.csv", "BillNumber=AB-9", "BillDate=02/03/2024 00:00:00", "Amount=180|200", "DiscountRs=0|10")]
+        [InlineData("samarth", "Samarth.txt", "BillNumber=SM-77", "BillDate=20/01/2024 00:00:00", "SerialNo=1|2", "Expiry=01/12/2026 00:00:00|01/06/2027 00:00:00", "Amount=205|400")]
+        [InlineData("samarth2", "Samarth2.txt", "BillNumber=SM-77", "SerialNo=1|2", "Amount=205|400")]
+        [InlineData("marg", "Marg.txt", "Sender=Shree Distributors", "BillNumber=MG-12", "BillDate=15/01/2024 00:00:00", "Amount=200|400")]
+        [InlineData("sanofi", "Sanofi.csv", "BillNumber=SN-3", "BillDate=05/02/2024 00:00:00", "Rate=16|35", "Amount=160|105", "VATP=5|12")]
+        [InlineData("lupin", "Lupin.csv", "BillNumber=LP-8", "Expiry=31/12/2026 00:00:00|30/06/2027 00:00:00", "Rate=100|100", "Amount=1000|400")]
+        public void EachFormatReadsASampleOfItsOwnLayout(string format, string sample, params string[] checks)
+        {
+            string folder = Folder();
+            string inFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Samples", sample);
+            if (sample.EndsWith(".xlsx.csv"))
+                inFile = Workbook(inFile, folder);
+            string outFile = Path.Combine(folder, "out.txt");
+
+            bool imported = new ImportInvoice().ImportByFormat(format, inFile, outFile, "P001", "City Pharma");
+
+            string[] lines = File.ReadAllLines(outFile);
+            Assert.True(imported, string.Join("\n", lines));
+            Assert.Equal(3, lines.Length);
+            var header = lines[0].Split('|').ToList();
+            foreach (string check in checks)
+            {
+                string column = check.Substring(0, check.IndexOf('='));
+                string[] expected = check.Substring(column.Length + 1).Split('|');
+                for (int line = 0; line < expected.Length; line++)
+                    Assert.Equal(column + "=" + expected[line], column + "=" + lines[line + 1].Split('|')[header.IndexOf(column)]);
+            }
+        }
+    }
+}
