@@ -78,7 +78,10 @@ namespace CSVFile
                         inQualifier = false;
                 }
                 else if (c == qualifier)
-                    inQualifier = empty = false;
+                {
+                    inQualifier = true;
+                    empty = false;
+                }
                 else if (c == delimiter)
                 {
                     row.Add(cell.ToString());

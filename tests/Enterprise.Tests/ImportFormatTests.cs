@@ -68,6 +68,18 @@ namespace Enterprise.Tests
         [InlineData("marg", "Marg.txt", "Sender=Shree Distributors", "BillNumber=MG-12", "BillDate=15/01/2024 00:00:00", "Amount=200|400")]
         [InlineData("sanofi", "Sanofi.csv", "BillNumber=SN-3", "BillDate=05/02/2024 00:00:00", "Rate=16|35", "Amount=160|105", "VATP=5|12")]
         [InlineData("lupin", "Lupin.csv", "BillNumber=LP-8", "Expiry=31/12/2026 00:00:00|30/06/2027 00:00:00", "Rate=100|100", "Amount=1000|400")]
+        [InlineData("abbott (gst)", "AbbottGST.csv", "BillNumber=AG-1", "BillDate=01/03/2024 00:00:00", "Amount=1200|400", "AddlSchemeAmount=120|0", "TaxableAmount=1080|400", "IGST=0|12", "BillAmount=1600|1600")]
+        [InlineData("awacs (gst)", "AwacsGST.csv", "BillNumber=AW-5", "AwacsUPC=UPC1|UPC2", "Amount=400|250", "AddlDiscountAmount=8|5", "IGST=0|12", "BillAmount=710")]
+        [InlineData("skyway (gst)", "SkywayGST.csv", "BillNumber=SK-2", "BillDate=12/02/2024 00:00:00", "Expiry=31/12/2026 00:00:00|30/06/2027 00:00:00", "Amount=500|100", "SGSTAmount=30|9", "HSN=300490|3004", "BillAmount=724")]
+        [InlineData("aristo (gst)", "AristoGST.csv", "BillNumber=AR-4", "BillDate=20/02/2024 00:00:00", "Amount=300|180", "AddlSchemeAmount=0|18", "IGST=0|12", "BillAmount=517")]
+        [InlineData("cipla (gst)", "CiplaGST.csv", "BillNumber=CP-6", "AddlSchemeAmount=0|10", "TaxableAmount=400|190", "AddlDiscountAmount=4|1.9", "IGSTAmount=0|22.8")]
+        [InlineData("macleods (gst)", "MacleodsGST.csv", "BillNumber=ML-3", "BillDate=04/03/2024 00:00:00", "Expiry=31/12/2026 00:00:00|01/06/2027 00:00:00", "Amount=500|100", "TaxableAmount=500|90")]
+        [InlineData("mankind (gst)", "MankindGST.csv", "BillNumber=MK-1", "BillDate=11/03/2024 00:00:00", "Amount=300|220", "AddlDiscountAmount=15|10", "BillAmount=560")]
+        [InlineData("comsoft (gst)", "ComsoftGST.csv", "BillNumber=CS-7", "BillDate=16/03/2024 00:00:00", "Expiry=31/12/2026 00:00:00|30/06/2027 00:00:00", "Amount=300|500", "BillAmount=900")]
+        [InlineData("dr.reddy (gst)", "DrReddyGST.csv", "BillNumber=DR-11", "BillDate=08/03/2024 00:00:00", "Expiry=31/12/2026 00:00:00|30/06/2027 00:00:00", "Amount=450|200", "CGST=6|", "IGST=|12")]
+        [InlineData("himalaya (gst)", "HimalayaGST.csv", "BillNumber=HM-9", "BillDate=12/03/2024 00:00:00", "Amount=500|200", "Rate=50|50", "IGSTAmount=0|24")]
+        [InlineData("ipca (gst)", "IPCAGST.csv", "BillNumber=IP-4", "BillDate=19/03/2024 00:00:00", "Expiry=31/12/2026 00:00:00|30/06/2027 00:00:00", "ProductName=Zerodol, SP|Lariago \"DS\"", "TaxableAmount=380|500", "SGST=6|", "IGST=|12")]
+        [InlineData("overseas (gst)", "OverseasGST.csv", "BillNumber=OV-21", "BillDate=18/03/2024 00:00:00", "Expiry=31/12/2026 00:00:00|30/06/2027 00:00:00", "ProductName=Hepamerz, 150ml|Ursocol", "Amount=600|400", "TaxableAmount=600|360")]
         public void EachFormatReadsASampleOfItsOwnLayout(string format, string sample, params string[] checks)
         {
             string folder = Folder();
