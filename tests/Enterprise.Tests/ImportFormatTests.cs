@@ -80,6 +80,12 @@ namespace Enterprise.Tests
         [InlineData("himalaya (gst)", "HimalayaGST.csv", "BillNumber=HM-9", "BillDate=12/03/2024 00:00:00", "Amount=500|200", "Rate=50|50", "IGSTAmount=0|24")]
         [InlineData("ipca (gst)", "IPCAGST.csv", "BillNumber=IP-4", "BillDate=19/03/2024 00:00:00", "Expiry=31/12/2026 00:00:00|30/06/2027 00:00:00", "ProductName=Zerodol, SP|Lariago \"DS\"", "TaxableAmount=380|500", "SGST=6|", "IGST=|12")]
         [InlineData("overseas (gst)", "OverseasGST.csv", "BillNumber=OV-21", "BillDate=18/03/2024 00:00:00", "Expiry=31/12/2026 00:00:00|30/06/2027 00:00:00", "ProductName=Hepamerz, 150ml|Ursocol", "Amount=600|400", "TaxableAmount=600|360")]
+        [InlineData("marg (gst)", "MargGST.csv", "BillNumber=MG-31", "BillDate=21/03/2024 00:00:00", "Expiry=31/12/2026 00:00:00|01/06/2027 00:00:00", "Amount=500|100", "SGST=6|2.5", "CGSTAmount=30|2.25", "BillAmount=654.5")]
+        [InlineData("swil (gst)", "SWILGST.csv", "BillNumber=SW-8", "Amount=100|200", "AddlDiscountAmount=0|20", "TaxableAmount=100|180", "SGSTAmount=6|16.2")]
+        [InlineData("marg2 (gst)", "MargGST2.txt", "SerialNo=1|2", "BillNumber=MG2-5", "BillDate=23/03/2024 00:00:00", "Amount=500|100", "SGST=6|2.5", "BillAmount=1234")]
+        [InlineData("painkiller", "Painkiller.csv", "BillNumber=PK-1", "BillDate=27/03/2024 00:00:00", "Amount=250|180", "SGSTAmount=15|16.2", "BillAmount=455.4")]
+        [InlineData("matrix", "Matrix.csv", "SerialNo=1|2", "BillNumber=MX-2", "BillDate=25/03/2024 00:00:00", "Expiry=31/12/2026 00:00:00|30/06/2027 00:00:00", "Amount=150|200", "AddlDiscountAmount=0|20")]
+        [InlineData("corona (gst)", "CoronaGST.csv", "SerialNo=1|2", "BillNumber=CR-6", "BillDate=26/03/2024 00:00:00", "Amount=120|150", "IGSTAmount=0|18")]
         public void EachFormatReadsASampleOfItsOwnLayout(string format, string sample, params string[] checks)
         {
             string folder = Folder();
