@@ -86,6 +86,11 @@ namespace Enterprise.Tests
         [InlineData("painkiller", "Painkiller.csv", "BillNumber=PK-1", "BillDate=27/03/2024 00:00:00", "Amount=250|180", "SGSTAmount=15|16.2", "BillAmount=455.4")]
         [InlineData("matrix", "Matrix.csv", "SerialNo=1|2", "BillNumber=MX-2", "BillDate=25/03/2024 00:00:00", "Expiry=31/12/2026 00:00:00|30/06/2027 00:00:00", "Amount=150|200", "AddlDiscountAmount=0|20")]
         [InlineData("corona (gst)", "CoronaGST.csv", "SerialNo=1|2", "BillNumber=CR-6", "BillDate=26/03/2024 00:00:00", "Amount=120|150", "IGSTAmount=0|18")]
+        [InlineData("c square (gst)", "CSquareGST.csv", "SerialNo=1|2", "BillNumber=CQ-77", "Expiry=31/12/2026 00:00:00|30/06/2027 00:00:00", "TaxableAmount=392|500", "IGSTAmount=|60", "CrNote=|CN-5")]
+        [InlineData("c square (mumbai)", "CSquareGST.csv", "BillNumber=CQ-77", "TaxableAmount=392|500")]
+        [InlineData("pdc (gst)", "PDCGST.csv", "BillNumber=PG-4", "BillDate=28/03/2024 00:00:00", "TaxableAmount=392|500", "SGSTAmount=23.52|", "CrNoteAmount=0|12.5")]
+        [InlineData("c square (bangalore)", "CSquareBangalore.csv", "BillNumber=CB-12", "Amount=200|200", "AddlSchemeAmount=20|10", "TaxableAmount=171|190", "CGSTAmount=10.26|", "IGSTAmount=|22.8")]
+        [InlineData("medica (gst)", "MedicaGST.csv", "SerialNo=1|2", "BillNumber=MD-3", "AddlSchemeAmount=50|50", "AddlDiscountAmount=10|0", "TaxableAmount=440|100", "IGSTAmount=|12")]
         public void EachFormatReadsASampleOfItsOwnLayout(string format, string sample, params string[] checks)
         {
             string folder = Folder();
