@@ -91,6 +91,11 @@ namespace Enterprise.Tests
         [InlineData("pdc (gst)", "PDCGST.csv", "BillNumber=PG-4", "BillDate=28/03/2024 00:00:00", "TaxableAmount=392|500", "SGSTAmount=23.52|", "CrNoteAmount=0|12.5")]
         [InlineData("c square (bangalore)", "CSquareBangalore.csv", "BillNumber=CB-12", "Amount=200|200", "AddlSchemeAmount=20|10", "TaxableAmount=171|190", "CGSTAmount=10.26|", "IGSTAmount=|22.8")]
         [InlineData("medica (gst)", "MedicaGST.csv", "SerialNo=1|2", "BillNumber=MD-3", "AddlSchemeAmount=50|50", "AddlDiscountAmount=10|0", "TaxableAmount=440|100", "IGSTAmount=|12")]
+        [InlineData("samarth (gst)", "SamarthGST.csv", "SerialNo=1|2", "BillNumber=SG-2", "AddlDiscountAmount=8|0", "TaxableAmount=392|500", "IGSTAmount=|60")]
+        [InlineData("kluster (gst)", "KlusterGST.csv", "BillNumber=KL-15", "BillDate=03/04/2024 00:00:00", "Amount=200|200", "TaxableAmount=190|200", "SGSTAmount=11.4|5", "BillAmount=422.8")]
+        [InlineData("sanofi (gst)", "SanofiGST.csv", "BillNumber=SF-6", "BillDate=02/04/2024 00:00:00", "Batch=SB1|SB2", "Expiry=31/12/2026 00:00:00|30/06/2027 00:00:00", "AddlDiscountAmount=8|0", "SGSTAmount=9.12|12")]
+        [InlineData("pharmaexcel (gst)", "PharmaExcelGST.txt", "BillNumber=PE-10", "BillDate=01/04/2024 00:00:00", "Expiry=31/12/2026 00:00:00|30/06/2027 00:00:00", "AddlDiscountAmount=19.5|0", "AddlSchemeAmount=0|30", "Reason=Sale")]
+        [InlineData("gofrugal (gst)", "GofrugalGST.csv", "SerialNo=1|2", "BillNumber=GF-20", "AddlSchemeAmount=20|", "TaxableAmount=170|200", "IGSTAmount=0|24")]
         public void EachFormatReadsASampleOfItsOwnLayout(string format, string sample, params string[] checks)
         {
             string folder = Folder();
