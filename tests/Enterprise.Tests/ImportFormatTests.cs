@@ -96,6 +96,12 @@ namespace Enterprise.Tests
         [InlineData("sanofi (gst)", "SanofiGST.csv", "BillNumber=SF-6", "BillDate=02/04/2024 00:00:00", "Batch=SB1|SB2", "Expiry=31/12/2026 00:00:00|30/06/2027 00:00:00", "AddlDiscountAmount=8|0", "SGSTAmount=9.12|12")]
         [InlineData("pharmaexcel (gst)", "PharmaExcelGST.txt", "BillNumber=PE-10", "BillDate=01/04/2024 00:00:00", "Expiry=31/12/2026 00:00:00|30/06/2027 00:00:00", "AddlDiscountAmount=19.5|0", "AddlSchemeAmount=0|30", "Reason=Sale")]
         [InlineData("gofrugal (gst)", "GofrugalGST.csv", "SerialNo=1|2", "BillNumber=GF-20", "AddlSchemeAmount=20|", "TaxableAmount=170|200", "IGSTAmount=0|24")]
+        [InlineData("awacs", "Awacs.txt", "Sender=Awacs Pharma|Awacs Pharma", "BillNumber=AWB-1", "BillDate=05/04/2024 00:00:00", "Expiry=31/12/2026 00:00:00|01/06/2027 00:00:00", "Amount=200|200", "VATON=W/Rate|MRP", "SchemeRs=0|4")]
+        [InlineData("easyac (gst)", "EasyacGST.csv", "BillNumber=EA-3", "BillDate=06/04/2024 00:00:00", "AddlSchemeAmount=20|5", "TaxableAmount=171|95", "SGSTAmount=10.26|4.75", "BillAmount=300")]
+        [InlineData("easysol (bangalore)", "EasysolBangalore.csv", "BillNumber=EB-7", "Expiry=31/12/2026 00:00:00|30/06/2027 00:00:00", "Amount=200|150", "TaxableAmount=190|150", "IGSTAmount=0|18")]
+        [InlineData("easysol (ahmedabad)", "EasysolAhmedabad.csv", "BillNumber=EH-8", "Expiry=31/12/2026 00:00:00|30/06/2027 00:00:00", "TaxableAmount=190|150", "CGSTAmount=11.4|0", "IGSTAmount=0|18")]
+        [InlineData("fdc (gst)", "FDCGST.txt", "BillNumber=FD-9", "BillDate=08/04/2024 00:00:00", "Expiry=31/12/2026 00:00:00|30/06/2027 00:00:00", "Amount=200|400", "Rate=20|100", "SGST=6|", "IGST=|12")]
+        [InlineData("bluecross (gst)", "BluecrossGST.txt", "BillNumber=BC-5", "BillDate=09/04/2024 00:00:00", "Expiry=31/12/2026 00:00:00|30/06/2027 00:00:00", "Amount=300|300", "CGSTAmount=18|", "IGSTAmount=|36")]
         public void EachFormatReadsASampleOfItsOwnLayout(string format, string sample, params string[] checks)
         {
             string folder = Folder();
