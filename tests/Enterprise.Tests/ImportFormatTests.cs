@@ -102,6 +102,18 @@ namespace Enterprise.Tests
         [InlineData("easysol (ahmedabad)", "EasysolAhmedabad.csv", "BillNumber=EH-8", "Expiry=31/12/2026 00:00:00|30/06/2027 00:00:00", "TaxableAmount=190|150", "CGSTAmount=11.4|0", "IGSTAmount=0|18")]
         [InlineData("fdc (gst)", "FDCGST.txt", "BillNumber=FD-9", "BillDate=08/04/2024 00:00:00", "Expiry=31/12/2026 00:00:00|30/06/2027 00:00:00", "Amount=200|400", "Rate=20|100", "SGST=6|", "IGST=|12")]
         [InlineData("bluecross (gst)", "BluecrossGST.txt", "BillNumber=BC-5", "BillDate=09/04/2024 00:00:00", "Expiry=31/12/2026 00:00:00|30/06/2027 00:00:00", "Amount=300|300", "CGSTAmount=18|", "IGSTAmount=|36")]
+        [InlineData("indoco (gst)", "IndocoGST.csv", "BillNumber=IN-5", "BillDate=12/04/2024 00:00:00", "Expiry=31/12/2026 00:00:00|30/06/2027 00:00:00", "Amount=200|200", "SGST=6|2.5", "SGSTAmount=12|5")]
+        [InlineData("lupin (gst)", "LupinGST.csv", "BillNumber=LG-2", "BillDate=11/04/2024 00:00:00", "Amount=200|200", "SGSTAmount=12|5", "BillAmount=434")]
+        [InlineData("visual (gst)", "VisualGST.csv", "BillNumber=VS-4", "BillDate=10/04/2024 00:00:00", "Expiry=31/12/2026 00:00:00|30/06/2027 00:00:00", "TaxableAmount=190|200", "SGSTAmount=11.4|5", "BillAmount=560")]
+        [InlineData("technomax (gst)", "TechnomaxGST.csv", "BillNumber=TM-6", "Amount=250|200", "AddlDiscountAmount=25|0", "TaxableAmount=225|200", "IGSTAmount=0|24", "BillAmount=1000")]
+        [InlineData("wallace (gst)", "WallaceGST.csv", "BillNumber=WL-1", "Expiry=31/12/2026 00:00:00|30/06/2027 00:00:00", "Amount=200|200", "SGST=6|5", "SGSTAmount=12|9")]
+        [InlineData("alembic (gst)", "AlembicGST.csv", "BillNumber=AL-3", "BillDate=15/04/2024 00:00:00", "AddlSchemePerc=5|0", "TaxableAmount=190|200", "SGSTAmount=11.4|", "IGSTAmount=|24")]
+        [InlineData("alkem (gst)", "AlkemGST.csv", "BillNumber=AK-8", "Amount=200|180", "TaxableAmount=200|171", "CGSTAmount=12|10.26")]
+        [InlineData("apex lab (gst)", "ApexGST.txt", "BillNumber=AP-7", "BillDate=17/04/2024 00:00:00", "Rate=20|45", "Amount=200|225", "IGSTAmount=0|27")]
+        [InlineData("eris (gst)", "ErisGST.txt", "BillNumber=ER-2", "BillDate=16/04/2024 00:00:00", "Amount=300|300", "AddlSchemeAmount=0|30", "IGSTAmount=0|32.4", "BillAmount=638.4")]
+        [InlineData("wockhardt (gst)", "WockhardtGST.csv", "BillNumber=WK-4", "Amount=200|400", "Rate=20|100", "AddlSchemeAmount=20|0", "IGSTAmount=0|48")]
+        [InlineData("ajanta (gst)", "AjantaGST.xlsx.csv", "BillNumber=9012345", "BillDate=19/04/2024 00:00:00", "Expiry=31/12/2026 00:00:00|30/06/2027 00:00:00", "Amount=200|200", "SGSTAmount=12|5")]
+        [InlineData("micro (gst)", "MicroGST.xlsx.csv", "BillNumber=MC-31", "BillDate=20/04/2024 00:00:00", "Expiry=31/12/2026 00:00:00|30/06/2027 00:00:00", "AddlSchemeAmount=20|0", "AddlDiscountAmount=10|0", "TaxableAmount=170|300")]
         public void EachFormatReadsASampleOfItsOwnLayout(string format, string sample, params string[] checks)
         {
             string folder = Folder();

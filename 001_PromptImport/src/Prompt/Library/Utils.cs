@@ -6,7 +6,8 @@ namespace Prompt.Library
     /// <summary>
     /// Conversions of the cells that readers take from invoice files. Blank, null and DBNull cells,
     /// and text that does not parse, give an empty string, 0 or DateTime.MinValue. Dates are read
-    /// day first (dd/MM/yyyy), and numbers may carry thousands separators ("1,250.50").
+    /// day first (dd/MM/yyyy), and numbers may carry thousands separators ("1,250.50"). A date
+    /// that is a plain number is a spreadsheet's serial day number, as workbooks store dates.
     /// </summary>
     public static class Utils
     {
@@ -37,7 +38,11 @@ namespace Prompt.Library
                 return (DateTime)value;
 
             DateTime result;
-            return DateTime.TryParse(ToString(value).Trim(), DayFirst, DateTimeStyles.None, out result) ? result : DateTime.MinValue;
+            double serial;
+            string text = ToString(value).Trim();
+            if (double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out serial))
+                return serial >= 1 && serial < 2958466 ? DateTime.FromOADate(serial) : DateTime.MinValue;
+            return DateTime.TryParse(text, DayFirst, DateTimeStyles.None, out result) ? result : DateTime.MinValue;
         }
     }
 }
