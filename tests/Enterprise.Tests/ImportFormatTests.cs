@@ -59,7 +59,7 @@ namespace Enterprise.Tests
         /// </summary>
         [Theory]
         [InlineData("sun (gst)", "SunGST.csv", "BillNumber=INV42", "BillDate=05/03/2024 00:00:00", "Expiry=31/12/2026 00:00:00|01/06/2027 00:00:00", "Amount=250|400", "AddlDiscountAmount=5|8")]
-        [InlineData("pdc", "PDC.csv", "BillNumber=PD-1", "BillDate=10/01/2024 00:00:00", "Expiry=31/12/2026 00:00:00|30/06/2027 00:00:00", "Amount=205|400")]
+        [InlineData("pdc", "PDC.csv", "BillNumber=PD-1", "BillDate=10/01/2024 00:00:00", "Expiry=31/12/2026 00:00:00|30/06/2027 00:00:00", "Rate=20.5|1000", "Amount=205|4000")]
         [InlineData("medica", "Medica.csv", "BillNumber=PD-1", "Qty=10|4", "Amount=199|400")]
         [InlineData("mohan", "Mohan.csv", "BillNumber=M-501", "BillDate=14/02/2024 00:00:00", "Amount=205|400", "VATON=MRP")]
         [InlineData("abbott", "Abbott.csv", "BillNumber=AB-9", "BillDate=02/03/2024 00:00:00", "Amount=180|200", "DiscountRs=0|10")]
