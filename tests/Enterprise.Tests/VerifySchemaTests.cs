@@ -9,13 +9,6 @@ namespace Enterprise.Tests
 {
     public class VerifySchemaTests
     {
-        private static string NewFolder()
-        {
-            string folder = Path.Combine(Path.GetTempPath(), "verifyschema-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            return folder;
-        }
-
         private static void Execute(SQLiteConnection con, string sql, params object[] values)
         {
             using (var command = new SQLiteCommand(sql, con))
@@ -35,7 +28,7 @@ namespace Enterprise.Tests
         [Fact]
         public void VerifyAddsMissingColumnIndexAndViewAndSavesVerifiedFlags()
         {
-            string folder = NewFolder();
+            string folder = ImportFormatTests.Folder();
             using (var target = new SQLiteConnection("Data Source=" + Path.Combine(folder, "target.db")))
             using (var repo = Common.GetSQLiteCon("Data Source=" + Path.Combine(folder, "repo.db")))
             {
