@@ -51,7 +51,7 @@ namespace Enterprise.Tests
             Assert.Equal("extra", table.Rows[1][4]);
 
             var raw = "a;b\nc".ReadCSVTable(false);
-            Assert.Equal(1, raw.Columns.Count);
+            Assert.Single(raw.Columns);
             Assert.Equal("a;b", raw.Rows[0][0]);
         }
     }
