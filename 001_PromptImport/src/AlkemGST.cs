@@ -230,7 +230,7 @@ namespace Prompt.Import
                 }
 
                 for(int j = 1; j <= columns; j++) {
-                    ExcelRange firstRowCell = currentSheet.Cells[1, 1, 1, j];
+                    ExcelRange firstRowCell = currentSheet.Cells[1, j];
                     if(firstRowCell == null) {
                         dataTable.Columns.Add(string.Format("Column {0}", ++index));
                         continue;

@@ -288,9 +288,7 @@ namespace Prompt.Import
                 }
 
                 for(int j = 1; j <= columns; j++) {
-                    // A range from column 1 to j. Its Text reads the top-left cell, which may give
-                    // every column the header text of A1.
-                    ExcelRange firstRowCell = currentSheet.Cells[1, 1, 1, j];
+                    ExcelRange firstRowCell = currentSheet.Cells[1, j];
                     if(firstRowCell == null) {
                         dataTable.Columns.Add(string.Format("Column {0}", ++index));
                         continue;

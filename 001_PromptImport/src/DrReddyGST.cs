@@ -292,11 +292,9 @@ namespace Prompt.Import
                     }
                 }
 
-                // Column names come from the text of a range on row 1, not from one cell.
-                // Duplicate names would make Columns.Add throw.
                 for (int i = 1; i <= columnCount; i++)
                 {
-                    var firstRowCell = ws.Cells[1, 1, 1, i];
+                    var firstRowCell = ws.Cells[1, i];
 
 
                     if (firstRowCell == null)

@@ -149,10 +149,8 @@ namespace Prompt.Import
                     // amount.
                     drInvoice["SGSTAmount"] = Utils.ToDouble(dtImport.Rows[i]["sgst_amt"]);
 
-                    // The CGST fields are filled from the sgst columns, so cgst_perc and cgst_amt
-                    // are checked above but never read.
-                    drInvoice["CGST"] = Utils.ToDouble(dtImport.Rows[i]["sgst_perc"]);
-                    drInvoice["CGSTAmount"] = Utils.ToDouble(dtImport.Rows[i]["sgst_amt"]);
+                    drInvoice["CGST"] = Utils.ToDouble(dtImport.Rows[i]["cgst_perc"]);
+                    drInvoice["CGSTAmount"] = Utils.ToDouble(dtImport.Rows[i]["cgst_amt"]);
 
                     drInvoice["IGST"] = Utils.ToDouble(dtImport.Rows[i]["igst_perc"]);
                     drInvoice["IGSTAmount"] = Utils.ToDouble(dtImport.Rows[i]["igst_amt"]);

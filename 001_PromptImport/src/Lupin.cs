@@ -163,7 +163,7 @@ namespace Prompt.Import
                     dr["Expiry"] = exp;
 
                 dr["PTR"] = Utils.ToDouble(dt.Rows[i][iPTR]);
-                dr["PTS"] = Utils.ToDouble(dt.Rows[i][iPTR]) / Utils.ToDouble(dt.Rows[i][iQty]);
+                dr["PTS"] = Utils.ToDouble(dt.Rows[i][iPTS]) / Utils.ToDouble(dt.Rows[i][iQty]);
                 dr["Excise"] = Utils.ToDouble(dt.Rows[i][iExcise]) / Utils.ToDouble(dt.Rows[i][iQty]);
                 // Rate is the net value less VAT and VAT surcharge, per unit. For example, net
                 // 1180, VAT 170 and surcharge 10 over qty 10 gives 100. A zero quantity makes this

@@ -304,7 +304,7 @@ namespace Prompt.Import
 
                 for (int ColCount1 = 1; ColCount1 <= MaxLength; ++ColCount1)
                 {
-                    var firstRowCell = ws.Cells[1, 1, 1, ColCount1];
+                    var firstRowCell = ws.Cells[1, ColCount1];
                     if (firstRowCell == null)
                     {
                         tbl.Columns.Add(string.Format("Column {0}", ++ColCount));

@@ -124,9 +124,7 @@ namespace Prompt.Import {
                         dr["DiscountPerc"] = 0;
                         dr["DiscountAmount"] = 0;
                         dr["Reason"] = string.Empty;
-                        // AddlSchemeAmount was set to 0 just above, so taxable equals Qty x Rate
-                        // and the discount read from column 23 does not reduce it.
-                        dr["TaxableAmount"] = Utils.ToDouble(dr["Qty"]) * Utils.ToDouble(dr["Rate"]) - Utils.ToDouble(dr["AddlSchemeAmount"]);
+                        dr["TaxableAmount"] = Utils.ToDouble(dr["Qty"]) * Utils.ToDouble(dr["Rate"]) - Utils.ToDouble(dr["AddlDiscountAmount"]);
                         // Separate SGST and CGST rates come from columns 26 and 27; each amount is
                         // taxable x rate / 100 rounded to 2 places, for example 200 x 6 / 100 =
                         // 12.00.

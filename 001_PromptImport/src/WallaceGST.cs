@@ -211,7 +211,7 @@ namespace Prompt.Import
                 }
                 for (int i = 1; i <= mxColumnCount; ++i)
                 {
-                    var ss = ws.Cells[1, 1, 1, i];
+                    var ss = ws.Cells[1, i];
                     if (ss == null)
                     {
                         tbl.Columns.Add(String.Format("Column {0}", ++columnIndex));

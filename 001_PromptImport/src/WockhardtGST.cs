@@ -317,9 +317,7 @@ namespace Prompt.Import
 
                 for (var j = 1; j <= columnCount; j++)
                 {
-                    // This range runs from column 1 to column j, so with hasHeader set its Text is
-                    // read for the whole range, not only for cell j.
-                    var cell = ws.Cells[1, 1, 1, j];
+                    var cell = ws.Cells[1, j];
 
                     if (cell == null)
                     {

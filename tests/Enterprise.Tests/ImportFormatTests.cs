@@ -53,6 +53,19 @@ namespace Enterprise.Tests
             return file;
         }
 
+        [Fact]
+        public void AWorkbookWithAHeaderRowNamesItsColumnsByThatRow()
+        {
+            string folder = Folder();
+            string sample = Path.Combine(folder, "headed.xlsx.csv");
+            File.WriteAllLines(sample, new[] { "code,name,exp,qty", "P1,Dolo,31/12/2026,10", "P2,Pan,30/06/2027,4" });
+
+            var table = new Prompt.Import.MicroGST().GetDataTableFromExcel(Workbook(sample, folder), true);
+
+            Assert.Equal(new[] { "code", "name", "exp", "qty" }, table.Columns.Cast<System.Data.DataColumn>().Take(4).Select(column => column.ColumnName));
+            Assert.Equal(2, table.Rows.Count);
+        }
+
         /// <summary>
         /// Each check is "Column=first line's value|second line's value" (or one value, for the
         /// first line alone), as the output file writes it.
@@ -67,7 +80,7 @@ namespace Enterprise.Tests
         [InlineData("samarth2", "Samarth2.txt", "BillNumber=SM-77", "SerialNo=1|2", "Amount=205|400")]
         [InlineData("marg", "Marg.txt", "Sender=Shree Distributors", "BillNumber=MG-12", "BillDate=15/01/2024 00:00:00", "Amount=200|400")]
         [InlineData("sanofi", "Sanofi.csv", "BillNumber=SN-3", "BillDate=05/02/2024 00:00:00", "Rate=16|35", "Amount=160|105", "VATP=5|12")]
-        [InlineData("lupin", "Lupin.csv", "BillNumber=LP-8", "Expiry=31/12/2026 00:00:00|30/06/2027 00:00:00", "Rate=100|100", "Amount=1000|400")]
+        [InlineData("lupin", "Lupin.csv", "BillNumber=LP-8", "Expiry=31/12/2026 00:00:00|30/06/2027 00:00:00", "Rate=100|100", "Amount=1000|400", "PTS=90|85")]
         [InlineData("abbott (gst)", "AbbottGST.csv", "BillNumber=AG-1", "BillDate=01/03/2024 00:00:00", "Amount=1200|400", "AddlSchemeAmount=120|0", "TaxableAmount=1080|400", "IGST=0|12", "BillAmount=1600|1600")]
         [InlineData("awacs (gst)", "AwacsGST.csv", "BillNumber=AW-5", "AwacsUPC=UPC1|UPC2", "Amount=400|250", "AddlDiscountAmount=8|5", "IGST=0|12", "BillAmount=710")]
         [InlineData("skyway (gst)", "SkywayGST.csv", "BillNumber=SK-2", "BillDate=12/02/2024 00:00:00", "Expiry=31/12/2026 00:00:00|30/06/2027 00:00:00", "Amount=500|100", "SGSTAmount=30|9", "HSN=300490|3004", "BillAmount=724")]
@@ -83,7 +96,7 @@ namespace Enterprise.Tests
         [InlineData("marg (gst)", "MargGST.csv", "BillNumber=MG-31", "BillDate=21/03/2024 00:00:00", "Expiry=31/12/2026 00:00:00|01/06/2027 00:00:00", "Amount=500|100", "SGST=6|2.5", "CGSTAmount=30|2.25", "BillAmount=654.5")]
         [InlineData("swil (gst)", "SWILGST.csv", "BillNumber=SW-8", "Amount=100|200", "AddlDiscountAmount=0|20", "TaxableAmount=100|180", "SGSTAmount=6|16.2")]
         [InlineData("marg2 (gst)", "MargGST2.txt", "SerialNo=1|2", "BillNumber=MG2-5", "BillDate=23/03/2024 00:00:00", "Amount=500|100", "SGST=6|2.5", "BillAmount=1234")]
-        [InlineData("painkiller", "Painkiller.csv", "BillNumber=PK-1", "BillDate=27/03/2024 00:00:00", "Amount=250|180", "SGSTAmount=15|16.2", "BillAmount=455.4")]
+        [InlineData("painkiller", "Painkiller.csv", "BillNumber=PK-1", "BillDate=27/03/2024 00:00:00", "Amount=250|180", "TaxableAmount=225|180", "SGSTAmount=13.5|16.2", "BillAmount=455.4")]
         [InlineData("matrix", "Matrix.csv", "SerialNo=1|2", "BillNumber=MX-2", "BillDate=25/03/2024 00:00:00", "Expiry=31/12/2026 00:00:00|30/06/2027 00:00:00", "Amount=150|200", "AddlDiscountAmount=0|20")]
         [InlineData("corona (gst)", "CoronaGST.csv", "SerialNo=1|2", "BillNumber=CR-6", "BillDate=26/03/2024 00:00:00", "Amount=120|150", "IGSTAmount=0|18")]
         [InlineData("c square (gst)", "CSquareGST.csv", "SerialNo=1|2", "BillNumber=CQ-77", "Expiry=31/12/2026 00:00:00|30/06/2027 00:00:00", "TaxableAmount=392|500", "IGSTAmount=|60", "CrNote=|CN-5")]
@@ -95,7 +108,7 @@ namespace Enterprise.Tests
         [InlineData("kluster (gst)", "KlusterGST.csv", "BillNumber=KL-15", "BillDate=03/04/2024 00:00:00", "Amount=200|200", "TaxableAmount=190|200", "SGSTAmount=11.4|5", "BillAmount=422.8")]
         [InlineData("sanofi (gst)", "SanofiGST.csv", "BillNumber=SF-6", "BillDate=02/04/2024 00:00:00", "Batch=SB1|SB2", "Expiry=31/12/2026 00:00:00|30/06/2027 00:00:00", "AddlDiscountAmount=8|0", "SGSTAmount=9.12|12")]
         [InlineData("pharmaexcel (gst)", "PharmaExcelGST.txt", "BillNumber=PE-10", "BillDate=01/04/2024 00:00:00", "Expiry=31/12/2026 00:00:00|30/06/2027 00:00:00", "AddlDiscountAmount=19.5|0", "AddlSchemeAmount=0|30", "Reason=Sale")]
-        [InlineData("gofrugal (gst)", "GofrugalGST.csv", "SerialNo=1|2", "BillNumber=GF-20", "AddlSchemeAmount=20|", "TaxableAmount=170|200", "IGSTAmount=0|24")]
+        [InlineData("gofrugal (gst)", "GofrugalGST.csv", "SerialNo=1|2", "BillNumber=GF-20", "AddlSchemeAmount=20|", "TaxableAmount=170|200", "CGSTAmount=10.21|0", "SGSTAmount=10.2|0", "IGSTAmount=0|24")]
         [InlineData("awacs", "Awacs.txt", "Sender=Awacs Pharma|Awacs Pharma", "BillNumber=AWB-1", "BillDate=05/04/2024 00:00:00", "Expiry=31/12/2026 00:00:00|01/06/2027 00:00:00", "Amount=200|200", "VATON=W/Rate|MRP", "SchemeRs=0|4")]
         [InlineData("easyac (gst)", "EasyacGST.csv", "BillNumber=EA-3", "BillDate=06/04/2024 00:00:00", "AddlSchemeAmount=20|5", "TaxableAmount=171|95", "SGSTAmount=10.26|4.75", "BillAmount=300")]
         [InlineData("easysol (bangalore)", "EasysolBangalore.csv", "BillNumber=EB-7", "Expiry=31/12/2026 00:00:00|30/06/2027 00:00:00", "Amount=200|150", "TaxableAmount=190|150", "IGSTAmount=0|18")]
