@@ -11,7 +11,7 @@ namespace Enterprise.Tests
     /// <summary>
     /// Each format's sample (Samples/) holds two invoice lines of that reader's own layout. A
     /// sample named "X.xlsx.csv" is written into the workbook "X.xlsx" first: a dd/MM/yyyy cell
-    /// becomes a date cell and a number a number cell.
+    /// becomes a date cell in Excel's built-in short date format (id 14) and a number a number cell.
     /// </summary>
     public class ImportFormatTests
     {
@@ -40,7 +40,7 @@ namespace Enterprise.Tests
                         if (DateTime.TryParseExact(cells[col], "dd/MM/yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out date))
                         {
                             cell.Value = date;
-                            cell.Style.Numberformat.Format = "dd/MM/yyyy";
+                            cell.Style.Numberformat.Format = "mm-dd-yy";
                         }
                         else if (double.TryParse(cells[col], NumberStyles.Float, CultureInfo.InvariantCulture, out number))
                             cell.Value = number;

@@ -7,7 +7,8 @@ namespace Prompt.Library
     /// Conversions of the cells that readers take from invoice files. Blank, null and DBNull cells,
     /// and text that does not parse, give an empty string, 0 or DateTime.MinValue. Dates are read
     /// day first (dd/MM/yyyy), and numbers may carry thousands separators ("1,250.50"). A date
-    /// that is a plain number is a spreadsheet's serial day number, as workbooks store dates.
+    /// that is a plain number is a spreadsheet's serial day number, as workbooks store dates, and
+    /// one in this machine's general date/time form is a date cell that a text column has written.
     /// </summary>
     public static class Utils
     {
@@ -40,6 +41,8 @@ namespace Prompt.Library
             DateTime result;
             double serial;
             string text = ToString(value).Trim();
+            if (DateTime.TryParseExact(text, "G", CultureInfo.CurrentCulture, DateTimeStyles.None, out result))
+                return result;
             if (double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out serial))
                 return serial >= 1 && serial < 2958466 ? DateTime.FromOADate(serial) : DateTime.MinValue;
             return DateTime.TryParse(text, DayFirst, DateTimeStyles.None, out result) ? result : DateTime.MinValue;
