@@ -6,8 +6,8 @@ using Prompt.Library;
 namespace Prompt.Import
 {
     /// <summary>
-    /// Uses the same H/T/F layout as AwacsGST, but reads the footer and HSN from different columns
-    /// and recalculates the taxable amount.
+    /// Uses the same H/T/F layout as AwacsGST, but reads the footer from a different column and
+    /// recalculates the taxable amount.
     /// </summary>
     public class AbbottGST : IImportFormat
     {
@@ -58,7 +58,7 @@ namespace Prompt.Import
                     if (Utils.ToString(dtInvoiceHeader.Rows[i][0]) == "H")
                     {
                         billNumber = Utils.ToString(dtInvoiceHeader.Rows[i][2]);
-                        billDateStr = Utils.ToString(dtInvoiceHeader.Rows[i][3]);
+                        billDateStr = Utils.ToString(dtInvoiceHeader.Rows[i][3]).Trim();
                         // A seven-digit date is padded with a leading zero to give DDMMYYYY. Any
                         // other length leaves the date at MinValue, and the items are then
                         // skipped.
@@ -91,7 +91,7 @@ namespace Prompt.Import
                         dr["SenderProductName"] = Utils.ToString(dtInvoiceHeader.Rows[i][5]).Trim();
                         dr["SenderProductPack"] = Utils.ToString(dtInvoiceHeader.Rows[i][6]).Trim();
                         dr["SenderProductCreationDate"] = DateTime.MinValue;
-                        dr["HSN"] = Utils.ToString(dtInvoiceHeader.Rows[i][27]).Trim().Replace(" ", string.Empty).Replace (".",string.Empty);
+                        dr["HSN"] = Utils.ToString(dtInvoiceHeader.Rows[i][30]).Trim().Replace(" ", string.Empty).Replace (".",string.Empty);
                         dr["ProductCode"] = Utils.ToString(dtInvoiceHeader.Rows[i][3]);
                         dr["ProductName"] = Utils.ToString(dtInvoiceHeader.Rows[i][5]).Trim();
                         dr["ProductPack"] = Utils.ToString(dtInvoiceHeader.Rows[i][6]).Trim();
@@ -104,7 +104,7 @@ namespace Prompt.Import
                         dr["Rate"] = Utils.ToDouble(dtInvoiceHeader.Rows[i][11]);
                         dr["Amount"] = Utils.ToDouble(dr["Qty"]) * Utils.ToDouble(dr["Rate"]);
                         expiryDate = DateTime.MinValue;
-                        expiryDateStr = Utils.ToString(dtInvoiceHeader.Rows[i][9]);
+                        expiryDateStr = Utils.ToString(dtInvoiceHeader.Rows[i][9]).Trim();
                         if (expiryDateStr.Length == 7)
                             expiryDateStr = "0" + expiryDateStr;
                         if (expiryDateStr.Length == 8)
@@ -132,9 +132,7 @@ namespace Prompt.Import
                         dr["CGSTAmount"] = Utils.ToDouble(dtInvoiceHeader.Rows[i][23]);
                         dr["IGST"] = 0d;
                         dr["IGSTAmount"] = 0d;
-                        // Column 27 is read here as the SGST amount, although the HSN above is
-                        // also taken from column 27. IGST is filled only when both the SGST and
-                        // CGST amounts are zero.
+                        // IGST is filled only when both the SGST and CGST amounts are zero.
                         if (Utils.ToDouble(dtInvoiceHeader.Rows[i][27]) == 0 && 
                             Utils.ToDouble(dtInvoiceHeader.Rows[i][23]) == 0)
                         {

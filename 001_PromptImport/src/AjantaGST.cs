@@ -109,7 +109,7 @@ namespace Prompt.Import
                     dtRow["ChallanDate"] = DateTime.MinValue;
                     dtRow["AwacsUPC"] = String.Empty;
                     dtRow["SenderProductCode"] = Utils.ToString(dtIn.Rows[i][colProductCode]);
-                    dtRow["SenderProductName"] = Utils.ToString(dtIn.Rows[i][colProductName]).Trim().Replace("\r\n", String.Empty);
+                    dtRow["SenderProductName"] = Utils.ToString(dtIn.Rows[i][colProductName]).Trim().Replace("\r\n", String.Empty).Replace("\n", String.Empty);
                     dtRow["SenderProductPack"] = String.Empty;
                     dtRow["SenderProductCreationDate"] = DateTime.MinValue;
                     if (colHSN >= 0)
@@ -117,7 +117,7 @@ namespace Prompt.Import
                         dtRow["HSN"] = Utils.ToString(dtIn.Rows[i][colHSN]);
                     }
                     dtRow["ProductCode"] = Utils.ToString(dtIn.Rows[i][colProductCode]);
-                    dtRow["ProductName"] = Utils.ToString(dtIn.Rows[i][colProductName]).Trim().Replace("\r\n", String.Empty); ;
+                    dtRow["ProductName"] = Utils.ToString(dtIn.Rows[i][colProductName]).Trim().Replace("\r\n", String.Empty).Replace("\n", String.Empty); ;
                     dtRow["ProductPack"] = String.Empty;
                     dtRow["CompanyName"] = String.Empty;
                     dtRow["MasterProductCode"] = 0;
@@ -201,13 +201,14 @@ namespace Prompt.Import
                 }
                 var ws = pck.Workbook.Worksheets.First();
                 DataTable tbl = new DataTable();
+                if (ws.Dimension == null) return tbl;
                 for (int i = 1; i <= ws.Dimension.End.Row; ++i)
                 {
                     // The column count is the widest row plus one, so the table always has one
                     // spare trailing column.
-                    if (mxColumnCount < ((new List<ExcelRangeBase>(ws.Cells[i, 1, i, ws.Dimension.End.Column])).Count) + 1)
+                    if (mxColumnCount < ws.Dimension.End.Column + 1)
                     {
-                        mxColumnCount = ((new List<ExcelRangeBase>(ws.Cells[i, 1, i, ws.Dimension.End.Column])).Count) + 1;
+                        mxColumnCount = ws.Dimension.End.Column + 1;
                     }
                 }
                 for (int i = 1; i <= mxColumnCount; ++i)

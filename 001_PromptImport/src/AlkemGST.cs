@@ -127,14 +127,14 @@ namespace Prompt.Import
                     dr["AwacsUPC"] = string.Empty;
 
                     dr["SenderProductCode"] = Utils.ToString(dt.Rows[i][nMatCode]);
-                    dr["SenderProductName"] = Utils.ToString(dt.Rows[i][nMatName]).Trim().Replace("\r\n", string.Empty);
+                    dr["SenderProductName"] = Utils.ToString(dt.Rows[i][nMatName]).Trim().Replace("\r\n", string.Empty).Replace("\n", string.Empty);
                     dr["SenderProductPack"] = string.Empty;
                     dr["SenderProductCreationDate"] = DateTime.MinValue;
                     if(nHSN >= 0)
                         dr["HSN"] = Utils.ToString(dt.Rows[i][nHSN]);
 
                     dr["ProductCode"] = Utils.ToString(dt.Rows[i][nMatCode]);
-                    dr["ProductName"] = Utils.ToString(dt.Rows[i][nMatName]).Trim().Replace("\r\n", string.Empty); ;
+                    dr["ProductName"] = Utils.ToString(dt.Rows[i][nMatName]).Trim().Replace("\r\n", string.Empty).Replace("\n", string.Empty); ;
                     dr["ProductPack"] = string.Empty;
                     dr["CompanyName"] = string.Empty;
                     dr["MasterProductCode"] = 0;
@@ -223,9 +223,11 @@ namespace Prompt.Import
                 ExcelWorksheet currentSheet = package.Workbook.Worksheets.First();
 
                 DataTable dataTable = new DataTable();
+                if(currentSheet.Dimension == null) return dataTable;
+
                 for(int i = 1; i <= currentSheet.Dimension.End.Row; i++) {
-                    if(columns < currentSheet.Cells[i, 1, i, currentSheet.Dimension.End.Column].Count() + 1) {
-                        columns = currentSheet.Cells[i, 1, i, currentSheet.Dimension.End.Column].Count() + 1;
+                    if(columns < currentSheet.Dimension.End.Column + 1) {
+                        columns = currentSheet.Dimension.End.Column + 1;
                     }
                 }
 

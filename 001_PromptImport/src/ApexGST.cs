@@ -144,13 +144,13 @@ namespace Prompt.Import
                     // If total invoice value minus all three GST amounts equals PTD Val exactly,
                     // rate and value switch to the PTD columns. Example: 1180 total - 90 CGST - 90
                     // SGST = 1000 PTD Val switches them. The test is exact double equality, so a
-                    // rounding difference keeps PTS.
+                    // rounding difference keeps PTS. Each row is decided on its own.
                     if(nFree >= 0) {
+                        nPTS = nPTSRate;
+                        nPTSVal = ColumnIndex(dt, "PTS Val");
                         double totInvVal = Utils.ToDouble(dt.Rows[i][nTotInvVal]);
                         taxTotal = Utils.ToDouble(dt.Rows[i][nIGSTVal]) + Utils.ToDouble(dt.Rows[i][nCGSTVal]) + Utils.ToDouble(dt.Rows[i][nSGSTVal]);
                         if(totInvVal - taxTotal == Utils.ToDouble(dt.Rows[i][nTax])) {
-                            // The switch is never undone, so every later row keeps using the PTD
-                            // columns.
                             nPTS = nFree;
                             nPTSVal = nTax;
                         }
@@ -168,14 +168,14 @@ namespace Prompt.Import
                     dr["AwacsUPC"] = string.Empty;
 
                     dr["SenderProductCode"] = Utils.ToString(dt.Rows[i][nMatCode]);
-                    dr["SenderProductName"] = Utils.ToString(dt.Rows[i][nMatName]).Trim().Replace("\r\n", string.Empty);
+                    dr["SenderProductName"] = Utils.ToString(dt.Rows[i][nMatName]).Trim().Replace("\r\n", string.Empty).Replace("\n", string.Empty);
                     dr["SenderProductPack"] = string.Empty;
                     dr["SenderProductCreationDate"] = DateTime.MinValue;
                     if(nHSN >= 0)
                         dr["HSN"] = Utils.ToString(dt.Rows[i][nHSN]);
 
                     dr["ProductCode"] = Utils.ToString(dt.Rows[i][nMatCode]);
-                    dr["ProductName"] = Utils.ToString(dt.Rows[i][nMatName]).Trim().Replace("\r\n", string.Empty); ;
+                    dr["ProductName"] = Utils.ToString(dt.Rows[i][nMatName]).Trim().Replace("\r\n", string.Empty).Replace("\n", string.Empty); ;
                     dr["ProductPack"] = string.Empty;
                     dr["CompanyName"] = string.Empty;
                     dr["MasterProductCode"] = 0;
@@ -279,11 +279,13 @@ namespace Prompt.Import
                 ExcelWorksheet currentSheet = package.Workbook.Worksheets.First();
 
                 DataTable dataTable = new DataTable();
+                if(currentSheet.Dimension == null) return dataTable;
+
                 for(int i = 1; i <= currentSheet.Dimension.End.Row; i++) {
-                    // The column count is the widest row's populated-cell count plus one, so the
-                    // table has one spare column.
-                    if(columns < currentSheet.Cells[i, 1, i, currentSheet.Dimension.End.Column].Count() + 1) {
-                        columns = currentSheet.Cells[i, 1, i, currentSheet.Dimension.End.Column].Count() + 1;
+                    // The column count is the last used sheet column plus one, so the table has one
+                    // spare column.
+                    if(columns < currentSheet.Dimension.End.Column + 1) {
+                        columns = currentSheet.Dimension.End.Column + 1;
                     }
                 }
 

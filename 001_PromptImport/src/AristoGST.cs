@@ -52,7 +52,7 @@ namespace Prompt.Import
                     // residue in front of the H.
                     if(Utils.ToString(dt.Rows[i][0]) == "o;?H" || Utils.ToString(dt.Rows[i][0]) == "H") {
                         billNumber = Utils.ToString(dt.Rows[i][2]);
-                        billDate = Utils.ToString(dt.Rows[i][3]);
+                        billDate = Utils.ToString(dt.Rows[i][3]).Trim();
                         // A 7-digit ddMMyyyy value has lost its leading zero. Example: 1052024
                         // becomes 01052024, which becomes 01/05/2024.
                         if(billDate.Length == 7)
@@ -109,7 +109,7 @@ namespace Prompt.Import
                         // Reset for each row so an unparsable expiry gives MinValue rather than
                         // the previous row's date.
                         dExpiryDate = DateTime.MinValue;
-                        expiryDate = Utils.ToString(dt.Rows[i][9]);
+                        expiryDate = Utils.ToString(dt.Rows[i][9]).Trim();
                         if(expiryDate.Length == 7)
                             expiryDate = "0" + expiryDate;
 

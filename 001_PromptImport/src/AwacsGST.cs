@@ -56,7 +56,7 @@ namespace Prompt.Import
                     if (Utils.ToString(dtInvoiceHeader.Rows[i][0]) == "H")
                     {
                         billNumber = Utils.ToString(dtInvoiceHeader.Rows[i][2]);
-                        billDateStr = Utils.ToString(dtInvoiceHeader.Rows[i][3]);
+                        billDateStr = Utils.ToString(dtInvoiceHeader.Rows[i][3]).Trim();
                         // A seven-digit date has lost its leading zero, so one is added back. For
                         // example, 1052024 becomes 01052024, which is then read as 01/05/2024. Any
                         // other length leaves the date at MinValue, and the bill is then skipped.
@@ -103,7 +103,7 @@ namespace Prompt.Import
                         dr["Rate"] = Utils.ToDouble(dtInvoiceHeader.Rows[i][11]);
                         dr["Amount"] = Utils.ToDouble(dr["Qty"]) * Utils.ToDouble(dr["Rate"]);
                         expiryDate = DateTime.MinValue;
-                        expiryDateStr = Utils.ToString(dtInvoiceHeader.Rows[i][9]);
+                        expiryDateStr = Utils.ToString(dtInvoiceHeader.Rows[i][9]).Trim();
                         if (expiryDateStr.Length == 7)
                             expiryDateStr = "0" + expiryDateStr;
                         if (expiryDateStr.Length == 8)

@@ -60,7 +60,7 @@ namespace Prompt.Import
                     {
                         billNumber = Prompt.Library.Utils.ToString(dt.Rows[rowIndex][2]);
 
-                        billDateString = Prompt.Library.Utils.ToString(dt.Rows[rowIndex][3]);
+                        billDateString = Prompt.Library.Utils.ToString(dt.Rows[rowIndex][3]).Trim();
 
                         // Only 7- or 8-character dates are used. Any other length leaves billDate
                         // at MinValue, and then no T rows are imported.
@@ -115,7 +115,7 @@ namespace Prompt.Import
                         dr["Amount"] = Prompt.Library.Utils.ToDouble(dr["Qty"]) * Prompt.Library.Utils.ToDouble(dr["Rate"]);
 
                         exp = DateTime.MinValue;
-                        expString = Prompt.Library.Utils.ToString(dt.Rows[rowIndex][9]);
+                        expString = Prompt.Library.Utils.ToString(dt.Rows[rowIndex][9]).Trim();
 
                         if (expString.Length == 7)
                             expString = "0" + expString;

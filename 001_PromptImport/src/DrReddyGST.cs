@@ -161,14 +161,14 @@ namespace Prompt.Import
                     dr["AwacsUPC"] = string.Empty;
 
                     dr["SenderProductCode"] = Prompt.Library.Utils.ToString(dt.Rows[rowIndex][indexProductCode]);
-                    dr["SenderProductName"] = Prompt.Library.Utils.ToString(dt.Rows[rowIndex][indexProductName]).Trim().Replace("\r\n",string.Empty);
+                    dr["SenderProductName"] = Prompt.Library.Utils.ToString(dt.Rows[rowIndex][indexProductName]).Trim().Replace("\r\n",string.Empty).Replace("\n",string.Empty);
                     dr["SenderProductPack"] = string.Empty;
                     dr["SenderProductCreationDate"] = DateTime.MinValue;
                     if (indexHSN >= 0)
                         dr["HSN"] = Prompt.Library.Utils.ToString(dt.Rows[rowIndex][indexHSN]);
 
                     dr["ProductCode"] = Prompt.Library.Utils.ToString(dt.Rows[rowIndex][indexProductCode]);
-                    dr["ProductName"] = Prompt.Library.Utils.ToString(dt.Rows[rowIndex][indexProductName]).Trim().Replace("\r\n", string.Empty);
+                    dr["ProductName"] = Prompt.Library.Utils.ToString(dt.Rows[rowIndex][indexProductName]).Trim().Replace("\r\n", string.Empty).Replace("\n", string.Empty);
                     dr["ProductPack"] = string.Empty;
                     dr["CompanyName"] = string.Empty;
 
@@ -279,6 +279,7 @@ namespace Prompt.Import
                 var ws = pck.Workbook.Worksheets.First();
 
                 DataTable tbl = new DataTable();
+                if (ws.Dimension == null) return tbl;
 
                 // The column count is the widest row plus one, so the table always has at least
                 // one spare column.
@@ -286,9 +287,9 @@ namespace Prompt.Import
                 {
                     var wsRow = ws.Cells[rowNum, 1, rowNum, ws.Dimension.End.Column];
 
-                    if (columnCount < wsRow.Count() + 1)
+                    if (columnCount < wsRow.End.Column + 1)
                     {
-                        columnCount = wsRow.Count() + 1;
+                        columnCount = wsRow.End.Column + 1;
                     }
                 }
 

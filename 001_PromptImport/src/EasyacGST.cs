@@ -102,7 +102,7 @@ namespace Prompt.Import
 
                         //Expiry
                         DateTime Expiry = DateTime.MinValue;
-                        strBatchNo = Utils.ToString(dtImport.Rows[i][9]);
+                        strBatchNo = Utils.ToString(dtImport.Rows[i][9]).Trim();
                         // A seven-digit value is taken as a DDMMYYYY date missing its leading
                         // zero, for example 1052025 becomes 01052025, then 01/05/2025.
                         if (strBatchNo.Length == 7)

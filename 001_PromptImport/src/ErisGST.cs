@@ -63,7 +63,7 @@ namespace Prompt.Import
                     {
                         billNumber = Prompt.Library.Utils.ToString(dt.Rows[rowIndex][2]);
 
-                        billDateString = Prompt.Library.Utils.ToString(dt.Rows[rowIndex][3]);
+                        billDateString = Prompt.Library.Utils.ToString(dt.Rows[rowIndex][3]).Trim();
 
                         // The date is padded only at exactly 7 characters. Any other length leaves
                         // billDate at MinValue, and then no items are produced.
@@ -120,13 +120,13 @@ namespace Prompt.Import
                         dr["Amount"] = Prompt.Library.Utils.ToDouble(dr["Qty"]) * Prompt.Library.Utils.ToDouble(dr["Rate"]);
 
                         exp = DateTime.MinValue;
-                        expString = Prompt.Library.Utils.ToString(dt.Rows[rowIndex][9]);
+                        expString = Prompt.Library.Utils.ToString(dt.Rows[rowIndex][9]).Trim();
 
                         if (expString.Length == 7)
                             expString = "0" + expString;
 
-                        // Length is checked before Trim, so a value padded with spaces is not
-                        // sliced. An expiry that does not parse stays at MinValue.
+                        // The value is trimmed before its length is checked. An expiry that does
+                        // not parse stays at MinValue.
                         if (expString.Length == 8)
                             exp = Prompt.Library.Utils.ToDateTime(expString.Trim().Substring(0, 2) + "/" + expString.Trim().Substring(2, 2) + "/" + expString.Trim().Substring(4, 4));
 

@@ -207,9 +207,8 @@ namespace Prompt.Import
                         dr["Amount"] = Utils.ToDouble(dtFile.Rows[ctr][index_TaxableAmount]) + Utils.ToDouble(dr["AddlSchemeAmount"]);
 
                         // The rate comes from the gross amount per billed unit, rounded to 3
-                        // places. Example: 1000 / 10 = 100.000. A Qty of zero gives no finite
-                        // rate.
-                        dr["Rate"] = Math.Round(Utils.ToDouble(dr["Amount"]) / Utils.ToDouble(dr["Qty"]), 3);
+                        // places. Example: 1000 / 10 = 100.000. A Qty of zero gives a rate of 0.
+                        dr["Rate"] = Utils.ToDouble(dr["Qty"]) == 0 ? 0 : Math.Round(Utils.ToDouble(dr["Amount"]) / Utils.ToDouble(dr["Qty"]), 3);
                         dr["Reason"] = string.Empty;
                         //Tax
                         //Invoice Header for Tax

@@ -219,8 +219,8 @@ namespace Prompt.Import
                         drNew["Amount"] = Prompt.Library.Utils.ToDouble(dtInput.Rows[i][idxTaxableValue]) + Prompt.Library.Utils.ToDouble(dtInput.Rows[i][idxDiscountAmount]);
 
                         // Rate is gross divided by quantity, rounded to 3 places. For example,
-                        // taxable 900 plus discount 100 over quantity 8 gives 125.000.
-                        drNew["Rate"] = Math.Round(Prompt.Library.Utils.ToDouble(drNew["Amount"]) / Prompt.Library.Utils.ToDouble(drNew["Qty"]),3);
+                        // taxable 900 plus discount 100 over quantity 8 gives 125.000. A zero quantity gives 0.
+                        drNew["Rate"] = Prompt.Library.Utils.ToDouble(drNew["Qty"]) == 0 ? 0 : Math.Round(Prompt.Library.Utils.ToDouble(drNew["Amount"]) / Prompt.Library.Utils.ToDouble(drNew["Qty"]),3);
 
                         drNew["AddlSchemePerc"] = Prompt.Library.Utils.ToDouble(dtInput.Rows[i][idxDiscountRate]);
                         // The file's discount is recorded as a scheme discount, with its rate in

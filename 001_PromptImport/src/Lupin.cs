@@ -163,12 +163,12 @@ namespace Prompt.Import
                     dr["Expiry"] = exp;
 
                 dr["PTR"] = Utils.ToDouble(dt.Rows[i][iPTR]);
-                dr["PTS"] = Utils.ToDouble(dt.Rows[i][iPTS]) / Utils.ToDouble(dt.Rows[i][iQty]);
-                dr["Excise"] = Utils.ToDouble(dt.Rows[i][iExcise]) / Utils.ToDouble(dt.Rows[i][iQty]);
+                dr["PTS"] = Utils.ToDouble(dt.Rows[i][iQty]) == 0 ? 0 : Utils.ToDouble(dt.Rows[i][iPTS]) / Utils.ToDouble(dt.Rows[i][iQty]);
+                dr["Excise"] = Utils.ToDouble(dt.Rows[i][iQty]) == 0 ? 0 : Utils.ToDouble(dt.Rows[i][iExcise]) / Utils.ToDouble(dt.Rows[i][iQty]);
                 // Rate is the net value less VAT and VAT surcharge, per unit. For example, net
-                // 1180, VAT 170 and surcharge 10 over qty 10 gives 100. A zero quantity makes this
-                // and the per-unit values above divide by zero.
-                dr["Rate"] = (Utils.ToDouble(dt.Rows[i][iNetValue]) - Utils.ToDouble(dt.Rows[i][iVATP]) - Utils.ToDouble(dt.Rows[i][iVATSurchargeValue]))
+                // 1180, VAT 170 and surcharge 10 over qty 10 gives 100. A zero quantity gives 0 for
+                // this and the per-unit values above.
+                dr["Rate"] = Utils.ToDouble(dt.Rows[i][iQty]) == 0 ? 0 : (Utils.ToDouble(dt.Rows[i][iNetValue]) - Utils.ToDouble(dt.Rows[i][iVATP]) - Utils.ToDouble(dt.Rows[i][iVATSurchargeValue]))
                     / Utils.ToDouble(dt.Rows[i][iQty]);
                 // Amount is rebuilt from the derived rate, so it equals the net value less both
                 // taxes.

@@ -54,7 +54,7 @@ namespace Prompt.Import
                     if (Utils.ToString(dtImport.Rows[i][0]) == "H")
                     {
                         strBillNumber = Utils.ToString(dtImport.Rows[i][2]);
-                        strBillDate = Utils.ToString(dtImport.Rows[i][3]);
+                        strBillDate = Utils.ToString(dtImport.Rows[i][3]).Trim();
                         // Bill date is DDMMYYYY. A seven-character value gets a leading zero, for
                         // example 5032025 becomes 05/03/2025.
                         if (strBillDate.Length == 7)
@@ -111,7 +111,7 @@ namespace Prompt.Import
 
                         //Expiry
                         Expiry = DateTime.MinValue;
-                        strBatchNo = Utils.ToString(dtImport.Rows[i][9]);
+                        strBatchNo = Utils.ToString(dtImport.Rows[i][9]).Trim();
                         // Expiry comes from column 9 with the same 7-to-8 digit DDMMYYYY padding
                         // as the bill date.
                         if (strBatchNo.Length == 7)

@@ -66,7 +66,7 @@ namespace Prompt.Import
                     if (Utils.ToString(dtFile.Rows[ctr][0]) == "H")
                     {
                         billNo = Utils.ToString(dtFile.Rows[ctr][2]);
-                        billDateString = Utils.ToString(dtFile.Rows[ctr][3]);
+                        billDateString = Utils.ToString(dtFile.Rows[ctr][3]).Trim();
                         // A 7-character date is taken to have lost its leading zero. Example:
                         // "1012019" becomes "01012019".
                         if (billDateString.Length == 7) billDateString = "0" + billDateString;
@@ -121,7 +121,7 @@ namespace Prompt.Import
                         // Reset for each line so an expiry that cannot be read does not carry over
                         // from the previous line.
                         expDate = DateTime.MinValue;
-                        expDateString = Utils.ToString(dtFile.Rows[ctr][9]);
+                        expDateString = Utils.ToString(dtFile.Rows[ctr][9]).Trim();
                         if (expDateString.Length == 7) expDateString = "0" + expDateString;
                         if (expDateString.Length == 8) expDate = Utils.ToDateTime(expDateString.Trim().Substring(0, 2) + "/" + expDateString.Trim().Substring(2, 2) + "/" + expDateString.Trim().Substring(4, 4));
                         dr["Expiry"] = expDate;

@@ -51,7 +51,7 @@ namespace Prompt.Import {
                 for (int i = 0; i < dtRead.Rows.Count; i++) {
                     if (Utils.ToString(dtRead.Rows[i][0]) == "H") {
                         billNumber = Utils.ToString(dtRead.Rows[i][2]);
-                        billDate = Utils.ToString(dtRead.Rows[i][3]);
+                        billDate = Utils.ToString(dtRead.Rows[i][3]).Trim();
 
                         // Restores a dropped leading zero so the value can be split into
                         // dd/MM/yyyy, turning 5062024 into 05/06/2024.
@@ -108,7 +108,7 @@ namespace Prompt.Import {
                         // Reset for each item so a malformed expiry becomes MinValue rather than
                         // the previous line's date.
                         dExpiry = DateTime.MinValue;
-                        expiry = Utils.ToString(dtRead.Rows[i][9]);
+                        expiry = Utils.ToString(dtRead.Rows[i][9]).Trim();
 
                         if (expiry.Length == 7) {
                             expiry = "0" + expiry;

@@ -120,10 +120,11 @@ namespace Prompt.Import {
                             row["IGSTAmount"] = Utils.ToDouble(dtIn.Rows[i]["IGSTAmt"]);
                         }
                     } else if(dtIn.Columns.Contains("VATPer")) {
-						row["SGST"] = Utils.ToDouble(dtIn.Rows[i]["VATPer"]);
-						row["CGST"] = Utils.ToDouble(dtIn.Rows[i]["VATPer"]);
-                        row["SGSTAmount"] = Math.Round(Utils.ToDouble(row["TaxableAmount"]) * Utils.ToDouble(dtIn.Rows[i]["VATPer"]) / 100, 2);
-                        row["CGSTAmount"] = Math.Round(Utils.ToDouble(row["TaxableAmount"]) * Utils.ToDouble(dtIn.Rows[i]["VATPer"]) / 100, 2);
+						// The single VAT rate is split evenly into SGST and CGST.
+						row["SGST"] = Utils.ToDouble(dtIn.Rows[i]["VATPer"]) / 2;
+						row["CGST"] = Utils.ToDouble(dtIn.Rows[i]["VATPer"]) / 2;
+                        row["SGSTAmount"] = Math.Round(Utils.ToDouble(row["TaxableAmount"]) * Utils.ToDouble(row["SGST"]) / 100, 2);
+                        row["CGSTAmount"] = Math.Round(Utils.ToDouble(row["TaxableAmount"]) * Utils.ToDouble(row["CGST"]) / 100, 2);
                     }
                     row["Cess"] = 0;
                     row["CessAmount"] = 0;

@@ -190,7 +190,7 @@ namespace Prompt.Import
                     drNew["SenderProductCode"] = Prompt.Library.Utils.ToString(dtInput.Rows[i][idxProductCode]);
                     // Line breaks inside a cell are removed so a wrapped product name becomes one
                     // line.
-                    drNew["SenderProductName"] = Prompt.Library.Utils.ToString(dtInput.Rows[i][idxProductName]).Trim().Replace("\r\n", string.Empty);
+                    drNew["SenderProductName"] = Prompt.Library.Utils.ToString(dtInput.Rows[i][idxProductName]).Trim().Replace("\r\n", string.Empty).Replace("\n", string.Empty);
                     drNew["SenderProductPack"] = string.Empty;
                     drNew["SenderProductCreationDate"] = DateTime.MinValue;
                     if (idxHSN >= 0)
@@ -198,7 +198,7 @@ namespace Prompt.Import
                         drNew["HSN"] = Prompt.Library.Utils.ToString(dtInput.Rows[i][idxHSN]);
                     }
                     drNew["ProductCode"] = Prompt.Library.Utils.ToString(dtInput.Rows[i][idxProductCode]);
-                    drNew["ProductName"] = Prompt.Library.Utils.ToString(dtInput.Rows[i][idxProductName]).Trim().Replace("\r\n", string.Empty);
+                    drNew["ProductName"] = Prompt.Library.Utils.ToString(dtInput.Rows[i][idxProductName]).Trim().Replace("\r\n", string.Empty).Replace("\n", string.Empty);
                     drNew["ProductPack"] = string.Empty;
                     drNew["CompanyName"] = string.Empty;
                     drNew["MasterProductCode"] = 0;
@@ -288,16 +288,17 @@ namespace Prompt.Import
                 }
                 var ws = pck.Workbook.Worksheets.First();
                 DataTable tbl = new DataTable();
+                if (ws.Dimension == null) return tbl;
 
-                // Finds the widest row by counting its non-empty cells. One extra column is added,
-                // so the table has at least as many columns as any cell position it later writes.
+                // Takes the last used sheet column. One extra column is added, so the table has at
+                // least as many columns as any cell position it later writes.
                 for (int rowCount = 1; rowCount <= ws.Dimension.End.Row; ++rowCount)
                 {
-                    int Cnt = ws.Cells[rowCount, 1, rowCount, ws.Dimension.End.Column].Count();
+                    int Cnt = ws.Dimension.End.Column;
                     if (MaxLength < Cnt + 1)
                     {
-                        // For example, a row with 24 filled cells gives MaxLength 25.
-                        MaxLength = (ws.Cells[rowCount, 1, rowCount, ws.Dimension.End.Column].Count()) + 1;
+                        // For example, a sheet whose last used column is X (24) gives MaxLength 25.
+                        MaxLength = (ws.Dimension.End.Column) + 1;
                     }
                 }
 

@@ -51,7 +51,7 @@ namespace Prompt.Import {
                 for (int i = 0; i < dtRead.Rows.Count; i++) {
                     if (Utils.ToString(dtRead.Rows[i][0]) == "H") {
                         billNumber = Utils.ToString(dtRead.Rows[i][2]);
-                        billDate = Utils.ToString(dtRead.Rows[i][3]);
+                        billDate = Utils.ToString(dtRead.Rows[i][3]).Trim();
 
                         // A 7-character ddMMyyyy value is padded with a leading zero before it is
                         // split into dd/MM/yyyy.
@@ -106,7 +106,7 @@ namespace Prompt.Import {
                         // Reset for each line so an unparsable expiry is stored as MinValue rather
                         // than the previous value.
                         dExpiry = DateTime.MinValue;
-                        expiry = Utils.ToString(dtRead.Rows[i][9]);
+                        expiry = Utils.ToString(dtRead.Rows[i][9]).Trim();
 
                         if (expiry.Length == 7) {
                             expiry = "0" + expiry;

@@ -182,6 +182,10 @@ namespace Prompt.Import
 				{
 					formatError = true;
 				}
+				if (!dtExcel.Columns.Contains("Type"))
+				{
+					formatError = true;
+				}
 				
 							
 

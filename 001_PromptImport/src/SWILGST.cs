@@ -53,7 +53,7 @@ namespace Prompt.Import {
                 for (int i = 0; i < dtRead.Rows.Count; i++) {
                     if (Utils.ToString(dtRead.Rows[i][0]) == "H") {
                         billNumber = Utils.ToString(dtRead.Rows[i][2]);
-                        billDate = Utils.ToString(dtRead.Rows[i][3]);
+                        billDate = Utils.ToString(dtRead.Rows[i][3]).Trim();
 
                         // A date such as 1052024 lost its leading zero and is padded to 01052024,
                         // then split as dd/MM/yyyy to give 01/05/2024.
@@ -112,7 +112,7 @@ namespace Prompt.Import {
                         // Reset for every item so a bad expiry never inherits the previous line's
                         // date; an expiry that is not 7 or 8 characters stays at MinValue.
                         dExpiry = DateTime.MinValue;
-                        expiry = Utils.ToString(dtRead.Rows[i][9]);
+                        expiry = Utils.ToString(dtRead.Rows[i][9]).Trim();
 
                         if (expiry.Length == 7) {
                             expiry = "0" + expiry;

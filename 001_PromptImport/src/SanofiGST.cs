@@ -110,6 +110,14 @@ namespace Prompt.Import
 				{
 					formatError = true;
 				}
+				if (!dtExcel.Columns.Contains("UGST%"))
+				{
+					formatError = true;
+				}
+				if (!dtExcel.Columns.Contains("UGSTR"))
+				{
+					formatError = true;
+				}
 				if (!dtExcel.Columns.Contains("CGST%"))
 				{
 					formatError = true;

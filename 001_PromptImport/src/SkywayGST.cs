@@ -130,8 +130,9 @@ namespace Prompt.Import
                         dr["BillAmount"] = billAmount;
                         dr["PTR"] = Utils.ToDouble(dtInvoiceHeader.Rows[i][33]) ;
                         // PTS is the taxable value per unit of the billed quantity, rounded to two
-                        // places: 1000 / 40 = 25.00. Free units are not counted.
-                        dr["PTS"] = Math.Round(Utils.ToDouble(dtInvoiceHeader.Rows[i][27]) / Utils.ToDouble(dtInvoiceHeader.Rows[i][20]),2);
+                        // places: 1000 / 40 = 25.00. Free units are not counted, and a line with no billed
+                        // quantity gets 0.
+                        dr["PTS"] = Utils.ToDouble(dtInvoiceHeader.Rows[i][20]) == 0 ? 0 : Math.Round(Utils.ToDouble(dtInvoiceHeader.Rows[i][27]) / Utils.ToDouble(dtInvoiceHeader.Rows[i][20]),2);
 
                         dr["PartyCode"] = partyCode;
                         dr["PartyName"] = partyName;

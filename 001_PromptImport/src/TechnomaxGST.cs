@@ -104,7 +104,7 @@ namespace Prompt.Import
                         billNumber = Utils.ToString(dtInvoiceRaw.Rows[rowIndex][2]);
 
                         #region BillDate
-                        tmpBillDate = Utils.ToString(dtInvoiceRaw.Rows[rowIndex][3]);
+                        tmpBillDate = Utils.ToString(dtInvoiceRaw.Rows[rowIndex][3]).Trim();
                         // A date with a dropped leading zero is padded back to ddMMyyyy. For
                         // example, 1042024 becomes 01/04/2024.
                         if (tmpBillDate.Length == 7)
@@ -175,7 +175,7 @@ namespace Prompt.Import
                         
                         #region ExpDate
                         expDate = DateTime.MinValue;
-                        tmpExpDate = Utils.ToString(dtInvoiceRaw.Rows[rowIndex][9]);
+                        tmpExpDate = Utils.ToString(dtInvoiceRaw.Rows[rowIndex][9]).Trim();
                         // The expiry here is a full date, not a month, and it is padded like the
                         // bill date. For example, 3122026 becomes 31/12/2026.
                         if (tmpExpDate.Length == 7)

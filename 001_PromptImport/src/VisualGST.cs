@@ -76,7 +76,7 @@ namespace Prompt.Import
                         billNumber = Utils.ToString(dtInvoiceRaw.Rows[rowIndex][1]);
 
                         #region BillDate
-                        tmpBillDate = Utils.ToString(dtInvoiceRaw.Rows[rowIndex][3]);
+                        tmpBillDate = Utils.ToString(dtInvoiceRaw.Rows[rowIndex][3]).Trim();
                         // A date written as digits can lose its leading zero. For example, 5032024
                         // becomes 05032024, which is then read as 05/03/2024.
                         if (tmpBillDate.Length == 7)

@@ -104,7 +104,7 @@ namespace Prompt.Import
                     dtRow["ChallanDate"] = DateTime.MinValue;
                     dtRow["AwacsUPC"] = String.Empty;
                     dtRow["SenderProductCode"] = Utils.ToString(dtIn.Rows[i][colProductCode]);
-                    dtRow["SenderProductName"] = Utils.ToString(dtIn.Rows[i][colProductName]).Trim().Replace("\r\n", String.Empty);
+                    dtRow["SenderProductName"] = Utils.ToString(dtIn.Rows[i][colProductName]).Trim().Replace("\r\n", String.Empty).Replace("\n", String.Empty);
                     dtRow["SenderProductPack"] = String.Empty;
                     dtRow["SenderProductCreationDate"] = DateTime.MinValue;
                     if (colHSN >= 0)
@@ -112,7 +112,7 @@ namespace Prompt.Import
                         dtRow["HSN"] = Utils.ToString(dtIn.Rows[i][colHSN]);
                     }
                     dtRow["ProductCode"] = Utils.ToString(dtIn.Rows[i][colProductCode]);
-                    dtRow["ProductName"] = Utils.ToString(dtIn.Rows[i][colProductName]).Trim().Replace("\r\n", String.Empty); ;
+                    dtRow["ProductName"] = Utils.ToString(dtIn.Rows[i][colProductName]).Trim().Replace("\r\n", String.Empty).Replace("\n", String.Empty); ;
                     dtRow["ProductPack"] = String.Empty;
                     dtRow["CompanyName"] = String.Empty;
                     dtRow["MasterProductCode"] = 0;
@@ -145,10 +145,10 @@ namespace Prompt.Import
                     dtRow["IGSTAmount"] = 0;
                     dtRow["SGSTAmount"] = Utils.ToDouble(dtIn.Rows[i][colCGST]);
                     // The rate is back-computed from the amount over the taxable value, e.g. 50 ×
-                    // 100 / 1000 = 5.00.
-                    dtRow["SGST"] = Math.Round(Utils.ToDouble(dtIn.Rows[i][colCGST]) * 100 / Utils.ToDouble(dtIn.Rows[i][colAmount]), 2);
+                    // 100 / 1000 = 5.00. A zero taxable value gives a rate of 0.
+                    dtRow["SGST"] = Utils.ToDouble(dtIn.Rows[i][colAmount]) == 0 ? 0 : Math.Round(Utils.ToDouble(dtIn.Rows[i][colCGST]) * 100 / Utils.ToDouble(dtIn.Rows[i][colAmount]), 2);
                     dtRow["CGSTAmount"] = Utils.ToDouble(dtIn.Rows[i][colSGST]);
-                    dtRow["CGST"] = Math.Round(Utils.ToDouble(dtIn.Rows[i][colSGST]) * 100 / Utils.ToDouble(dtIn.Rows[i][colAmount]), 2);
+                    dtRow["CGST"] = Utils.ToDouble(dtIn.Rows[i][colAmount]) == 0 ? 0 : Math.Round(Utils.ToDouble(dtIn.Rows[i][colSGST]) * 100 / Utils.ToDouble(dtIn.Rows[i][colAmount]), 2);
                     dtRow["Cess"] = 0;
                     dtRow["CessAmount"] = 0;
                     dtRow["CrNote"] = String.Empty;
@@ -202,11 +202,12 @@ namespace Prompt.Import
                 }
                 var ws = pck.Workbook.Worksheets.First();
                 DataTable tbl = new DataTable();
+                if (ws.Dimension == null) return tbl;
                 for (int i = 1; i <= ws.Dimension.End.Row; ++i)
                 {
-                    if (mxColumnCount < ((new List<ExcelRangeBase>(ws.Cells[i, 1, i, ws.Dimension.End.Column])).Count) + 1)
+                    if (mxColumnCount < ws.Dimension.End.Column + 1)
                     {
-                        mxColumnCount = ((new List<ExcelRangeBase>(ws.Cells[i, 1, i, ws.Dimension.End.Column])).Count) + 1;
+                        mxColumnCount = ws.Dimension.End.Column + 1;
                     }
                 }
                 for (int i = 1; i <= mxColumnCount; ++i)

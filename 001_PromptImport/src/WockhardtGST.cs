@@ -228,9 +228,8 @@ namespace Prompt.Import
                     // Amount of 1000.
                     dr["Amount"] = Utils.ToDouble(dtInvoiceHeader.Rows[i][colAmount]) + Utils.ToDouble(dtInvoiceHeader.Rows[i][colDisc25Amt]);
                     // Rate is the gross amount per unit, rounded to three places: 1000 / 40 =
-                    // 25.000. A zero quantity gives an infinite or NaN rate instead of an
-                    // exception, because the division is done in double.
-                    dr["Rate"] = Math.Round(Utils.ToDouble(dr["Amount"]) / Utils.ToDouble(dr["Qty"]), 3);
+                    // 25.000. A zero quantity gives a rate of 0.
+                    dr["Rate"] = Utils.ToDouble(dr["Qty"]) == 0 ? 0 : Math.Round(Utils.ToDouble(dr["Amount"]) / Utils.ToDouble(dr["Qty"]), 3);
                     dr["AddlSchemePerc"] = 0;
                     // The supplier's discount amount is stored as the additional scheme amount,
                     // and its percentage is left at zero.
@@ -305,13 +304,14 @@ namespace Prompt.Import
                 }
                 var ws = pck.Workbook.Worksheets.First();
                 var tbl = new DataTable();
+                if (ws.Dimension == null) return tbl;
                 for (var i = 1; i <= ws.Dimension.End.Row; i++)
                 {
-                    // The column count is the widest row's cell count plus one, so the table gets
-                    // one extra column beyond the widest row.
-                    if (columnCount < ws.Cells[i, 1, i, ws.Dimension.End.Column].Count() + 1)
+                    // The column count is the last used sheet column plus one, so the table gets one
+                    // extra column beyond the widest row.
+                    if (columnCount < ws.Dimension.End.Column + 1)
                     {
-                        columnCount = ws.Cells[i, 1, i, ws.Dimension.End.Column].Count() + 1;
+                        columnCount = ws.Dimension.End.Column + 1;
                     }
                 }
 

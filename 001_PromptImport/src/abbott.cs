@@ -55,6 +55,10 @@ namespace Prompt.Import
                     invalid = true;
                 if (!dtFile.Columns.Contains("Mat Desc"))
                     invalid = true;
+                if (!dtFile.Columns.Contains("Disc_%"))
+                    invalid = true;
+                if (!dtFile.Columns.Contains("Discount"))
+                    invalid = true;
 
                 // A file with missing columns returns the table empty instead of throwing, unlike
                 // the GST formats.
@@ -82,8 +86,6 @@ namespace Prompt.Import
                     drNew["PTS"] = 0;
                     drNew["Excise"] = 0;
                     drNew["Rate"] = Utils.ToDouble(dtFile.Rows[r]["DP"]);
-                    // "Discount" is read without being checked above, so a file with "Value" but
-                    // no "Discount" column throws here.
                     if (dtFile.Columns.Contains("Value") && Utils.ToDouble(dtFile.Rows[r]["Discount"]) == 0)//If the invoice has a discount, then we need to calculate the Amount by multiplying Quantity and Rate.
                         drNew["Amount"] = Utils.ToDouble(dtFile.Rows[r]["Value"]);
                     else
@@ -96,8 +98,6 @@ namespace Prompt.Import
                         drNew["VATP"] = 0;
                     drNew["VATON"] = "W/Rate";
                     drNew["VATSales"] = "Inclusive";
-                    // "Disc_%" and "Discount" are not in the required list, so a file without them
-                    // passes validation and fails here.
                     drNew["DiscountP"] = Utils.ToDouble(dtFile.Rows[r]["Disc_%"]);
                     drNew["DiscountRs"] = Utils.ToDouble(dtFile.Rows[r]["Discount"]);
                     drNew["SchemeP"] = 0;

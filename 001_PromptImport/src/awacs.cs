@@ -52,6 +52,7 @@ namespace Prompt.Import
                                         billNumber = hdr[2].Trim();
                                         // A date with seven digits has lost its leading zero, e.g.
                                         // 5032025 becomes 05032025 and is read as 05/03/2025.
+                                        hdr[3] = hdr[3].Trim();
                                         if (hdr[3].Length == 7)
                                         {
                                             hdr[3] = "0" + hdr[3];
@@ -85,6 +86,7 @@ namespace Prompt.Import
                                         // Expiry gets the same leading-zero repair and
                                         // day/month/year split as the header date; if it is
                                         // shorter, Expiry is not set on the row.
+                                        trn[9] = trn[9].Trim();
                                         if (trn[9].Length == 7)
                                         {
                                             trn[9] = "0" + trn[9];
@@ -117,9 +119,9 @@ namespace Prompt.Import
                                         dr["VATSales"] = "Inclusive";
                                         dr["DiscountP"] = 0.00;
                                         dr["DiscountRs"] = 0.00;
-                                        // Scheme fields exist only on longer lines; with 25
-                                        // fields, index 25 is out of range and the line fails.
-                                        if (trn.Length > 24)
+                                        // Scheme fields exist only on lines of 26 fields or
+                                        // more.
+                                        if (trn.Length > 25)
                                         {
                                             dr["SchemeP"] = Utils.ToDouble(trn[24].Trim());
                                             dr["SchemeRs"] = Utils.ToDouble(trn[25].Trim());

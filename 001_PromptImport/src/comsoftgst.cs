@@ -99,9 +99,9 @@ namespace Prompt.Import
                         // as MMYY, e.g. 0325 becomes 01/03/25, then the last day of that month,
                         // 31/03/2025.
                         expiry = Utils.ToString(dtFile.Rows[r][8]).TrimStart(new char[] { '\'' });
-                        // An expiry shorter than four characters makes Substring throw and stops
-                        // the whole read.
-                        expdate = Utils.ToDateTime("01/" + expiry.Trim().Substring(0, 2) + "/" + expiry.Trim().Substring(2, 2));
+                        // An expiry shorter than four characters stays MinValue.
+                        if (expiry.Trim().Length >= 4)
+                            expdate = Utils.ToDateTime("01/" + expiry.Trim().Substring(0, 2) + "/" + expiry.Trim().Substring(2, 2));
                         // The last-day step runs only when the date parsed, so a failed parse
                         // stays MinValue.
                         if (expdate != DateTime.MinValue)

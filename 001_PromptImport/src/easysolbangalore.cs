@@ -79,6 +79,8 @@ namespace Prompt.Import
                     invalid = true;
                 if (!dtFile.Columns.Contains("INV.AMT"))
                     invalid = true;
+                if (!dtFile.Columns.Contains("COMPANY"))
+                    invalid = true;
                 if (invalid)
                     throw new Exception("\r\nEasysolBangalore: Format not matching with system, Please contact Provider!");
                 DataRow drNew;
@@ -100,19 +102,17 @@ namespace Prompt.Import
                     drNew["ProductCode"] = Utils.ToString(dtFile.Rows[r]["CODE"]);
                     drNew["ProductName"] = Utils.ToString(dtFile.Rows[r]["ITEM NAME"]).Trim();
                     drNew["ProductPack"] = Utils.ToString(dtFile.Rows[r]["PACK"]).Trim();
-                    // "COMPANY" is not in the required list, so a file without it passes
-                    // validation and throws here.
                     drNew["CompanyName"] = Utils.ToString(dtFile.Rows[r]["COMPANY"]).Trim();
                     drNew["MasterProductCode"] = 0;
                     drNew["MRP"] = Utils.ToDouble(dtFile.Rows[r]["MRP"]);
                     drNew["Batch"] = Utils.ToString(dtFile.Rows[r]["BATCH"]);
                     // EXPIRY is moved to the last day of its month, e.g. 15/03/2025 becomes
-                    // 14/04/2025 if the file gives a full date rather than the first of the month.
+                    // 31/03/2025.
                     expdate = Utils.ToDateTime(dtFile.Rows[r]["EXPIRY"]);
                     // The last-day step runs only when the date parsed, so a failed parse stays
                     // MinValue.
                     if (expdate != DateTime.MinValue)
-                        expdate = expdate.AddMonths(1).AddDays(-1);
+                        expdate = expdate.AddDays(1 - expdate.Day).AddMonths(1).AddDays(-1);
                     drNew["Expiry"] = expdate;
                     drNew["Qty"] = Utils.ToDouble(dtFile.Rows[r]["QTY"]);
                     drNew["Free"] = Utils.ToDouble(dtFile.Rows[r]["F.QTY"]);

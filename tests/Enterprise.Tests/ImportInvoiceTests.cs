@@ -24,6 +24,18 @@ namespace Enterprise.Tests
         }
 
         [Fact]
+        public void AnAbbottFileWithoutAColumnThatItReadsImportsNoLines()
+        {
+            string folder = ImportFormatTests.Folder();
+            string inFile = Path.Combine(folder, "abbott.csv");
+            File.WriteAllText(inFile, "Inv #,Inv Date,RP,Batch No.,Expiry Date,Quantity,Free,DP,Mat No.,Mat Desc,Value\nAB-9,02/03/2024,30,B1,31/12/2026,10,0,18,A1,Brufen,180\n");
+            string outFile = Path.Combine(folder, "out.txt");
+
+            Assert.True(new ImportInvoice().ImportByFormat("abbott", inFile, outFile, "P001", "City Pharma"));
+            Assert.Single(File.ReadAllLines(outFile));
+        }
+
+        [Fact]
         public void AnUnknownFormatNameWritesNothing()
         {
             string outFile = Path.Combine(ImportFormatTests.Folder(), "out.txt");

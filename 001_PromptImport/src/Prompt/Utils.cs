@@ -69,7 +69,7 @@ namespace Prompt
                 stream.Seek(0, System.IO.SeekOrigin.Begin);
                 stream.Read(ss, 0, (int)stream.Length);
 
-                return System.Text.Encoding.ASCII.GetString(ss);
+                return System.Text.Encoding.UTF8.GetString(ss);
             }
         }
 
@@ -149,8 +149,6 @@ namespace Prompt
                 if (Import != null)
                 {
                     dt = Import.Read(Common.RootFileNameAndEnsureTargetFolderExists(inFile), partyCode, partyName);
-                    // From this point the catch block writes to the rooted path. An exception
-                    // thrown earlier writes to outFile exactly as it was passed.
                     outFile = Common.RootFileNameAndEnsureTargetFolderExists(outFile);
 
                     Common.WriteCSV(outFile, dt);
@@ -159,9 +157,10 @@ namespace Prompt
             }
             catch (Exception ex)
             {
-                // Replaces any partial output with a single line "Exception: <message>". If
-                // outFile itself cannot be created, that exception escapes to the COM caller.
-                using (FileStream stream = File.Create(outFile))
+                // Replaces any partial output with a single line "Exception: <message>", at the
+                // same rooted path as the output. If outFile itself cannot be created, that
+                // exception escapes to the COM caller.
+                using (FileStream stream = File.Create(Common.RootFileNameAndEnsureTargetFolderExists(outFile)))
                 {
                     using (TextWriter writer = new StreamWriter(stream))
                     {
