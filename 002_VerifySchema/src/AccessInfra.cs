@@ -57,7 +57,7 @@ namespace VerifySchema
             {
                 return true;
             }
-            return true;
+            return false;
         }
 
         /// <summary>
@@ -122,7 +122,7 @@ namespace VerifySchema
             isConOpen = con.State == ConnectionState.Open;
             if (connection != null)
             {
-                OleDbDataAdapter adapter = new OleDbDataAdapter("SELECT * FROM MasterViews", connection);
+                OleDbDataAdapter adapter = new OleDbDataAdapter("SELECT * FROM MasterView", connection);
                 adapter.Fill(masterTable);
             }
             return masterTable;
@@ -576,22 +576,21 @@ namespace VerifySchema
                                 }
                             }
                         }
-                        catch (SqlException ex)
+                        catch (OleDbException ex) when (ex.Errors.Count > 0 && ex.Errors[0].SQLState == "3375")
                         {
-                            if (ex.ErrorCode == -2146232060)
+                            // Jet error 3375: the table already has an index of that name.
+                            // The index is looked up by name in the current database and its
+                            // existing copy is dropped before the retry.
+                            DataTable tempdt = GetDatabaseIndexes();
+                            if (tempdt.Columns.Contains("IndexName"))
                             {
-                                // The index is looked up by name in the current database and its
-                                // existing copy is dropped before the retry.
-                                DataTable tempdt = GetDatabaseIndexes();
-                                if (tempdt.Columns.Contains("IndexName"))
-                                {
-                                    DataView tempdv = tempdt.DefaultView;
-                                    tempdv.RowFilter = null;
-                                    tempdv.RowFilter = "IndexName='" + indexname.Replace("'", "''") + "'";
-                                    tempdv.Sort = "ColumnOrdinal";
-                                    RemoveIndexes(tempdv);
-                                }
+                                DataView tempdv = tempdt.DefaultView;
+                                tempdv.RowFilter = null;
+                                tempdv.RowFilter = "TableName='" + tablename.Replace("'", "''") + "' AND IndexName='" + indexname.Replace("'", "''") + "'";
+                                tempdv.Sort = "ColumnOrdinal";
+                                RemoveIndexes(tempdv);
                             }
+                            count++;
                             continue;
                         }
                         catch
@@ -606,7 +605,7 @@ namespace VerifySchema
                                 {
                                     var rv = tables.ToTable().AsEnumerable().Where(r => r.Field<string>("ColumnName") == dv[row]["ColumnName"].ToString());
                                     var results = rv.ToList();
-                                    string type = results[0]["DataType"].ToString().ToLowerInvariant();
+                                    string type = results[0][tables.Table.Columns.Contains("SqlDataType") ? "SqlDataType" : "DataType"].ToString().ToLowerInvariant();
                                     switch (type)
                                     {
                                         case "bigint":
@@ -786,7 +785,8 @@ namespace VerifySchema
             copyToOriginalTableQuery = string.Format("SELECT * INTO [{0}] FROM [{1}]", dvMaster[0]["TableName"], "temp_" + dvMaster[0]["TableName"]);
             dropTempTableQuery = string.Format("DROP TABLE [{0}]", "temp_" + dvMaster[0]["TableName"]);
 
-            isConOpen = con.State == ConnectionState.Open;
+            // A local, because PrepareIndexes below overwrites the field.
+            bool isConOpen = con.State == ConnectionState.Open;
             OleDbConnection connection = this.con as OleDbConnection;
             if (connection != null)
             {

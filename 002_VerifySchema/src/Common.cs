@@ -355,19 +355,20 @@ namespace VerifySchema
         }
 
         /// <summary>
-        /// Each master view is marked verified before PrepareView runs. The exists flag tells
+        /// Each master view is marked verified before PrepareView runs, and unmarked again if it
+        /// fails. The exists flag tells
         /// PrepareView whether the target already has a view of that name.
         /// </summary>
         public static bool VerifyViews(IInfra infra, DataTable masterViews, DataTable databaseViews)
         {
             List<string> Views = Views2Verify(masterViews);
             bool exists = false;
+            bool redirect = false;
 
             foreach (string viewName in Views)
             {
                 DataView dvMasterViews = FilterView(masterViews, viewName);
                 DataView dvDatabaseViews = FilterView(databaseViews, viewName);
-                bool redirect = false;
 
                 dvDatabaseViews.Sort = "ViewName";
 
@@ -395,18 +396,21 @@ namespace VerifySchema
                     }
                     catch (Exception ex)
                     {
-                        // Only an exception with this HRESULT triggers another pass over the
-                        // views. Any other exception is ignored and the loop moves on.
+                        // A view that fails stays unverified. Only an exception with this HRESULT
+                        // triggers another pass over the views left; any other exception is
+                        // ignored and the loop moves on.
+                        dvMasterViews[i]["Verified"] = false;
                         if (System.Runtime.InteropServices.Marshal.GetHRForException(ex) == -2146232060)
                             redirect = true;
                     }
 
                 }
 
-                if (redirect)
-                    VerifyViews(infra, masterViews, databaseViews);
-
             }
+
+            // The views left are tried again, once the others exist, while each pass verifies more.
+            if (redirect && Views2Verify(masterViews).Count < Views.Count)
+                VerifyViews(infra, masterViews, databaseViews);
 
             return true;
         }
@@ -641,8 +645,8 @@ namespace VerifySchema
         }
 
         /// <summary>
-        /// Maps .NET type names, not SQL type names. Int16, Int32 and Single all map to bigint. An
-        /// unmapped name comes back lower-cased.
+        /// Maps .NET type names, not SQL type names. Int16 and Int32 map to bigint, and Single to
+        /// real. An unmapped name comes back lower-cased.
         /// </summary>
         public static string ConvertAccessDatatypetoSql(string Value)
         {
@@ -662,7 +666,7 @@ namespace VerifySchema
                     break;
 
                 case "system.single":
-                    Value = "bigint";
+                    Value = "real";
                     break;
 
                 case "system.int32":
@@ -766,9 +770,8 @@ namespace VerifySchema
                     + "\t[UnicodeCompression] [bit] NULL,"
                     + "\t[Verified] [bit] NULL) ";
 
-                SQLiteCommand sqlCmd = new SQLiteCommand(strSQL, Con);
-
-                sqlCmd.ExecuteNonQuery();
+                using (SQLiteCommand sqlCmd = new SQLiteCommand(strSQL, Con))
+                    sqlCmd.ExecuteNonQuery();
             }
             catch (Exception ex)
             {
@@ -784,9 +787,8 @@ namespace VerifySchema
                     + "\t[IsUnique] [bit] NULL,"
                     + "\t[Verified] [bit] NULL) ";
 
-                SQLiteCommand sqlCmd = new SQLiteCommand(strSQL, Con);
-
-                sqlCmd.ExecuteNonQuery();
+                using (SQLiteCommand sqlCmd = new SQLiteCommand(strSQL, Con))
+                    sqlCmd.ExecuteNonQuery();
             }
             catch (Exception ex)
             {
@@ -798,9 +800,8 @@ namespace VerifySchema
                     + "[ViewCommandText] [nvarchar](255) NULL, "
                     + "[Verified] [bit] NULL) ";
 
-                SQLiteCommand sqlCmd = new SQLiteCommand(strSQL, Con);
-
-                sqlCmd.ExecuteNonQuery();
+                using (SQLiteCommand sqlCmd = new SQLiteCommand(strSQL, Con))
+                    sqlCmd.ExecuteNonQuery();
             }
             catch (Exception ex)
             {
@@ -810,9 +811,8 @@ namespace VerifySchema
             {
                 string strSQL = "CREATE TABLE IF NOT EXISTS FullTextIndexes (Id integer primary key AUTOINCREMENT,[TableName] [nvarchar](255) NULL, [ColumnName] [nvarchar](255) NULL, [Verified] [bit] NULL) ";
 
-                SQLiteCommand sqlCmd = new SQLiteCommand(strSQL, Con);
-
-                sqlCmd.ExecuteNonQuery();
+                using (SQLiteCommand sqlCmd = new SQLiteCommand(strSQL, Con))
+                    sqlCmd.ExecuteNonQuery();
             }
             catch (Exception ex)
             {

@@ -650,15 +650,18 @@ ON
                 schema.Columns["COLUMN_NAME"].ColumnName = "ColumnName";
                 schema.Columns["ORDINAL_POSITION"].ColumnName = "ColumnOrdinal";
 
-                // Rows whose KeyType is 56 or 127 are flagged as primary keys; every other row is
-                // false.
+                // KeyType holds the column's type, not the kind of key, so the primary keys are
+                // read by name from sys.key_constraints.
+                List<string> primaryKeys = new List<string>();
+                using (SqlCommand cmd = new SqlCommand("SELECT name FROM sys.key_constraints WHERE type = 'PK'", sqlConnection))
+                using (SqlDataReader reader = cmd.ExecuteReader())
+                {
+                    while (reader.Read())
+                        primaryKeys.Add(reader.GetString(0));
+                }
                 foreach (DataRow row in schema.Rows)
                 {
-                    row["IsPrimaryKey"] = false;
-                    if (Convert.ToInt32(row["KeyType"]) == 56 || Convert.ToInt32(row["KeyType"]) == 127)
-                    {
-                        row["IsPrimaryKey"] = true;
-                    }
+                    row["IsPrimaryKey"] = primaryKeys.Contains(Convert.ToString(row["IndexName"]));
                 }
 
                 if (!isConOpen)
@@ -675,7 +678,7 @@ ON
         /// </summary>
         public DataTable GetDatabaseViews()
         {
-            Regex rxViewName = new Regex(@"CREATE\s+VIEW\s+[A-Za-z0-9._]+\s+AS\s+", RegexOptions.Compiled | RegexOptions.IgnoreCase);
+            Regex rxViewName = new Regex(@"CREATE\s+VIEW\s+[A-Za-z0-9._\[\]]+\s+AS\s+", RegexOptions.Compiled | RegexOptions.IgnoreCase);
             DataTable schema = new DataTable("DatabaseViews");
             SqlConnection sqlConnection = (this.con as SqlConnection);
             isConOpen = (con.State == ConnectionState.Open);
@@ -1131,18 +1134,19 @@ where fo.object_id in
                                 }
                                 else
                                 {
-                                    using (SqlCommand cmd = new SqlCommand(string.Format("CREATE INDEX [{1}] ON [{0}] ({2})", tableName, index, columnName), sqlConnection))
+                                    using (SqlCommand cmd = new SqlCommand(string.Format("CREATE {3}INDEX [{1}] ON [{0}] ({2})", tableName, index, columnName, unique ? "UNIQUE " : ""), sqlConnection))
                                     {
                                         cmd.ExecuteNonQuery();
                                     }
                                 }
 
                             }
-                            catch (SqlException sqlEx)
+                            catch (SqlException sqlEx) when (sqlEx.Number == 1913)
                             {
-                                // On a SqlException with this error code, the live index of the
-                                // same name is looked up and dropped, along with any foreign keys
-                                // referencing its table, so that the retry can create it.
+                                // Error 1913 says the table already has an index of that name. The
+                                // live index of the same name is looked up and dropped, along with
+                                // any foreign keys referencing its table, so that the retry can
+                                // create it.
                                 if (sqlEx.ErrorCode == -2146232060)
                                 {
                                     DataTable tbl = GetDatabaseIndexes();
@@ -1152,7 +1156,7 @@ where fo.object_id in
                                         dvDatabaseIndex.RowFilter = null;
                                         // Quotes are doubled so that an index name containing '
                                         // still forms a valid RowFilter literal.
-                                        dvDatabaseIndex.RowFilter = "IndexName='" + index.Replace("'", "''") + "'";
+                                        dvDatabaseIndex.RowFilter = "TableName='" + tableName.Replace("'", "''") + "' AND IndexName='" + index.Replace("'", "''") + "'";
                                         dvDatabaseIndex.Sort = "ColumnOrdinal";
                                         log.Error("catch (SqlException sqlEx)");
                                         log.Error("catch (SqlException sqlEx)");
@@ -1178,7 +1182,7 @@ where fo.object_id in
                                         // Finds the column's data type by name in tables.
                                         // results[0] assumes the column is present there.
                                         var results = tables.ToTable().AsEnumerable().Where(r => r.Field<string>("ColumnName") == dv[row]["ColumnName"].ToString()).ToList();
-                                        string columnDataType = results[0]["DataType"].ToString().ToLowerInvariant();
+                                        string columnDataType = results[0][tables.Table.Columns.Contains("SqlDataType") ? "SqlDataType" : "DataType"].ToString().ToLowerInvariant();
 
                                         switch (columnDataType)
                                         {
@@ -1337,6 +1341,16 @@ where fo.object_id in
                         {
                             createColumns += string.Format("(MAX)");
                         }
+                        // A short binary column keeps its length, such as varbinary (16).
+                        else if (!masterIsLong && (sqlDataType.Equals("varbinary", StringComparison.InvariantCultureIgnoreCase) || sqlDataType.Equals("binary", StringComparison.InvariantCultureIgnoreCase)))
+                        {
+                            createColumns += string.Format(" ({0})", masterColumnSize);
+                        }
+                    }
+                    // decimal and numeric keep their precision and scale, such as decimal (10,2).
+                    else if ((sqlDataType.Equals("decimal", StringComparison.InvariantCultureIgnoreCase) || sqlDataType.Equals("numeric", StringComparison.InvariantCultureIgnoreCase)) && dvMaster[row]["NumericPrecision"] != DBNull.Value)
+                    {
+                        createColumns += string.Format(" ({0},{1})", dvMaster[row]["NumericPrecision"], dvMaster[row]["NumericScale"]);
                     }
                 }
 
@@ -1395,7 +1409,8 @@ where fo.object_id in
             // time temp_X takes it.
             renameTable = string.Format("exec sp_rename [temp_{0}], [{0}]", dvMaster[0]["TableName"]);
 
-            isConOpen = (con.State == ConnectionState.Open);
+            // A local, because PrepareIndexes below overwrites the field.
+            bool isConOpen = (con.State == ConnectionState.Open);
             SqlConnection sqlConnection = (this.con as SqlConnection);
 
             if (sqlConnection != null)
@@ -1493,11 +1508,11 @@ where fo.object_id in
                                 countRow++;
                                 if (drview.Count() == countRow)
                                 {
-                                    column_names += drw["column_name"];
+                                    column_names += drw["ColumnName"];
                                 }
                                 else
                                 {
-                                    column_names += drw["column_name"] + " , ";
+                                    column_names += drw["ColumnName"] + " , ";
                                 }
                             }
                             using (SqlCommand command = new SqlCommand(string.Format(@"CREATE FULLTEXT INDEX ON {0} (

@@ -294,7 +294,7 @@ namespace VerifySchema
         }
         /// <summary>
         /// Writes the added, changed and deleted rows of dt to MasterData in one transaction. If
-        /// anything fails, the whole batch is rolled back and the error is swallowed.
+        /// anything fails, the whole batch is rolled back and the error is thrown again.
         /// BeginTransaction requires an open connection.
         /// </summary>
         public void UpdateMasterColumns(DataTable dt)
@@ -321,6 +321,7 @@ namespace VerifySchema
                     catch
                     {
                         tx.Rollback();
+                        throw;
                     }
                 }
             }
@@ -350,6 +351,7 @@ namespace VerifySchema
                     catch
                     {
                         tx.Rollback();
+                        throw;
                     }
                 }
             }
@@ -379,6 +381,7 @@ namespace VerifySchema
                     catch
                     {
                         tx.Rollback();
+                        throw;
                     }
                 }
             }
@@ -427,7 +430,7 @@ namespace VerifySchema
                 {
                     c1.Open();
                 }
-                SQLiteDataAdapter da = new SQLiteDataAdapter("SELECT * FROM sys.tables WHERE [type]='U'", c1);
+                SQLiteDataAdapter da = new SQLiteDataAdapter("SELECT name FROM sqlite_master WHERE type='table' AND name NOT LIKE 'sqlite_%'", c1);
                 da.Fill(databaseTables);
                 if (!isConOpen)
                 {
@@ -457,7 +460,8 @@ namespace VerifySchema
                             masterRow["IsKey"] = dbColumnRow["IsKey"];
                             masterRow["AllowDBNull"] = dbColumnRow["AllowDBNull"];
                             masterRow["ProviderType"] = dbColumnRow["ProviderType"];
-                            masterRow["IsIdentity"] = dbColumnRow["IsIdentity"];
+                            // SQLite's schema table has no IsIdentity; AUTOINCREMENT is its identity.
+                            masterRow["IsIdentity"] = dbColumnRow["IsAutoIncrement"];
                             masterRow["IsAutoIncrement"] = dbColumnRow["IsAutoIncrement"];
                             masterRow["IsReadOnly"] = dbColumnRow["IsReadOnly"];
                             masterRow["IsHidden"] = dbColumnRow["IsHidden"];
@@ -555,7 +559,7 @@ namespace VerifySchema
             SQLiteConnection c1 = con as SQLiteConnection;
             if (c1 != null)
             {
-                using (SQLiteCommand command = new SQLiteCommand("SELECT t.name as TableName,i.name as IndexName,ic.index_column_id as ColumnOrdinal,\r\n  i.is_primary_key as IsPrimaryKey,i.is_unique as [IsUnique],c.name as ColumnName,\r\n  ic.is_descending_key as SortOrder\r\n  from sys.tables t left join sys.indexes i on t.object_id=i.object_id\r\n  left join sys.index_columns ic on i.object_id=ic.object_id\r\n  and i.index_id=ic.index_id\r\n  inner join sys.all_columns c on ic.column_id=c.column_id\r\n  and i.object_id=c.object_id where t.type='U'  ", c1))
+                using (SQLiteCommand command = new SQLiteCommand("SELECT t.name as TableName,i.name as IndexName,ic.seqno+1 as ColumnOrdinal,\r\n  i.origin='pk' as IsPrimaryKey,i.[unique] as [IsUnique],ic.name as ColumnName,\r\n  ic.[desc] as SortOrder\r\n  from sqlite_master t join pragma_index_list(t.name) i\r\n  join pragma_index_xinfo(i.name) ic on ic.key=1\r\n  where t.type='table'", c1))
                 {
                     var da = new SQLiteDataAdapter(command);
                     da.Fill(databaseIndexSchema);
@@ -612,7 +616,7 @@ namespace VerifySchema
         /// </summary>
         public DataTable FillViewSchemaTable(DataTable masterviews)
         {
-            Regex regEx = new Regex(@"CREATE\s+VIEW\s+[A-Za-z0-9._]+\s+AS\s+", RegexOptions.Compiled | RegexOptions.IgnoreCase);
+            Regex regEx = new Regex(@"CREATE\s+VIEW\s+[A-Za-z0-9._\[\]]+\s+AS\s+", RegexOptions.Compiled | RegexOptions.IgnoreCase);
             DataTable databasev = new DataTable();
             isConOpen = con.State == ConnectionState.Open;
             SQLiteConnection c1 = con as SQLiteConnection;
@@ -770,7 +774,7 @@ namespace VerifySchema
                     {
                         try
                         {
-                            using (SQLiteCommand command = new SQLiteCommand(string.Format("DROP INDEX [{0}].[{1}]", dv[row]["TableName"], dv[row]["IndexName"]), c1))
+                            using (SQLiteCommand command = new SQLiteCommand(string.Format("DROP INDEX [{0}]", dv[row]["IndexName"]), c1))
                             {
                                 command.ExecuteNonQuery();
                             }
@@ -806,6 +810,7 @@ namespace VerifySchema
                     string newIndexname = string.Format("{0}_{1}", tablename, indexname);
                     int ind = 0;
                     bool isPk = false;
+                    bool isUnique = false;
                     string colnames = string.Empty;
                     for (int row = 0; row < dv.Count; row++)
                     {
@@ -814,6 +819,7 @@ namespace VerifySchema
                             // isPk ends up as the value of the last matching row, so all rows of
                             // one index should agree.
                             isPk = dv[row]["IsPrimaryKey"] != DBNull.Value ? Convert.ToBoolean(dv[row]["IsPrimaryKey"]) : false;
+                            isUnique = dv[row]["IsUnique"] != DBNull.Value ? Convert.ToBoolean(dv[row]["IsUnique"]) : false;
                             if (colnames.Length > 0)
                             {
                                 colnames += ",";
@@ -824,7 +830,7 @@ namespace VerifySchema
                     }
                     // At most two attempts are made. After the first failure, nulls in the index
                     // columns are filled in and the CREATE is retried. If the second attempt also
-                    // fails, the loop ends without an error.
+                    // fails, the index's rows are marked Verified = DBNull, as SqlInfra does.
                     while (ind <= 1)
                     {
                         try
@@ -833,7 +839,7 @@ namespace VerifySchema
                             // the key in CREATE TABLE.
                             if (!isPk)
                             {
-                                using (SQLiteCommand command = new SQLiteCommand(string.Format("CREATE INDEX {1} ON {0} ({2})", tablename, newIndexname, colnames), c1))
+                                using (SQLiteCommand command = new SQLiteCommand(string.Format("CREATE {3}INDEX {1} ON {0} ({2})", tablename, newIndexname, colnames, isUnique ? "UNIQUE " : ""), c1))
                                 {
                                     command.ExecuteNonQuery();
                                 }
@@ -876,6 +882,16 @@ namespace VerifySchema
                                 }
                             }
                             ind++;
+                        }
+                    }
+                    if (ind > 1)
+                    {
+                        for (int row = 0; row < dv.Count; row++)
+                        {
+                            if (indexname.ToString() == dv[row]["IndexName"].ToString())
+                            {
+                                dv[row]["Verified"] = DBNull.Value;
+                            }
                         }
                     }
                 }
@@ -1037,31 +1053,36 @@ namespace VerifySchema
                 {
                     c1.Open();
                 }
-                // The rename has to happen before CREATE TABLE, because the new table takes the
-                // original name.
-                if (isTableExist)
+                // The steps run in one transaction, so a failed copy leaves the old table as it was.
+                using (SQLiteTransaction transaction = c1.BeginTransaction())
                 {
-                    using (SQLiteCommand command = new SQLiteCommand(renameNew, c1))
+                    // The rename has to happen before CREATE TABLE, because the new table takes the
+                    // original name.
+                    if (isTableExist)
+                    {
+                        using (SQLiteCommand command = new SQLiteCommand(renameNew, c1))
+                        {
+                            command.ExecuteNonQuery();
+                        }
+                    }
+                    using (SQLiteCommand command = new SQLiteCommand(columNames, c1))
                     {
                         command.ExecuteNonQuery();
                     }
-                }
-                using (SQLiteCommand command = new SQLiteCommand(columNames, c1))
-                {
-                    command.ExecuteNonQuery();
-                }
-                // Data is copied, and the renamed table dropped, only when an old table existed. A
-                // new table stays empty.
-                if (isTableExist)
-                {
-                    using (SQLiteCommand command = new SQLiteCommand(selectStat, c1))
+                    // Data is copied, and the renamed table dropped, only when an old table existed. A
+                    // new table stays empty.
+                    if (isTableExist)
                     {
-                        command.ExecuteNonQuery();
+                        using (SQLiteCommand command = new SQLiteCommand(selectStat, c1))
+                        {
+                            command.ExecuteNonQuery();
+                        }
+                        using (SQLiteCommand command = new SQLiteCommand(dropTemp, c1))
+                        {
+                            command.ExecuteNonQuery();
+                        }
                     }
-                    using (SQLiteCommand command = new SQLiteCommand(dropTemp, c1))
-                    {
-                        command.ExecuteNonQuery();
-                    }
+                    transaction.Commit();
                 }
                 if (!isConOpen)
                 {
@@ -1114,6 +1135,7 @@ namespace VerifySchema
                     catch
                     {
                         tx.Rollback();
+                        throw;
                     }
                 }
             }
