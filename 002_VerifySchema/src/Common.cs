@@ -15,8 +15,8 @@ namespace VerifySchema
     {
         /// <summary>
         /// Copies the source database's column, index and view schema into the repository's master
-        /// tables. The blank tables come from the repository and are filled from the source, so the
-        /// rows arrive in the repository's own column layout.
+        /// tables. Empty copies of the repository's tables are filled from the source, so the rows
+        /// arrive in the repository's own column layout.
         /// </summary>
         public static void Prepare(DbConnection conSource, DbConnection conRepo)
         {
@@ -45,14 +45,18 @@ namespace VerifySchema
             if (repoInfra == null)
                 throw new Exception("Invalid Repository Database Connection!");
 
-            //Get the schemas of the source
-            DataTable tempColumn = sourceInfra.FillColumnSchemaTable(repoInfra.BlankColumnSchemaTable());
-            DataTable tempIndexes = sourceInfra.FillIndexSchemaTable(repoInfra.BlankIndexSchemaTable());
-            DataTable tempViews = sourceInfra.FillViewSchemaTable(repoInfra.BlankViewSchemaTable());
+            //Get the schemas of the source, into empty copies of the master tables, so that a
+            //source that cannot be read leaves the repository as it was
+            DataTable tempColumn = sourceInfra.FillColumnSchemaTable(repoInfra.GetMasterColumns().Clone());
+            DataTable tempIndexes = sourceInfra.FillIndexSchemaTable(repoInfra.GetMasterIndexes().Clone());
+            DataTable tempViews = sourceInfra.FillViewSchemaTable(repoInfra.GetMasterViews().Clone());
 
             //Update local schema
+            repoInfra.BlankColumnSchemaTable();
             repoInfra.UpdateMasterColumns(tempColumn);
+            repoInfra.BlankIndexSchemaTable();
             repoInfra.UpdateMasterIndexes(tempIndexes);
+            repoInfra.BlankViewSchemaTable();
             repoInfra.UpdateMasterViews(tempViews);
         }
 

@@ -64,8 +64,9 @@ namespace VerifyStructure
             }
             catch (Exception ex)
             {
-                // The error is only logged, and the process still exits with code 0.
+                // The error is logged, and the process exits with code 1.
                 log.ErrorFormat("Exception Prepare Schema: {0}", ex);
+                Environment.ExitCode = 1;
             }
         }
 
@@ -81,6 +82,7 @@ namespace VerifyStructure
             catch (Exception ex)
             {
                 log.ErrorFormat("Exception Verify Schema: {0}", ex);
+                Environment.ExitCode = 1;
             }
         }
     }

@@ -29,15 +29,19 @@ namespace Enterprise.Tests
         }
 
         [Fact]
-        public void VerifySwitchLogsMaskedPasswordAndTheErrorAndExitsZero()
+        public void VerifySwitchLogsMaskedPasswordAndTheErrorAndExitsOne()
         {
             int exitCode;
             string output = Run("-v \"" + Unreachable + "\"", out exitCode);
 
-            Assert.Equal(0, exitCode);
+            Assert.Equal(1, exitCode);
             Assert.Contains("Verifing for: 'Data Source=127.0.0.1,1;Initial Catalog=Stock;User ID=sa;Password=*****;", output);
             Assert.Contains("Exception Verify Schema: System.Data.SqlClient.SqlException", output);
             Assert.DoesNotContain("Secret42", output);
+
+            output = Run("-p \"" + Unreachable + "\"", out exitCode);
+            Assert.Equal(1, exitCode);
+            Assert.Contains("Exception Prepare Schema: System.Data.SqlClient.SqlException", output);
         }
 
         [Fact]
@@ -59,9 +63,17 @@ namespace Enterprise.Tests
         {
             string repository = "Data Source=" + Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".db");
             using (var db = new Db())
+            using (var repo = VerifySchema.Common.GetSQLiteCon(repository))
             {
+                repo.Open();
+                using (var command = new System.Data.SQLite.SQLiteCommand("INSERT INTO MasterData (TableName, ColumnName) VALUES ('Item', 'Id')", repo))
+                    command.ExecuteNonQuery();
+
                 Assert.False(db.Verify(Unreachable, repository));
                 Assert.ThrowsAny<Exception>(() => db.Prepare(Unreachable, repository));
+
+                using (var command = new System.Data.SQLite.SQLiteCommand("SELECT COUNT(*) FROM MasterData", repo))
+                    Assert.Equal(1L, command.ExecuteScalar());
             }
         }
     }
