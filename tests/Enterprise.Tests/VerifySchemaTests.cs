@@ -9,6 +9,8 @@ namespace Enterprise.Tests
 {
     public class VerifySchemaTests
     {
+        private const string MasterColumn = "INSERT INTO MasterData (TableName, ColumnName, ColumnOrdinal, ColumnSize, DataType, AllowDBNull, IsIdentity, IsLong, SQLDataType, SQLiteDatatype, Verified) VALUES ('Item', @p0, @p1, @p2, @p3, @p4, 0, 0, @p5, @p5, 0)";
+
         private static void Execute(SQLiteConnection con, string sql, params object[] values)
         {
             using (var command = new SQLiteCommand(sql, con))
@@ -36,10 +38,9 @@ namespace Enterprise.Tests
                 Execute(target, "CREATE TABLE Item (Id integer NOT NULL, Name nvarchar(50) COLLATE NOCASE NULL)");
                 Execute(target, "INSERT INTO Item (Id, Name) VALUES (@p0, @p1)", 7, "Tablet");
                 repo.Open();
-                const string column = "INSERT INTO MasterData (TableName, ColumnName, ColumnOrdinal, ColumnSize, DataType, AllowDBNull, IsIdentity, IsLong, SQLDataType, SQLiteDatatype, Verified) VALUES ('Item', @p0, @p1, @p2, @p3, @p4, 0, 0, @p5, @p5, 0)";
-                Execute(repo, column, "Id", 0, 8, "System.Int64", false, "bigint");
-                Execute(repo, column, "Name", 1, 50, "System.String", true, "nvarchar");
-                Execute(repo, column, "Price", 2, 8, "System.Double", true, "float");
+                Execute(repo, MasterColumn, "Id", 0, 8, "System.Int64", false, "bigint");
+                Execute(repo, MasterColumn, "Name", 1, 50, "System.String", true, "nvarchar");
+                Execute(repo, MasterColumn, "Price", 2, 8, "System.Double", true, "float");
                 Execute(repo, "INSERT INTO MasterIndex (TableName, IndexName, ColumnName, ColumnOrdinal, IsPrimaryKey, IsUnique, Verified) VALUES ('Item', 'IX_Name', 'Name', 1, 0, 0, 0)");
                 Execute(repo, "INSERT INTO MasterIndex (TableName, IndexName, ColumnName, ColumnOrdinal, IsPrimaryKey, IsUnique, Verified) VALUES ('Item', 'UX_Id', 'Id', 1, 0, 1, 0)");
                 Execute(repo, "INSERT INTO MasterView (ViewName, ViewCommandText, Verified) VALUES ('ItemNames', 'SELECT Name FROM Item', 0)");
@@ -93,9 +94,8 @@ namespace Enterprise.Tests
                 Execute(target, "INSERT INTO Item (Id, Name) VALUES (1, 'Tablet'), (2, 'Tablet')");
                 Execute(target, "CREATE INDEX Item_UX_Name ON Item (Id)");
                 repo.Open();
-                const string column = "INSERT INTO MasterData (TableName, ColumnName, ColumnOrdinal, ColumnSize, DataType, AllowDBNull, IsIdentity, IsLong, SQLDataType, SQLiteDatatype, Verified) VALUES ('Item', @p0, @p1, @p2, @p3, @p4, 0, 0, @p5, @p5, 0)";
-                Execute(repo, column, "Id", 0, 8, "System.Int64", false, "bigint");
-                Execute(repo, column, "Name", 1, 50, "System.String", true, "nvarchar");
+                Execute(repo, MasterColumn, "Id", 0, 8, "System.Int64", false, "bigint");
+                Execute(repo, MasterColumn, "Name", 1, 50, "System.String", true, "nvarchar");
                 Execute(repo, "INSERT INTO MasterIndex (TableName, IndexName, ColumnName, ColumnOrdinal, IsPrimaryKey, IsUnique, Verified) VALUES ('Item', 'UX_Name', 'Name', 1, 0, 1, 0)");
 
                 Common.Verify(target, repo, true);
@@ -103,7 +103,7 @@ namespace Enterprise.Tests
                 Assert.Equal(DBNull.Value, Scalar(repo, "SELECT Verified FROM MasterIndex"));
                 Assert.Equal(0L, Scalar(target, "SELECT COUNT(*) FROM sqlite_master WHERE type = 'index'"));
 
-                Execute(repo, column, "Stock", 2, 8, "System.Int64", false, "bigint");
+                Execute(repo, MasterColumn, "Stock", 2, 8, "System.Int64", false, "bigint");
                 Assert.ThrowsAny<Exception>(() => Common.Verify(target, repo, true));
 
                 Assert.Equal(2L, Scalar(target, "SELECT COUNT(*) FROM Item"));
