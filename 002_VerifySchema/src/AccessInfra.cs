@@ -584,10 +584,7 @@ namespace VerifySchema
                             DataTable tempdt = GetDatabaseIndexes();
                             if (tempdt.Columns.Contains("IndexName"))
                             {
-                                DataView tempdv = tempdt.DefaultView;
-                                tempdv.RowFilter = null;
-                                tempdv.RowFilter = "TableName='" + tablename.Replace("'", "''") + "' AND IndexName='" + indexname.Replace("'", "''") + "'";
-                                tempdv.Sort = "ColumnOrdinal";
+                                DataView tempdv = Common.FilterIndex(tempdt, tablename, indexname);
                                 RemoveIndexes(tempdv);
                             }
                             count++;

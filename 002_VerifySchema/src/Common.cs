@@ -360,8 +360,8 @@ namespace VerifySchema
 
         /// <summary>
         /// Each master view is marked verified before PrepareView runs, and unmarked again if it
-        /// fails. The exists flag tells
-        /// PrepareView whether the target already has a view of that name.
+        /// fails. The exists flag tells PrepareView whether the target already has a view of that
+        /// name.
         /// </summary>
         public static bool VerifyViews(IInfra infra, DataTable masterViews, DataTable databaseViews)
         {

@@ -1152,12 +1152,7 @@ where fo.object_id in
                                     DataTable tbl = GetDatabaseIndexes();
                                     if(tbl.Columns.Contains("IndexName"))
                                     {
-                                        DataView dvDatabaseIndex = tbl.DefaultView;
-                                        dvDatabaseIndex.RowFilter = null;
-                                        // Quotes are doubled so that an index name containing '
-                                        // still forms a valid RowFilter literal.
-                                        dvDatabaseIndex.RowFilter = "TableName='" + tableName.Replace("'", "''") + "' AND IndexName='" + index.Replace("'", "''") + "'";
-                                        dvDatabaseIndex.Sort = "ColumnOrdinal";
+                                        DataView dvDatabaseIndex = Common.FilterIndex(tbl, tableName, index);
                                         log.Error("catch (SqlException sqlEx)");
                                         log.Error("catch (SqlException sqlEx)");
                                         log.Error("catch (SqlException sqlEx)");            
