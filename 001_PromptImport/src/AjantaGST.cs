@@ -202,15 +202,9 @@ namespace Prompt.Import
                 var ws = pck.Workbook.Worksheets.First();
                 DataTable tbl = new DataTable();
                 if (ws.Dimension == null) return tbl;
-                for (int i = 1; i <= ws.Dimension.End.Row; ++i)
-                {
-                    // The column count is the widest row plus one, so the table always has one
-                    // spare trailing column.
-                    if (mxColumnCount < ws.Dimension.End.Column + 1)
-                    {
-                        mxColumnCount = ws.Dimension.End.Column + 1;
-                    }
-                }
+                // The column count is the last used sheet column plus one, so the table always has
+                // one spare trailing column.
+                mxColumnCount = ws.Dimension.End.Column + 1;
                 for (int i = 1; i <= mxColumnCount; ++i)
                 {
                     var ss = ws.Cells[1, i];

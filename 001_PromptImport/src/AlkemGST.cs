@@ -225,11 +225,7 @@ namespace Prompt.Import
                 DataTable dataTable = new DataTable();
                 if(currentSheet.Dimension == null) return dataTable;
 
-                for(int i = 1; i <= currentSheet.Dimension.End.Row; i++) {
-                    if(columns < currentSheet.Dimension.End.Column + 1) {
-                        columns = currentSheet.Dimension.End.Column + 1;
-                    }
-                }
+                columns = currentSheet.Dimension.End.Column + 1;
 
                 for(int j = 1; j <= columns; j++) {
                     ExcelRange firstRowCell = currentSheet.Cells[1, j];

@@ -281,13 +281,9 @@ namespace Prompt.Import
                 DataTable dataTable = new DataTable();
                 if(currentSheet.Dimension == null) return dataTable;
 
-                for(int i = 1; i <= currentSheet.Dimension.End.Row; i++) {
-                    // The column count is the last used sheet column plus one, so the table has one
-                    // spare column.
-                    if(columns < currentSheet.Dimension.End.Column + 1) {
-                        columns = currentSheet.Dimension.End.Column + 1;
-                    }
-                }
+                // The column count is the last used sheet column plus one, so the table has one
+                // spare column.
+                columns = currentSheet.Dimension.End.Column + 1;
 
                 for(int j = 1; j <= columns; j++) {
                     ExcelRange firstRowCell = currentSheet.Cells[1, j];

@@ -281,17 +281,9 @@ namespace Prompt.Import
                 DataTable tbl = new DataTable();
                 if (ws.Dimension == null) return tbl;
 
-                // The column count is the widest row plus one, so the table always has at least
-                // one spare column.
-                for (int rowNum = 1; rowNum <= ws.Dimension.End.Row; rowNum++)
-                {
-                    var wsRow = ws.Cells[rowNum, 1, rowNum, ws.Dimension.End.Column];
-
-                    if (columnCount < wsRow.End.Column + 1)
-                    {
-                        columnCount = wsRow.End.Column + 1;
-                    }
-                }
+                // The column count is the last used sheet column plus one, so the table always has
+                // at least one spare column.
+                columnCount = ws.Dimension.End.Column + 1;
 
                 for (int i = 1; i <= columnCount; i++)
                 {

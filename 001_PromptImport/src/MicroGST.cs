@@ -291,16 +291,9 @@ namespace Prompt.Import
                 if (ws.Dimension == null) return tbl;
 
                 // Takes the last used sheet column. One extra column is added, so the table has at
-                // least as many columns as any cell position it later writes.
-                for (int rowCount = 1; rowCount <= ws.Dimension.End.Row; ++rowCount)
-                {
-                    int Cnt = ws.Dimension.End.Column;
-                    if (MaxLength < Cnt + 1)
-                    {
-                        // For example, a sheet whose last used column is X (24) gives MaxLength 25.
-                        MaxLength = (ws.Dimension.End.Column) + 1;
-                    }
-                }
+                // least as many columns as any cell position it later writes. For example, a sheet
+                // whose last used column is X (24) gives MaxLength 25.
+                MaxLength = ws.Dimension.End.Column + 1;
 
 
                 for (int ColCount1 = 1; ColCount1 <= MaxLength; ++ColCount1)

@@ -203,13 +203,7 @@ namespace Prompt.Import
                 var ws = pck.Workbook.Worksheets.First();
                 DataTable tbl = new DataTable();
                 if (ws.Dimension == null) return tbl;
-                for (int i = 1; i <= ws.Dimension.End.Row; ++i)
-                {
-                    if (mxColumnCount < ws.Dimension.End.Column + 1)
-                    {
-                        mxColumnCount = ws.Dimension.End.Column + 1;
-                    }
-                }
+                mxColumnCount = ws.Dimension.End.Column + 1;
                 for (int i = 1; i <= mxColumnCount; ++i)
                 {
                     var ss = ws.Cells[1, i];

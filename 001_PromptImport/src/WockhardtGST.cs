@@ -305,15 +305,9 @@ namespace Prompt.Import
                 var ws = pck.Workbook.Worksheets.First();
                 var tbl = new DataTable();
                 if (ws.Dimension == null) return tbl;
-                for (var i = 1; i <= ws.Dimension.End.Row; i++)
-                {
-                    // The column count is the last used sheet column plus one, so the table gets one
-                    // extra column beyond the widest row.
-                    if (columnCount < ws.Dimension.End.Column + 1)
-                    {
-                        columnCount = ws.Dimension.End.Column + 1;
-                    }
-                }
+                // The column count is the last used sheet column plus one, so the table gets one
+                // extra column beyond the widest row.
+                columnCount = ws.Dimension.End.Column + 1;
 
                 for (var j = 1; j <= columnCount; j++)
                 {
