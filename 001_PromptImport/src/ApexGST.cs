@@ -139,6 +139,10 @@ namespace Prompt.Import
                 if(bError)
                     throw new Exception("\r\nApexGST: Format not matching with system, Please contact Provider!");
 
+                // Like nPTSRate for nPTS, nPTSValue keeps the PTS Val column while nPTSVal may be
+                // switched to PTD Val for a row.
+                int nPTSValue = nPTSVal;
+
                 // Starts at 1 to skip the header row held in row 0.
                 for(int i = 1; i < dt.Rows.Count; i++) {
                     // If total invoice value minus all three GST amounts equals PTD Val exactly,
@@ -147,7 +151,7 @@ namespace Prompt.Import
                     // rounding difference keeps PTS. Each row is decided on its own.
                     if(nFree >= 0) {
                         nPTS = nPTSRate;
-                        nPTSVal = ColumnIndex(dt, "PTS Val");
+                        nPTSVal = nPTSValue;
                         double totInvVal = Utils.ToDouble(dt.Rows[i][nTotInvVal]);
                         taxTotal = Utils.ToDouble(dt.Rows[i][nIGSTVal]) + Utils.ToDouble(dt.Rows[i][nCGSTVal]) + Utils.ToDouble(dt.Rows[i][nSGSTVal]);
                         if(totInvVal - taxTotal == Utils.ToDouble(dt.Rows[i][nTax])) {
