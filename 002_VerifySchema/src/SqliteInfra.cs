@@ -34,21 +34,21 @@ namespace VerifySchema
         /// </summary>
         bool CreateMasterData()
         {
-            SQLiteConnection c1 = con as SQLiteConnection;
+            SQLiteConnection sqliteConnection = con as SQLiteConnection;
             // isConOpen is a shared field, so each method records the state at its own start. A
             // nested call such as BlankColumnSchemaTable calling CreateMasterData overwrites it,
             // which is why each method reads it again.
             isConOpen = con.State == ConnectionState.Open;
-            if (c1 != null)
+            if (sqliteConnection != null)
             {
                 if (!isConOpen)
                 {
-                    c1.Open();
+                    sqliteConnection.Open();
                 }
                 try
                 {
                     string sqlCommand = @"CREATE TABLE IF NOT EXISTS MasterData (Id integer primary key AUTOINCREMENT,[TableName] [nvarchar](255) NULL,[ColumnName] [nvarchar](255) NULL,[ColumnOrdinal] [int] NULL,	[ColumnSize] [int] NULL, [NumericPrecision] [int] NULL,	[NumericScale] [int] NULL,	[IsUnique] [bit] NULL,	[IsKey] [bit] NULL,	[DataType] [nvarchar](255) NULL, [AllowDBNull] [bit] NULL,  [ProviderType] [int] NULL,	[IsAliased] [bit] NULL,	[IsExpression] [bit] NULL,	[IsIdentity] [bit] NULL,	[IsAutoIncrement] [bit] NULL,	[IsRowVersion] [bit] NULL,  [IsHidden] [bit] NULL,	[IsLong] [bit] NULL,	[IsReadOnly] [bit] NULL,	[ProviderSpecificDataType] [nvarchar](255) NULL,	[SQLDataType] [nvarchar](255) NULL,     [SqlCeDataType] [nvarchar](255) NULL,	[AccessDataType] [nvarchar](255) NULL,	[SQLiteDatatype] [nvarchar](255) NULL,	[UnicodeCompression] [bit] NULL,	[Verified] [bit] NULL) ";
-                    SQLiteCommand command = new SQLiteCommand(sqlCommand, c1);
+                    SQLiteCommand command = new SQLiteCommand(sqlCommand, sqliteConnection);
                     command.ExecuteNonQuery();
                 }
                 catch (Exception) { }
@@ -56,7 +56,7 @@ namespace VerifySchema
                 // connection stays open.
                 if (!isConOpen)
                 {
-                    c1.Close();
+                    sqliteConnection.Close();
                 }
             }
             return true;
@@ -67,24 +67,24 @@ namespace VerifySchema
         /// </summary>
         bool CreateMasterIndex()
         {
-            SQLiteConnection c1 = con as SQLiteConnection;
+            SQLiteConnection sqliteConnection = con as SQLiteConnection;
             isConOpen = con.State == ConnectionState.Open;
-            if (c1 != null)
+            if (sqliteConnection != null)
             {
                 if (!isConOpen)
                 {
-                    c1.Open();
+                    sqliteConnection.Open();
                 }
                 try
                 {
                     string sqlCommand = @"CREATE TABLE IF NOT EXISTS MasterIndex (Id integer primary key AUTOINCREMENT,[TableName] [nvarchar](255) NULL,	[IndexName] [nvarchar](255) NULL,	[ColumnName] [nvarchar](255) NULL,	[SortOrder] [int] NULL,  [ColumnOrdinal] [int] NULL,	[IsPrimaryKey] [bit] NULL,	[IsUnique] [bit] NULL,	[Verified] [bit] NULL) ";
-                    SQLiteCommand command = new SQLiteCommand(sqlCommand, c1);
+                    SQLiteCommand command = new SQLiteCommand(sqlCommand, sqliteConnection);
                     command.ExecuteNonQuery();
                 }
                 catch (Exception) { }
                 if (!isConOpen)
                 {
-                    c1.Close();
+                    sqliteConnection.Close();
                 }
             }
             return true;
@@ -95,24 +95,24 @@ namespace VerifySchema
         /// </summary>
         bool CreateMasterView()
         {
-            SQLiteConnection c1 = con as SQLiteConnection;
+            SQLiteConnection sqliteConnection = con as SQLiteConnection;
             isConOpen = con.State == ConnectionState.Open;
-            if (c1 != null)
+            if (sqliteConnection != null)
             {
                 if (!isConOpen)
                 {
-                    c1.Open();
+                    sqliteConnection.Open();
                 }
                 try
                 {
                     string sqlCommand = @"CREATE TABLE IF NOT EXISTS MasterView (Id integer primary key AUTOINCREMENT,[ViewName] [nvarchar](255) NULL, [ViewCommandText] [nvarchar](255) NULL, [Verified] [bit] NULL) ";
-                    SQLiteCommand command = new SQLiteCommand(sqlCommand, c1);
+                    SQLiteCommand command = new SQLiteCommand(sqlCommand, sqliteConnection);
                     command.ExecuteNonQuery();
                 }
                 catch (Exception) { }
                 if (!isConOpen)
                 {
-                    c1.Close();
+                    sqliteConnection.Close();
                 }
             }
             return true;
@@ -123,24 +123,24 @@ namespace VerifySchema
         /// </summary>
         bool CreateFullTextIndexes()
         {
-            SQLiteConnection c1 = con as SQLiteConnection;
+            SQLiteConnection sqliteConnection = con as SQLiteConnection;
             isConOpen = con.State == ConnectionState.Open;
-            if (c1 != null)
+            if (sqliteConnection != null)
             {
                 if (!isConOpen)
                 {
-                    c1.Open();
+                    sqliteConnection.Open();
                 }
                 try
                 {
                     string sqlCommand = @"CREATE TABLE IF NOT EXISTS FullTextIndexes (Id integer primary key AUTOINCREMENT,[TableName] [nvarchar](255) NULL, [ColumnName] [nvarchar](255) NULL, [Verified] [bit] NULL) ";
-                    SQLiteCommand command = new SQLiteCommand(sqlCommand, c1);
+                    SQLiteCommand command = new SQLiteCommand(sqlCommand, sqliteConnection);
                     command.ExecuteNonQuery();
                 }
                 catch (Exception) { }
                 if (!isConOpen)
                 {
-                    c1.Close();
+                    sqliteConnection.Close();
                 }
             }
             return true;
@@ -156,10 +156,10 @@ namespace VerifySchema
             string dataType = dvMaster[row]["SQLiteDataType"].ToString().Trim();
             bool isLong = dvMaster[row]["IsLong"] != DBNull.Value ? Convert.ToBoolean(dvMaster[row]["IsLong"]) : false;
             bool isIdentity = dvMaster[row]["IsIdentity"] != DBNull.Value ? Convert.ToBoolean(dvMaster[row]["IsIdentity"]) : false;
-            string dt = dvMaster[row]["DataType"].ToString().Trim();
-            string tdataType = dvDatabase[databaseRow]["DataType"].ToString().Trim();
+            string masterDataType = dvMaster[row]["DataType"].ToString().Trim();
+            string databaseDataType = dvDatabase[databaseRow]["DataType"].ToString().Trim();
             int colsize = Convert.ToInt32(dvMaster[row]["ColumnSize"]);
-            int tclosize = dvDatabase[databaseRow]["ColumnSize"] != DBNull.Value ? Convert.ToInt32(dvDatabase[databaseRow]["ColumnSize"]) : 0;
+            int databaseColumnSize = dvDatabase[databaseRow]["ColumnSize"] != DBNull.Value ? Convert.ToInt32(dvDatabase[databaseRow]["ColumnSize"]) : 0;
             // An identity int is stored as "integer", matching the type that PrepareNMoveTable
             // writes, so it must compare as "integer".
             if (dataType == "int")
@@ -177,30 +177,30 @@ namespace VerifySchema
             }
             // Every master string column is compared as nvarchar, whatever its SQLiteDataType. For
             // example, a master "varchar" with DataType System.String matches a live "NVARCHAR".
-            if (dt == "System.String")
+            if (masterDataType == "System.String")
             {
                 dataType = "nvarchar";
             }
             // For a short string, the size must also match: nvarchar(50) against a live size of 40
             // fails.
-            if (dt == "System.String" && !isLong && string.Equals(dataType, tdataType, StringComparison.InvariantCultureIgnoreCase) && colsize == tclosize)
+            if (masterDataType == "System.String" && !isLong && string.Equals(dataType, databaseDataType, StringComparison.InvariantCultureIgnoreCase) && colsize == databaseColumnSize)
             {
                 return true;
             }
             else
             {
-                if (dt == "System.String")
+                if (masterDataType == "System.String")
                 {
                     // A long string ignores size, because PrepareNMoveTable writes it with no
                     // length.
-                    if (isLong && string.Equals(dataType, tdataType, StringComparison.InvariantCultureIgnoreCase))
+                    if (isLong && string.Equals(dataType, databaseDataType, StringComparison.InvariantCultureIgnoreCase))
                     {
                         return true;
                     }
                 }
             }
             // Non-string columns are matched on the type name alone.
-            if (dt != "System.String" && string.Equals(dataType, tdataType, StringComparison.InvariantCultureIgnoreCase))
+            if (masterDataType != "System.String" && string.Equals(dataType, databaseDataType, StringComparison.InvariantCultureIgnoreCase))
             {
                 return true;
             }
@@ -232,9 +232,9 @@ namespace VerifySchema
                         // One is added to the live ordinal before it is compared with the master
                         // ordinal. A null live ordinal becomes 0, and so does a null master
                         // ordinal, so two nulls match.
-                        int tcolOrd = dvDatabase[dbRow]["ColumnOrdinal"] != DBNull.Value ? Convert.ToInt32(dvDatabase[dbRow]["ColumnOrdinal"]) + 1 : 0;
-                        bool tpk = dvDatabase[dbRow]["IsPrimaryKey"] != DBNull.Value ? Convert.ToBoolean(dvDatabase[dbRow]["IsPrimaryKey"]) : false;
-                        if (colOrd == tcolOrd)
+                        int databaseColumnOrdinal = dvDatabase[dbRow]["ColumnOrdinal"] != DBNull.Value ? Convert.ToInt32(dvDatabase[dbRow]["ColumnOrdinal"]) + 1 : 0;
+                        bool databasePrimaryKey = dvDatabase[dbRow]["IsPrimaryKey"] != DBNull.Value ? Convert.ToBoolean(dvDatabase[dbRow]["IsPrimaryKey"]) : false;
+                        if (colOrd == databaseColumnOrdinal)
                         {
                             dvMaster[row]["Verified"] = true;
                         }
@@ -254,12 +254,12 @@ namespace VerifySchema
         {
             CreateMasterData();
             DataTable dt = new DataTable("MasterTables");
-            SQLiteConnection c1 = con as SQLiteConnection;
+            SQLiteConnection sqliteConnection = con as SQLiteConnection;
             isConOpen = con.State == ConnectionState.Open;
-            if (c1 != null)
+            if (sqliteConnection != null)
             {
                 SQLiteDataAdapter da;
-                da = new SQLiteDataAdapter("SELECT * FROM MasterData", c1);
+                da = new SQLiteDataAdapter("SELECT * FROM MasterData", sqliteConnection);
                 da.Fill(dt);
             }
             return dt;
@@ -268,12 +268,12 @@ namespace VerifySchema
         {
             CreateMasterIndex();
             DataTable dt = new DataTable("MasterIndexes");
-            SQLiteConnection c1 = con as SQLiteConnection;
+            SQLiteConnection sqliteConnection = con as SQLiteConnection;
             isConOpen = con.State == ConnectionState.Open;
-            if (c1 != null)
+            if (sqliteConnection != null)
             {
                 SQLiteDataAdapter da;
-                da = new SQLiteDataAdapter("SELECT * FROM MasterIndex", c1);
+                da = new SQLiteDataAdapter("SELECT * FROM MasterIndex", sqliteConnection);
                 da.Fill(dt);
             }
             return dt;
@@ -282,12 +282,12 @@ namespace VerifySchema
         {
             CreateMasterView();
             DataTable dt = new DataTable("MasterViews");
-            SQLiteConnection c1 = con as SQLiteConnection;
+            SQLiteConnection sqliteConnection = con as SQLiteConnection;
             isConOpen = con.State == ConnectionState.Open;
-            if (c1 != null)
+            if (sqliteConnection != null)
             {
                 SQLiteDataAdapter da;
-                da = new SQLiteDataAdapter("SELECT * FROM MasterView", c1);
+                da = new SQLiteDataAdapter("SELECT * FROM MasterView", sqliteConnection);
                 da.Fill(dt);
             }
             return dt;
@@ -300,15 +300,15 @@ namespace VerifySchema
         public void UpdateMasterColumns(DataTable dt)
         {
             CreateMasterData();
-            SQLiteConnection c1 = con as SQLiteConnection;
+            SQLiteConnection sqliteConnection = con as SQLiteConnection;
             isConOpen = con.State == ConnectionState.Open;
-            if (c1 != null)
+            if (sqliteConnection != null)
             {
-                using (var tx = c1.BeginTransaction())
+                using (var tx = sqliteConnection.BeginTransaction())
                 {
                     try
                     {
-                        SQLiteDataAdapter da = new SQLiteDataAdapter("SELECT * FROM MasterData", c1);
+                        SQLiteDataAdapter da = new SQLiteDataAdapter("SELECT * FROM MasterData", sqliteConnection);
                         // The command builder derives the insert, update and delete statements
                         // from the SELECT, so dt's columns must match those of MasterData.
                         SQLiteCommandBuilder cb = new SQLiteCommandBuilder(da);
@@ -332,15 +332,15 @@ namespace VerifySchema
         public void UpdateMasterIndexes(DataTable dt)
         {
             CreateMasterIndex();
-            SQLiteConnection c1 = con as SQLiteConnection;
+            SQLiteConnection sqliteConnection = con as SQLiteConnection;
             isConOpen = con.State == ConnectionState.Open;
-            if (c1 != null)
+            if (sqliteConnection != null)
             {
-                using (var tx = c1.BeginTransaction())
+                using (var tx = sqliteConnection.BeginTransaction())
                 {
                     try
                     {
-                        SQLiteDataAdapter da = new SQLiteDataAdapter("SELECT * FROM MasterIndex", c1);
+                        SQLiteDataAdapter da = new SQLiteDataAdapter("SELECT * FROM MasterIndex", sqliteConnection);
                         SQLiteCommandBuilder cb = new SQLiteCommandBuilder(da);
                         da.InsertCommand = cb.GetInsertCommand();
                         da.UpdateCommand = cb.GetUpdateCommand();
@@ -362,15 +362,15 @@ namespace VerifySchema
         public void UpdateMasterViews(DataTable dt)
         {
             CreateMasterView();
-            SQLiteConnection c1 = con as SQLiteConnection;
+            SQLiteConnection sqliteConnection = con as SQLiteConnection;
             isConOpen = con.State == ConnectionState.Open;
-            if (c1 != null)
+            if (sqliteConnection != null)
             {
-                using (var tx = c1.BeginTransaction())
+                using (var tx = sqliteConnection.BeginTransaction())
                 {
                     try
                     {
-                        SQLiteDataAdapter da = new SQLiteDataAdapter("SELECT * FROM MasterView", c1);
+                        SQLiteDataAdapter da = new SQLiteDataAdapter("SELECT * FROM MasterView", sqliteConnection);
                         SQLiteCommandBuilder cb = new SQLiteCommandBuilder(da);
                         da.InsertCommand = cb.GetInsertCommand();
                         da.UpdateCommand = cb.GetUpdateCommand();
@@ -395,22 +395,22 @@ namespace VerifySchema
             // The table is created first so that the unconditional DROP below cannot fail on a
             // missing table.
             CreateMasterData();
-            SQLiteConnection c1 = con as SQLiteConnection;
+            SQLiteConnection sqliteConnection = con as SQLiteConnection;
             isConOpen = con.State == ConnectionState.Open;
-            if (c1 != null)
+            if (sqliteConnection != null)
             {
                 if (!isConOpen)
                 {
-                    c1.Open();
+                    sqliteConnection.Open();
                 }
-                SQLiteCommand command = new SQLiteCommand("DROP TABLE MasterData", c1);
+                SQLiteCommand command = new SQLiteCommand("DROP TABLE MasterData", sqliteConnection);
                 command.ExecuteNonQuery();
                 // Clearing the AUTOINCREMENT counter makes new Ids start again from 1.
-                command = new SQLiteCommand("DELETE FROM SQLITE_SEQUENCE WHERE NAME = 'MASTERDATA'", c1);
+                command = new SQLiteCommand("DELETE FROM SQLITE_SEQUENCE WHERE NAME = 'MASTERDATA'", sqliteConnection);
                 command.ExecuteNonQuery();
                 if (!isConOpen)
                 {
-                    c1.Close();
+                    sqliteConnection.Close();
                 }
             }
             return GetMasterColumns();
@@ -423,27 +423,27 @@ namespace VerifySchema
         {
             DataTable databaseTables = new DataTable();
             isConOpen = con.State == ConnectionState.Open;
-            SQLiteConnection c1 = con as SQLiteConnection;
-            if (c1 != null)
+            SQLiteConnection sqliteConnection = con as SQLiteConnection;
+            if (sqliteConnection != null)
             {
                 if (!isConOpen)
                 {
-                    c1.Open();
+                    sqliteConnection.Open();
                 }
-                SQLiteDataAdapter da = new SQLiteDataAdapter("SELECT name FROM sqlite_master WHERE type='table' AND name NOT LIKE 'sqlite_%'", c1);
+                SQLiteDataAdapter da = new SQLiteDataAdapter("SELECT name FROM sqlite_master WHERE type='table' AND name NOT LIKE 'sqlite_%'", sqliteConnection);
                 da.Fill(databaseTables);
                 if (!isConOpen)
                 {
-                    c1.Close();
+                    sqliteConnection.Close();
                 }
                 foreach (DataRow tableRow in databaseTables.Rows)
                 {
                     DataTable databaseColumns = new DataTable();
                     if (!isConOpen)
                     {
-                        c1.Open();
+                        sqliteConnection.Open();
                     }
-                    SQLiteCommand SQLiteCommand = new SQLiteCommand("SELECT * FROM " + tableRow["Name"], c1);
+                    SQLiteCommand SQLiteCommand = new SQLiteCommand("SELECT * FROM " + tableRow["Name"], sqliteConnection);
                     using (SQLiteDataReader reader = SQLiteCommand.ExecuteReader(CommandBehavior.KeyInfo))
                     {
                         databaseColumns = reader.GetSchemaTable();
@@ -483,7 +483,7 @@ namespace VerifySchema
                     }
                     if (!isConOpen)
                     {
-                        c1.Close();
+                        sqliteConnection.Close();
                     }
                 }
             }
@@ -497,24 +497,24 @@ namespace VerifySchema
         {
             CreateMasterIndex();
             isConOpen = con.State == ConnectionState.Open;
-            SQLiteConnection c1 = con as SQLiteConnection;
-            if (c1 != null)
+            SQLiteConnection sqliteConnection = con as SQLiteConnection;
+            if (sqliteConnection != null)
             {
                 if (!isConOpen)
                 {
-                    c1.Open();
+                    sqliteConnection.Open();
                 }
-                using (SQLiteCommand command = new SQLiteCommand("DROP TABLE MasterIndex", c1))
+                using (SQLiteCommand command = new SQLiteCommand("DROP TABLE MasterIndex", sqliteConnection))
                 {
                     command.ExecuteNonQuery();
                 }
-                using (SQLiteCommand command = new SQLiteCommand("DELETE FROM SQLITE_SEQUENCE WHERE NAME = 'MasterIndex'", c1))
+                using (SQLiteCommand command = new SQLiteCommand("DELETE FROM SQLITE_SEQUENCE WHERE NAME = 'MasterIndex'", sqliteConnection))
                 {
                     command.ExecuteNonQuery();
                 }
                 if (!isConOpen)
                 {
-                    c1.Close();
+                    sqliteConnection.Close();
                 }
             }
             return GetMasterIndexes();
@@ -526,24 +526,24 @@ namespace VerifySchema
         {
             CreateFullTextIndexes();
             isConOpen = con.State == ConnectionState.Open;
-            SQLiteConnection c1 = con as SQLiteConnection;
-            if (c1 != null)
+            SQLiteConnection sqliteConnection = con as SQLiteConnection;
+            if (sqliteConnection != null)
             {
                 if (!isConOpen)
                 {
-                    c1.Open();
+                    sqliteConnection.Open();
                 }
-                using (SQLiteCommand command = new SQLiteCommand("DROP TABLE FullTextIndexes", c1))
+                using (SQLiteCommand command = new SQLiteCommand("DROP TABLE FullTextIndexes", sqliteConnection))
                 {
                     command.ExecuteNonQuery();
                 }
-                using (SQLiteCommand command = new SQLiteCommand("DELETE FROM SQLITE_SEQUENCE WHERE NAME = 'FullTextIndexes'", c1))
+                using (SQLiteCommand command = new SQLiteCommand("DELETE FROM SQLITE_SEQUENCE WHERE NAME = 'FullTextIndexes'", sqliteConnection))
                 {
                     command.ExecuteNonQuery();
                 }
                 if (!isConOpen)
                 {
-                    c1.Close();
+                    sqliteConnection.Close();
                 }
             }
             return GetFullTextIndexes();
@@ -556,10 +556,10 @@ namespace VerifySchema
         {
             DataTable databaseIndexSchema = new DataTable();
             isConOpen = con.State == ConnectionState.Open;
-            SQLiteConnection c1 = con as SQLiteConnection;
-            if (c1 != null)
+            SQLiteConnection sqliteConnection = con as SQLiteConnection;
+            if (sqliteConnection != null)
             {
-                using (SQLiteCommand command = new SQLiteCommand("SELECT t.name as TableName,i.name as IndexName,ic.seqno+1 as ColumnOrdinal,\r\n  i.origin='pk' as IsPrimaryKey,i.[unique] as [IsUnique],ic.name as ColumnName,\r\n  ic.[desc] as SortOrder\r\n  from sqlite_master t join pragma_index_list(t.name) i\r\n  join pragma_index_xinfo(i.name) ic on ic.key=1\r\n  where t.type='table'", c1))
+                using (SQLiteCommand command = new SQLiteCommand("SELECT t.name as TableName,i.name as IndexName,ic.seqno+1 as ColumnOrdinal,\r\n  i.origin='pk' as IsPrimaryKey,i.[unique] as [IsUnique],ic.name as ColumnName,\r\n  ic.[desc] as SortOrder\r\n  from sqlite_master t join pragma_index_list(t.name) i\r\n  join pragma_index_xinfo(i.name) ic on ic.key=1\r\n  where t.type='table'", sqliteConnection))
                 {
                     var da = new SQLiteDataAdapter(command);
                     da.Fill(databaseIndexSchema);
@@ -588,24 +588,24 @@ namespace VerifySchema
         {
             CreateMasterView();
             isConOpen = con.State == ConnectionState.Open;
-            SQLiteConnection c1 = con as SQLiteConnection;
-            if (c1 != null)
+            SQLiteConnection sqliteConnection = con as SQLiteConnection;
+            if (sqliteConnection != null)
             {
                 if (!isConOpen)
                 {
-                    c1.Open();
+                    sqliteConnection.Open();
                 }
-                using (SQLiteCommand command = new SQLiteCommand("DROP TABLE MasterView", c1))
+                using (SQLiteCommand command = new SQLiteCommand("DROP TABLE MasterView", sqliteConnection))
                 {
                     command.ExecuteNonQuery();
                 }
-                using (SQLiteCommand command = new SQLiteCommand("DELETE FROM SQLITE_SEQUENCE WHERE NAME = 'MasterView'", c1))
+                using (SQLiteCommand command = new SQLiteCommand("DELETE FROM SQLITE_SEQUENCE WHERE NAME = 'MasterView'", sqliteConnection))
                 {
                     command.ExecuteNonQuery();
                 }
                 if (!isConOpen)
                 {
-                    c1.Close();
+                    sqliteConnection.Close();
                 }
             }
             return GetMasterViews();
@@ -617,23 +617,23 @@ namespace VerifySchema
         public DataTable FillViewSchemaTable(DataTable masterviews)
         {
             Regex regEx = new Regex(@"CREATE\s+VIEW\s+[A-Za-z0-9._\[\]]+\s+AS\s+", RegexOptions.Compiled | RegexOptions.IgnoreCase);
-            DataTable databasev = new DataTable();
+            DataTable databaseViews = new DataTable();
             isConOpen = con.State == ConnectionState.Open;
-            SQLiteConnection c1 = con as SQLiteConnection;
-            if (c1 != null)
+            SQLiteConnection sqliteConnection = con as SQLiteConnection;
+            if (sqliteConnection != null)
             {
                 if (!isConOpen)
                 {
-                    c1.Open();
+                    sqliteConnection.Open();
                 }
-                SQLiteDataAdapter da = new SQLiteDataAdapter("SELECT Name as ViewName,Tbl_Name as Table_Name,sql as ViewCommandText from sqlite_master WHERE type='view'", c1);
-                da.Fill(databasev);
+                SQLiteDataAdapter da = new SQLiteDataAdapter("SELECT Name as ViewName,Tbl_Name as Table_Name,sql as ViewCommandText from sqlite_master WHERE type='view'", sqliteConnection);
+                da.Fill(databaseViews);
                 if (!isConOpen)
                 {
-                    c1.Close();
+                    sqliteConnection.Close();
                 }
                 DataRow databaseRow;
-                foreach (DataRow dr in databasev.Rows)
+                foreach (DataRow dr in databaseViews.Rows)
                 {
                     databaseRow = masterviews.NewRow();
                     // In sqlite_master, tbl_name for a view holds the view's own name.
@@ -665,16 +665,16 @@ namespace VerifySchema
         /// </summary>
         public DataTable GetDatabaseColumns()
         {
-            SQLiteConnection c1 = con as SQLiteConnection;
+            SQLiteConnection sqliteConnection = con as SQLiteConnection;
             DataTable databaseColumns = new DataTable("DatabaseTables");
             isConOpen = con.State == ConnectionState.Open;
             if (!isConOpen)
             {
-                c1.Open();
+                sqliteConnection.Open();
             }
-            if (c1 != null)
+            if (sqliteConnection != null)
             {
-                databaseColumns = c1.GetSchema("Columns");
+                databaseColumns = sqliteConnection.GetSchema("Columns");
                 databaseColumns.Columns["TABLE_NAME"].ColumnName = "TableName";
                 databaseColumns.Columns["COLUMN_NAME"].ColumnName = "ColumnName";
                 databaseColumns.Columns["ORDINAL_POSITION"].ColumnName = "ColumnOrdinal";
@@ -683,7 +683,7 @@ namespace VerifySchema
             }
             if (!isConOpen)
             {
-                c1.Close();
+                sqliteConnection.Close();
             }
             return databaseColumns;
         }
@@ -694,15 +694,15 @@ namespace VerifySchema
         public DataTable GetDatabaseIndexes()
         {
             DataTable databaseIndexes = new DataTable("DatabaseIndexes");
-            SQLiteConnection c1 = con as SQLiteConnection;
+            SQLiteConnection sqliteConnection = con as SQLiteConnection;
             isConOpen = con.State == ConnectionState.Open;
-            if (c1 != null)
+            if (sqliteConnection != null)
             {
                 if (!isConOpen)
                 {
-                    c1.Open();
+                    sqliteConnection.Open();
                 }
-                databaseIndexes = c1.GetSchema("IndexColumns");
+                databaseIndexes = sqliteConnection.GetSchema("IndexColumns");
                 databaseIndexes.Columns.Add("IsPrimaryKey", typeof(bool));
                 databaseIndexes.Columns["TABLE_NAME"].ColumnName = "TableName";
                 databaseIndexes.Columns["INDEX_NAME"].ColumnName = "IndexName";
@@ -710,7 +710,7 @@ namespace VerifySchema
                 databaseIndexes.Columns["ORDINAL_POSITION"].ColumnName = "ColumnOrdinal";
                 if (!isConOpen)
                 {
-                    c1.Close();
+                    sqliteConnection.Close();
                 }
             }
             return databaseIndexes;
@@ -718,23 +718,23 @@ namespace VerifySchema
         public DataTable GetDatabaseViews()
         {
             DataTable databaseViews = new DataTable("DatabaseViews");
-            SQLiteConnection c1 = con as SQLiteConnection;
+            SQLiteConnection sqliteConnection = con as SQLiteConnection;
             isConOpen = con.State == ConnectionState.Open;
-            if (c1 != null)
+            if (sqliteConnection != null)
             {
                 if (!isConOpen)
                 {
-                    c1.Open();
+                    sqliteConnection.Open();
                 }
                 try
                 {
-                    SQLiteDataAdapter da = new SQLiteDataAdapter("SELECT Name as ViewName,Tbl_Name as Table_Name,sql as ViewCommandText from sqlite_master WHERE type='view'", c1);
+                    SQLiteDataAdapter da = new SQLiteDataAdapter("SELECT Name as ViewName,Tbl_Name as Table_Name,sql as ViewCommandText from sqlite_master WHERE type='view'", sqliteConnection);
                     da.Fill(databaseViews);
                 }
                 catch { }
                 if (!isConOpen)
                 {
-                    c1.Close();
+                    sqliteConnection.Close();
                 }
             }
             return databaseViews;
@@ -761,12 +761,12 @@ namespace VerifySchema
         public void RemoveIndexes(DataView dv)
         {
             isConOpen = con.State == ConnectionState.Open;
-            SQLiteConnection c1 = con as SQLiteConnection;
-            if (c1 != null)
+            SQLiteConnection sqliteConnection = con as SQLiteConnection;
+            if (sqliteConnection != null)
             {
                 if (!isConOpen)
                 {
-                    c1.Open();
+                    sqliteConnection.Open();
                 }
                 for (int row = 0; row < dv.Count; row++)
                 {
@@ -774,7 +774,7 @@ namespace VerifySchema
                     {
                         try
                         {
-                            using (SQLiteCommand command = new SQLiteCommand(string.Format("DROP INDEX [{0}]", dv[row]["IndexName"]), c1))
+                            using (SQLiteCommand command = new SQLiteCommand(string.Format("DROP INDEX [{0}]", dv[row]["IndexName"]), sqliteConnection))
                             {
                                 command.ExecuteNonQuery();
                             }
@@ -784,7 +784,7 @@ namespace VerifySchema
                 }
                 if (!isConOpen)
                 {
-                    c1.Close();
+                    sqliteConnection.Close();
                 }
             }
         }
@@ -795,15 +795,15 @@ namespace VerifySchema
         public void PrepareIndexes(DataView dv, DataView tables)
         {
             isConOpen = con.State == ConnectionState.Open;
-            SQLiteConnection c1 = con as SQLiteConnection;
-            if (c1 != null)
+            SQLiteConnection sqliteConnection = con as SQLiteConnection;
+            if (sqliteConnection != null)
             {
                 string tablename = dv[0]["TableName"] != DBNull.Value ? Convert.ToString(dv[0]["TableName"]) : string.Empty;
                 DataTable dtIndex = dv.ToTable();
                 string[] arr = (from r in dtIndex.AsEnumerable() select r.Field<string>("IndexName")).Distinct().ToArray();
                 if (!isConOpen)
                 {
-                    c1.Open();
+                    sqliteConnection.Open();
                 }
                 foreach (string indexname in arr)
                 {
@@ -839,7 +839,7 @@ namespace VerifySchema
                             // the key in CREATE TABLE.
                             if (!isPk)
                             {
-                                using (SQLiteCommand command = new SQLiteCommand(string.Format("CREATE {3}INDEX {1} ON {0} ({2})", tablename, newIndexname, colnames, isUnique ? "UNIQUE " : ""), c1))
+                                using (SQLiteCommand command = new SQLiteCommand(string.Format("CREATE {3}INDEX {1} ON {0} ({2})", tablename, newIndexname, colnames, isUnique ? "UNIQUE " : ""), sqliteConnection))
                                 {
                                     command.ExecuteNonQuery();
                                 }
@@ -864,7 +864,7 @@ namespace VerifySchema
                                         case "int": //Int32
                                         case "float": //Double
                                         case "real": //Single
-                                            using (SQLiteCommand command = new SQLiteCommand(string.Format("UPDATE {0} SET {1}=0 WHERE {1} IS NULL", tablename, dv[row]["ColumnName"]), c1))
+                                            using (SQLiteCommand command = new SQLiteCommand(string.Format("UPDATE {0} SET {1}=0 WHERE {1} IS NULL", tablename, dv[row]["ColumnName"]), sqliteConnection))
                                             {
                                                 command.ExecuteNonQuery();
                                             }
@@ -873,7 +873,7 @@ namespace VerifySchema
                                         case "nvarchar": //System.String
                                         case "text": //System.String
                                         case "ntext": //System.String
-                                            using (SQLiteCommand command = new SQLiteCommand(string.Format("UPDATE {0} SET {1}='' WHERE {1} IS NULL", tablename, dv[row]["ColumnName"]), c1))
+                                            using (SQLiteCommand command = new SQLiteCommand(string.Format("UPDATE {0} SET {1}='' WHERE {1} IS NULL", tablename, dv[row]["ColumnName"]), sqliteConnection))
                                             {
                                                 command.ExecuteNonQuery();
                                             }
@@ -897,7 +897,7 @@ namespace VerifySchema
                 }
                 if (!isConOpen)
                 {
-                    c1.Close();
+                    sqliteConnection.Close();
                 }
             }
         }
@@ -908,25 +908,25 @@ namespace VerifySchema
         public void PrepareView(bool IsExist, DataView dv, DataView tables, string viewname, string viewcommandText)
         {
             isConOpen = con.State == ConnectionState.Open;
-            SQLiteConnection c1 = con as SQLiteConnection;
+            SQLiteConnection sqliteConnection = con as SQLiteConnection;
             if (!isConOpen)
             {
-                c1.Open();
+                sqliteConnection.Open();
             }
             if (IsExist == true)
             {
-                using (SQLiteCommand command = new SQLiteCommand(string.Format("DROP VIEW {0}", viewname), c1))
+                using (SQLiteCommand command = new SQLiteCommand(string.Format("DROP VIEW {0}", viewname), sqliteConnection))
                 {
                     command.ExecuteNonQuery();
                 }
             }
-            using (SQLiteCommand command = new SQLiteCommand(string.Format("CREATE VIEW {0} AS {1} ", viewname, viewcommandText), c1))
+            using (SQLiteCommand command = new SQLiteCommand(string.Format("CREATE VIEW {0} AS {1} ", viewname, viewcommandText), sqliteConnection))
             {
                 command.ExecuteNonQuery();
             }
             if (!isConOpen)
             {
-                c1.Close();
+                sqliteConnection.Close();
             }
         }
         /// <summary>
@@ -973,10 +973,10 @@ namespace VerifySchema
                 }
                 bool isAutoIncrement = dvMaster[row]["IsAutoIncrement"] != DBNull.Value ? Convert.ToBoolean(dvMaster[row]["IsAutoIncrement"]) : false;
                 bool isIdentity = dvMaster[row]["IsIdentity"] != DBNull.Value ? Convert.ToBoolean(dvMaster[row]["IsIdentity"]) : false;
-                bool isNuallable = dvMaster[row]["AllowDBNull"] != DBNull.Value ? Convert.ToBoolean(dvMaster[row]["AllowDBNull"]) : false;
+                bool isNullable = dvMaster[row]["AllowDBNull"] != DBNull.Value ? Convert.ToBoolean(dvMaster[row]["AllowDBNull"]) : false;
                 string datatype = dvMaster[row]["SqlDataType"].ToString();
                 bool IsLong = dvMaster[row]["IsLong"] != DBNull.Value ? Convert.ToBoolean(dvMaster[row]["IsLong"]) : false;
-                string dt = dvMaster[row]["DataType"].ToString();
+                string masterDataType = dvMaster[row]["DataType"].ToString();
                 int size = Convert.ToInt32(dvMaster[row]["ColumnSize"]);
                 // bigint and identity columns are written as "integer", and VerifyColumn
                 // normalises them the same way.
@@ -988,7 +988,7 @@ namespace VerifySchema
                 {
                     datatype = "integer";
                 }
-                if (dt == "System.String")
+                if (masterDataType == "System.String")
                 {
                     datatype = "nvarchar";
                 }
@@ -998,29 +998,29 @@ namespace VerifySchema
                 }
                 // A short string becomes, for example, "[Name] nvarchar(50) COLLATE NOCASE NOT
                 // NULL". A long string gets no length.
-                if (dt == "System.String" && IsLong == false)
+                if (masterDataType == "System.String" && IsLong == false)
                 {
                     columNames += string.Format("[{0}] {1}", dvMaster[row]["ColumnName"], datatype);
                     columNames += string.Format("({0})", size);
-                    columNames += string.Format(" COLLATE NOCASE", new object[0]);
+                    columNames += " COLLATE NOCASE";
                 }
-                else if (dt == "System.String" && IsLong != false)
+                else if (masterDataType == "System.String" && IsLong != false)
                 {
                     columNames += string.Format("[{0}] {1}", dvMaster[row]["ColumnName"], datatype);
-                    columNames += string.Format(" COLLATE NOCASE", new object[0]);
+                    columNames += " COLLATE NOCASE";
                 }
                 else
                 {
                     columNames += string.Format("[{0}] {1}", dvMaster[row]["ColumnName"], datatype);
                 }
                 // A null AllowDBNull value counts as false, so the column becomes NOT NULL.
-                if (isNuallable)
+                if (isNullable)
                 {
-                    columNames += string.Format(" NULL", new object[0]);
+                    columNames += " NULL";
                 }
                 else
                 {
-                    columNames += string.Format(" NOT NULL", new object[0]);
+                    columNames += " NOT NULL";
                 }
             }
             isTableExist = false;
@@ -1046,26 +1046,26 @@ namespace VerifySchema
             dropTemp = string.Format("DROP TABLE {0}_{1:ddMMyyyy}", dvMaster[0]["TableName"], today);
             renameNew = string.Format("ALTER TABLE {0} RENAME TO {0}_{1:ddMMyyyy}", dvMaster[0]["TableName"], today);
             isConOpen = con.State == ConnectionState.Open;
-            SQLiteConnection c1 = con as SQLiteConnection;
-            if (c1 != null)
+            SQLiteConnection sqliteConnection = con as SQLiteConnection;
+            if (sqliteConnection != null)
             {
                 if (!isConOpen)
                 {
-                    c1.Open();
+                    sqliteConnection.Open();
                 }
                 // The steps run in one transaction, so a failed copy leaves the old table as it was.
-                using (SQLiteTransaction transaction = c1.BeginTransaction())
+                using (SQLiteTransaction transaction = sqliteConnection.BeginTransaction())
                 {
                     // The rename has to happen before CREATE TABLE, because the new table takes the
                     // original name.
                     if (isTableExist)
                     {
-                        using (SQLiteCommand command = new SQLiteCommand(renameNew, c1))
+                        using (SQLiteCommand command = new SQLiteCommand(renameNew, sqliteConnection))
                         {
                             command.ExecuteNonQuery();
                         }
                     }
-                    using (SQLiteCommand command = new SQLiteCommand(columNames, c1))
+                    using (SQLiteCommand command = new SQLiteCommand(columNames, sqliteConnection))
                     {
                         command.ExecuteNonQuery();
                     }
@@ -1073,11 +1073,11 @@ namespace VerifySchema
                     // new table stays empty.
                     if (isTableExist)
                     {
-                        using (SQLiteCommand command = new SQLiteCommand(selectStat, c1))
+                        using (SQLiteCommand command = new SQLiteCommand(selectStat, sqliteConnection))
                         {
                             command.ExecuteNonQuery();
                         }
-                        using (SQLiteCommand command = new SQLiteCommand(dropTemp, c1))
+                        using (SQLiteCommand command = new SQLiteCommand(dropTemp, sqliteConnection))
                         {
                             command.ExecuteNonQuery();
                         }
@@ -1086,7 +1086,7 @@ namespace VerifySchema
                 }
                 if (!isConOpen)
                 {
-                    c1.Close();
+                    sqliteConnection.Close();
                 }
             }
         }
@@ -1100,12 +1100,12 @@ namespace VerifySchema
         {
             CreateFullTextIndexes();
             DataTable dt = new DataTable("FullTextIndexes");
-            SQLiteConnection c1 = con as SQLiteConnection;
+            SQLiteConnection sqliteConnection = con as SQLiteConnection;
             isConOpen = con.State == ConnectionState.Open;
-            if (c1 != null)
+            if (sqliteConnection != null)
             {
                 SQLiteDataAdapter da;
-                da = new SQLiteDataAdapter("SELECT * FROM FullTextIndexes", c1);
+                da = new SQLiteDataAdapter("SELECT * FROM FullTextIndexes", sqliteConnection);
                 da.Fill(dt);
             }
             return dt;
@@ -1116,15 +1116,15 @@ namespace VerifySchema
         public void UpdateFullTextIndexes(DataTable dt)
         {
             CreateFullTextIndexes();
-            SQLiteConnection c1 = con as SQLiteConnection;
+            SQLiteConnection sqliteConnection = con as SQLiteConnection;
             isConOpen = con.State == ConnectionState.Open;
-            if (c1 != null)
+            if (sqliteConnection != null)
             {
-                using (var tx = c1.BeginTransaction())
+                using (var tx = sqliteConnection.BeginTransaction())
                 {
                     try
                     {
-                        SQLiteDataAdapter da = new SQLiteDataAdapter("SELECT * FROM FullTextIndexes", c1);
+                        SQLiteDataAdapter da = new SQLiteDataAdapter("SELECT * FROM FullTextIndexes", sqliteConnection);
                         SQLiteCommandBuilder cb = new SQLiteCommandBuilder(da);
                         da.InsertCommand = cb.GetInsertCommand();
                         da.UpdateCommand = cb.GetUpdateCommand();
