@@ -27,7 +27,7 @@ namespace VerifySchema
             Regex rxSys = new Regex(@"^.+[\.]sys[\.]", RegexOptions.Compiled | RegexOptions.IgnoreCase);
 
             string masterSqlDataType = dvMaster[row]["SqlDataType"].ToString();
-            bool masterIsLong = dvMaster[row]["IsLong"] != DBNull.Value ? Convert.ToBoolean(dvMaster[row]["IsLong"]) : (bool)false;
+            bool masterIsLong = dvMaster[row]["IsLong"] != DBNull.Value ? Convert.ToBoolean(dvMaster[row]["IsLong"]) : false;
             string masterDataType = dvMaster[row]["DataType"].ToString();
 
             string databaseSqlDataType = dvDatabase[databaseRow]["DataType"].ToString();
@@ -82,10 +82,10 @@ namespace VerifySchema
                 int databaseRow;
                 if ((databaseRow = databaseDataView.Find(masterDataView[row]["ColumnName"])) >= 0)
                 {
-                    int masterColumnOrdinal = masterDataView[row]["ColumnOrdinal"] != DBNull.Value ? Convert.ToInt32(masterDataView[row]["ColumnOrdinal"]) : (int)0;
-                    bool masterPrimaryKey = masterDataView[row]["IsPrimaryKey"] != DBNull.Value ? Convert.ToBoolean(masterDataView[row]["IsPrimaryKey"]) : (bool)false;
-                    int databaseColumnOrdinal = databaseDataView[databaseRow]["ColumnOrdinal"] != DBNull.Value ? Convert.ToInt32(databaseDataView[databaseRow]["ColumnOrdinal"]) : (int)0;
-                    bool databasePrimaryKey = databaseDataView[databaseRow]["IsPrimaryKey"] != DBNull.Value ? Convert.ToBoolean(databaseDataView[databaseRow]["IsPrimaryKey"]) : (bool)false;
+                    int masterColumnOrdinal = masterDataView[row]["ColumnOrdinal"] != DBNull.Value ? Convert.ToInt32(masterDataView[row]["ColumnOrdinal"]) : 0;
+                    bool masterPrimaryKey = masterDataView[row]["IsPrimaryKey"] != DBNull.Value ? Convert.ToBoolean(masterDataView[row]["IsPrimaryKey"]) : false;
+                    int databaseColumnOrdinal = databaseDataView[databaseRow]["ColumnOrdinal"] != DBNull.Value ? Convert.ToInt32(databaseDataView[databaseRow]["ColumnOrdinal"]) : 0;
+                    bool databasePrimaryKey = databaseDataView[databaseRow]["IsPrimaryKey"] != DBNull.Value ? Convert.ToBoolean(databaseDataView[databaseRow]["IsPrimaryKey"]) : false;
 
                     log.ErrorFormat("ColumnName: '{0}', masterColumnOrdinal: '{1}', masterPrimaryKey: '{2}', databaseColumnOrdinal: '{3}', databasePrimaryKey: '{4}'.", 
                     masterDataView[row]["ColumnName"],
@@ -882,10 +882,10 @@ WHERE
                 {
                     sqlConnection.Open();
                 }
-                bool flag;
+                bool hasFullTextIndex;
                 foreach (string s in ListTables)
                 {
-                    flag = false;
+                    hasFullTextIndex = false;
                     using (SqlCommand command = new SqlCommand(@"SELECT Count(cl.name)
 FROM 
     sys.tables t 
@@ -919,13 +919,13 @@ WHERE
     t.name = @tableName;", sqlConnection))
                     {
                         command.Parameters.AddWithValue("@tableName", (object)s ?? DBNull.Value);
-                        flag = (Utils.ToLong(command.ExecuteScalar()) > 0);
+                        hasFullTextIndex = (Utils.ToLong(command.ExecuteScalar()) > 0);
                     }
-                    if (flag)
+                    if (hasFullTextIndex)
                     {
-                        using (SqlCommand command1 = new SqlCommand(string.Format("DROP FULLTEXT INDEX ON [{0}]", s.Replace("]", "]]")), sqlConnection))
+                        using (SqlCommand dropCommand = new SqlCommand(string.Format("DROP FULLTEXT INDEX ON [{0}]", s.Replace("]", "]]")), sqlConnection))
                         {
-                            command1.ExecuteNonQuery();
+                            dropCommand.ExecuteNonQuery();
                         }
                     }
                 }
@@ -964,7 +964,7 @@ WHERE
                     if (!indexes.Contains(string.Format("{0}-{1}",tables[row]["TableName"],tables[row]["IndexName"])))
                     {
                         string table = tables[row]["TableName"].ToString();
-                        bool primaryKey = tables[row]["IsPrimaryKey"] != DBNull.Value ? Convert.ToBoolean(tables[row]["IsPrimaryKey"]) : (bool)false;
+                        bool primaryKey = tables[row]["IsPrimaryKey"] != DBNull.Value ? Convert.ToBoolean(tables[row]["IsPrimaryKey"]) : false;
 
 
                         string sqlForeignTables = @"select distinct po.name as TableName,fo.name as ForeignKey from (sys.objects fo
@@ -982,13 +982,13 @@ where fo.object_id in
                             adpForeignTables.Fill(tblForeignTables);
                         }
 
-                        foreach (DataRow row1 in tblForeignTables.Rows)
+                        foreach (DataRow foreignKeyRow in tblForeignTables.Rows)
                         {
-                            log.ErrorFormat("In Loop Table: '{0}', Key: '{1}'", row1["TableName"], row1["ForeignKey"]);
+                            log.ErrorFormat("In Loop Table: '{0}', Key: '{1}'", foreignKeyRow["TableName"], foreignKeyRow["ForeignKey"]);
 
-                            using (SqlCommand cmd1 = new SqlCommand(string.Format("ALTER TABLE [{0}] DROP [{1}]", row1["TableName"], row1["ForeignKey"]), sqlConnection))
+                            using (SqlCommand dropForeignKeyCommand = new SqlCommand(string.Format("ALTER TABLE [{0}] DROP [{1}]", foreignKeyRow["TableName"], foreignKeyRow["ForeignKey"]), sqlConnection))
                             {
-                                cmd1.ExecuteNonQuery();
+                                dropForeignKeyCommand.ExecuteNonQuery();
                             }
 
                         }
@@ -1093,8 +1093,8 @@ where fo.object_id in
                             {
 
 
-                                primaryKey = dv[row]["IsPrimaryKey"] != DBNull.Value ? Convert.ToBoolean(dv[row]["IsPrimaryKey"]) : (bool)false;
-                                unique = dv[row]["IsUnique"] != DBNull.Value ? Convert.ToBoolean(dv[row]["IsUnique"]) : (bool)false;
+                                primaryKey = dv[row]["IsPrimaryKey"] != DBNull.Value ? Convert.ToBoolean(dv[row]["IsPrimaryKey"]) : false;
+                                unique = dv[row]["IsUnique"] != DBNull.Value ? Convert.ToBoolean(dv[row]["IsUnique"]) : false;
 
                                 if (columnName.Length > 0)
                                 {
@@ -1301,10 +1301,10 @@ where fo.object_id in
 
                 }
 
-                bool identity = dvMaster[row]["IsIdentity"] != DBNull.Value ? Convert.ToBoolean(dvMaster[row]["IsIdentity"]) : (bool)false;
-                bool allowDBNull = dvMaster[row]["AllowDBNull"] != DBNull.Value ? Convert.ToBoolean(dvMaster[row]["AllowDBNull"]) : (bool)false;
+                bool identity = dvMaster[row]["IsIdentity"] != DBNull.Value ? Convert.ToBoolean(dvMaster[row]["IsIdentity"]) : false;
+                bool allowDBNull = dvMaster[row]["AllowDBNull"] != DBNull.Value ? Convert.ToBoolean(dvMaster[row]["AllowDBNull"]) : false;
                 string sqlDataType = dvMaster[row]["SqlDataType"].ToString();
-                bool masterIsLong = dvMaster[row]["IsLong"] != DBNull.Value ? Convert.ToBoolean(dvMaster[row]["IsLong"]) : (bool)false;
+                bool masterIsLong = dvMaster[row]["IsLong"] != DBNull.Value ? Convert.ToBoolean(dvMaster[row]["IsLong"]) : false;
                 string masterDataType = dvMaster[row]["DataType"].ToString();
                 int masterColumnSize = Convert.ToInt32(dvMaster[row]["ColumnSize"]);
 
