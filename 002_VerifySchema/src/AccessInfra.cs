@@ -698,7 +698,7 @@ namespace VerifySchema
             bool existInDatabase = false;
             bool hasautonumber = false;
             dvDatabase.Sort = "ColumnName";
-            bool isCOLite = string.Format("{0}", dvMaster[0]["TableName"]).Equals("Invoices", StringComparison.InvariantCultureIgnoreCase) ? true : false;
+            bool isInvoices = string.Format("{0}", dvMaster[0]["TableName"]).Equals("Invoices", StringComparison.InvariantCultureIgnoreCase);
             for (int row = 0; row < dvMaster.Count; row++)
             {
                 // Only columns present in both the master and the database are copied. Columns new
@@ -752,13 +752,13 @@ namespace VerifySchema
 
                 if (IsIdentity)
                 {
-                    createColumnsCommand += string.Format(" AUTOINCREMENT", new object[0]);
+                    createColumnsCommand += " AUTOINCREMENT";
                 }
                 if (AllowDBNull)
                 {
-                    createColumnsCommand += string.Format(" NULL", new object[0]);
+                    createColumnsCommand += " NULL";
                 }
-                else createColumnsCommand += string.Format(" NOT NULL", new object[0]);
+                else createColumnsCommand += " NOT NULL";
             }
             existInDatabase = false;
             // The view is re-sorted by TableName so that Find can test whether the table already
