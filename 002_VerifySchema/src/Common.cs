@@ -367,7 +367,7 @@ namespace VerifySchema
         {
             List<string> Views = Views2Verify(masterViews);
             bool exists = false;
-            bool redirect = false;
+            bool retry = false;
 
             foreach (string viewName in Views)
             {
@@ -405,7 +405,7 @@ namespace VerifySchema
                         // ignored and the loop moves on.
                         dvMasterViews[i]["Verified"] = false;
                         if (System.Runtime.InteropServices.Marshal.GetHRForException(ex) == -2146232060)
-                            redirect = true;
+                            retry = true;
                     }
 
                 }
@@ -413,7 +413,7 @@ namespace VerifySchema
             }
 
             // The views left are tried again, once the others exist, while each pass verifies more.
-            if (redirect && Views2Verify(masterViews).Count < Views.Count)
+            if (retry && Views2Verify(masterViews).Count < Views.Count)
                 VerifyViews(infra, masterViews, databaseViews);
 
             return true;
