@@ -203,15 +203,15 @@ namespace VerifySchema
                 if (!isConOpen) connection.Open();
                 dt = connection.GetSchema("tables");
                 // Only TABLE entries are kept, which excludes views and system tables.
-                var tables = from abc in dt.AsEnumerable()
-                             where abc.Field<string>("TABLE_TYPE") == "TABLE"
-                             select new { TABLE_NAME = abc["TABLE_NAME"], TABLE_TYPE = abc["TABLE_TYPE"] };
+                var tables = from schemaRow in dt.AsEnumerable()
+                             where schemaRow.Field<string>("TABLE_TYPE") == "TABLE"
+                             select new { TABLE_NAME = schemaRow["TABLE_NAME"], TABLE_TYPE = schemaRow["TABLE_TYPE"] };
                 if (!isConOpen) connection.Close();
-                foreach (var intable in tables)
+                foreach (var table in tables)
                 {
                     DataTable dts = new DataTable();
                     if (!isConOpen) connection.Open();
-                    string q = "SELECT * FROM [" + intable.TABLE_NAME + "] ";
+                    string q = "SELECT * FROM [" + table.TABLE_NAME + "] ";
                     OleDbCommand cmdnew = new OleDbCommand(q, connection);
                     // KeyInfo makes the schema table report the IsKey, IsUnique and base-column
                     // details that are used below.
@@ -222,7 +222,7 @@ namespace VerifySchema
                         foreach (DataRow row in dts.Rows)
                         {
                             DataRow r = masterColumns.NewRow();
-                            r["TableName"] = Utils.ToString(intable.TABLE_NAME);
+                            r["TableName"] = Utils.ToString(table.TABLE_NAME);
                             r["ColumnName"] = row["ColumnName"];
                             r["ColumnOrdinal"] = row["ColumnOrdinal"];
                             r["ColumnSize"] = row["ColumnSize"];
