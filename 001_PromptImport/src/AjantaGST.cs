@@ -52,7 +52,7 @@ namespace Prompt.Import
             int colSGST = -1;
             int colCGST = -1;
 
-            bool valid = false;
+            bool invalid = false;
 
             try
             {
@@ -65,7 +65,7 @@ namespace Prompt.Import
                 throw new Exception("\r\nAjantaGST: Failed to Read Invoice", ex);
             }
 
-            valid = false;
+            invalid = false;
 
             // The header checks run only when there is at least one row, so an empty sheet skips
             // validation rather than failing it.
@@ -73,28 +73,25 @@ namespace Prompt.Import
             {
                 // The flag turns true when any required header is missing, and then the whole file
                 // is rejected. "Control Key" is the only optional column.
-                colBillNumber = ColumnIndex(dtIn, "Billing Doc No."); if (colBillNumber < 0) valid = true;
-                colBillDate = ColumnIndex(dtIn, "Billing Date"); if (colBillDate < 0) valid = true;
-                colProductCode = ColumnIndex(dtIn, "Material Number"); if (colProductCode < 0) valid = true;
+                colBillNumber = ColumnIndex(dtIn, "Billing Doc No."); if (colBillNumber < 0) invalid = true;
+                colBillDate = ColumnIndex(dtIn, "Billing Date"); if (colBillDate < 0) invalid = true;
+                colProductCode = ColumnIndex(dtIn, "Material Number"); if (colProductCode < 0) invalid = true;
                 colHSN = ColumnIndex(dtIn, "Control Key");
-                colProductBatch = ColumnIndex(dtIn, "Batch"); if (colProductBatch < 0) valid = true;
-                colExpiryDate = ColumnIndex(dtIn, "Expiry Date"); if (colExpiryDate < 0) valid = true;
-                colQty = ColumnIndex(dtIn, "Billed.qty.Sales.Unit"); if (colQty < 0) valid = true;
+                colProductBatch = ColumnIndex(dtIn, "Batch"); if (colProductBatch < 0) invalid = true;
+                colExpiryDate = ColumnIndex(dtIn, "Expiry Date"); if (colExpiryDate < 0) invalid = true;
+                colQty = ColumnIndex(dtIn, "Billed.qty.Sales.Unit"); if (colQty < 0) invalid = true;
                 // Rate and PTS both read the "PTS Rate" column, so those two output fields always
                 // match.
-                colDP = ColumnIndex(dtIn, "PTS Rate"); if (colDP < 0) valid = true;
-                colMRP = ColumnIndex(dtIn, "MRP Rate"); if (colMRP < 0) valid = true;
-                colPTS = ColumnIndex(dtIn, "PTS Rate"); if (colPTS < 0) valid = true;
-                colPTR = ColumnIndex(dtIn, "PTR Rate"); if (colPTR < 0) valid = true;
-                colProductName = ColumnIndex(dtIn, "Short text for sales order item"); if (colProductName < 0) valid = true;
-                // The variable names are crossed against the headers: colSGST holds "CGST %" and
-                // colCGST holds "SGST %". The assignments below cross back, so SGST gets "SGST %"
-                // and CGST gets "CGST %".
-                colSGST = ColumnIndex(dtIn, "CGST %"); if (colSGST < 0) valid = true;
-                colCGST = ColumnIndex(dtIn, "SGST %"); if (colCGST < 0) valid = true;
-                colAmount = ColumnIndex(dtIn, "Net value"); if (colAmount < 0) valid = true;
+                colDP = ColumnIndex(dtIn, "PTS Rate"); if (colDP < 0) invalid = true;
+                colMRP = ColumnIndex(dtIn, "MRP Rate"); if (colMRP < 0) invalid = true;
+                colPTS = ColumnIndex(dtIn, "PTS Rate"); if (colPTS < 0) invalid = true;
+                colPTR = ColumnIndex(dtIn, "PTR Rate"); if (colPTR < 0) invalid = true;
+                colProductName = ColumnIndex(dtIn, "Short text for sales order item"); if (colProductName < 0) invalid = true;
+                colCGST = ColumnIndex(dtIn, "CGST %"); if (colCGST < 0) invalid = true;
+                colSGST = ColumnIndex(dtIn, "SGST %"); if (colSGST < 0) invalid = true;
+                colAmount = ColumnIndex(dtIn, "Net value"); if (colAmount < 0) invalid = true;
 
-                if (valid) { throw new Exception("\r\nAjantaGST: Format not matching with system, Please contact Provider!"); }
+                if (invalid) { throw new Exception("\r\nAjantaGST: Format not matching with system, Please contact Provider!"); }
 
                 // Starts at 1 to skip the header row at index 0. SerialNo i + 1 then equals the
                 // 1-based sheet row, e.g. the first item on sheet row 2 gets 2.
@@ -117,7 +114,7 @@ namespace Prompt.Import
                         dtRow["HSN"] = Utils.ToString(dtIn.Rows[i][colHSN]);
                     }
                     dtRow["ProductCode"] = Utils.ToString(dtIn.Rows[i][colProductCode]);
-                    dtRow["ProductName"] = Utils.ToString(dtIn.Rows[i][colProductName]).Trim().Replace("\r\n", String.Empty).Replace("\n", String.Empty); ;
+                    dtRow["ProductName"] = Utils.ToString(dtIn.Rows[i][colProductName]).Trim().Replace("\r\n", String.Empty).Replace("\n", String.Empty);
                     dtRow["ProductPack"] = String.Empty;
                     dtRow["CompanyName"] = String.Empty;
                     dtRow["MasterProductCode"] = 0;
@@ -140,12 +137,12 @@ namespace Prompt.Import
                     dtRow["TaxableAmount"] = Utils.ToDouble(dtIn.Rows[i][colAmount]);
                     dtRow["IGST"] = 0;
                     dtRow["IGSTAmount"] = 0;
-                    dtRow["SGST"] = Utils.ToDouble(dtIn.Rows[i][colCGST]);
+                    dtRow["SGST"] = Utils.ToDouble(dtIn.Rows[i][colSGST]);
                     // Tax amounts are computed from the net value and the rate, then rounded to 2
                     // places, e.g. 1000 × 6 / 100 = 60.00.
-                    dtRow["SGSTAmount"] = Math.Round((Utils.ToDouble(dtIn.Rows[i][colAmount]) * Utils.ToDouble(dtIn.Rows[i][colCGST]) / 100), 2);
-                    dtRow["CGST"] = Utils.ToDouble(dtIn.Rows[i][colSGST]);
-                    dtRow["CGSTAmount"] = Math.Round((Utils.ToDouble(dtIn.Rows[i][colAmount]) * Utils.ToDouble(dtIn.Rows[i][colSGST]) / 100), 2);
+                    dtRow["SGSTAmount"] = Math.Round((Utils.ToDouble(dtIn.Rows[i][colAmount]) * Utils.ToDouble(dtIn.Rows[i][colSGST]) / 100), 2);
+                    dtRow["CGST"] = Utils.ToDouble(dtIn.Rows[i][colCGST]);
+                    dtRow["CGSTAmount"] = Math.Round((Utils.ToDouble(dtIn.Rows[i][colAmount]) * Utils.ToDouble(dtIn.Rows[i][colCGST]) / 100), 2);
                     dtRow["Cess"] = 0;
                     dtRow["CessAmount"] = 0;
                     dtRow["CrNote"] = String.Empty;
@@ -173,7 +170,7 @@ namespace Prompt.Import
         {
             if (dt.Rows.Count > 0)
             {
-                DataRow dr = (DataRow)dt.Rows[0];
+                DataRow dr = dt.Rows[0];
                 for (int i = 0; i < dt.Columns.Count; i++)
                 {
                     if (Utils.ToString(dr[i]).Trim().Equals(columnName.Trim(), StringComparison.InvariantCultureIgnoreCase))
@@ -207,14 +204,14 @@ namespace Prompt.Import
                 mxColumnCount = ws.Dimension.End.Column + 1;
                 for (int i = 1; i <= mxColumnCount; ++i)
                 {
-                    var ss = ws.Cells[1, i];
-                    if (ss == null)
+                    var firstRowCell = ws.Cells[1, i];
+                    if (firstRowCell == null)
                     {
                         tbl.Columns.Add(String.Format("Column {0}", ++columnIndex));
                     }
                     else
                     {
-                        tbl.Columns.Add(hasHeader ? ss.Text : String.Format("Column {0}", ++columnIndex));
+                        tbl.Columns.Add(hasHeader ? firstRowCell.Text : String.Format("Column {0}", ++columnIndex));
                     }
                 }
                 var startRow = hasHeader ? 2 : 1;
