@@ -15,13 +15,13 @@ namespace Prompt
         /// </summary>
         public static string RootFileNameAndEnsureTargetFolderExists(string fileName)
         {
-            string uploadImagePath = fileName;
-            if (!Path.IsPathRooted(uploadImagePath))
+            string rootedFileName = fileName;
+            if (!Path.IsPathRooted(rootedFileName))
             {
-                uploadImagePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, uploadImagePath);
+                rootedFileName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, rootedFileName);
             }
 
-            string directoryName = Path.GetDirectoryName(uploadImagePath);
+            string directoryName = Path.GetDirectoryName(rootedFileName);
             // GetDirectoryName gives null for a drive root such as "C:\", so that case skips
             // folder creation.
             if (!String.IsNullOrEmpty(directoryName) && !Directory.Exists(directoryName))
@@ -29,7 +29,7 @@ namespace Prompt
                 Directory.CreateDirectory(directoryName);
             }
 
-            return uploadImagePath;
+            return rootedFileName;
         }
 
         /// <summary>
@@ -65,11 +65,11 @@ namespace Prompt
             using (var stream = new MemoryStream())
             {
                 dt.WriteXml(stream, XmlWriteMode.WriteSchema);
-                byte[] ss = new byte[stream.Length];
+                byte[] bytes = new byte[stream.Length];
                 stream.Seek(0, System.IO.SeekOrigin.Begin);
-                stream.Read(ss, 0, (int)stream.Length);
+                stream.Read(bytes, 0, (int)stream.Length);
 
-                return System.Text.Encoding.UTF8.GetString(ss);
+                return System.Text.Encoding.UTF8.GetString(bytes);
             }
         }
 
@@ -86,34 +86,34 @@ namespace Prompt
             using (TextWriter writer = new StreamWriter(File.Create(fileName)))
             {
                 // Write the header
-                string hdr = "";
+                string line = "";
 
                 foreach (System.Data.DataColumn col in dt.Columns)
                 {
-                    hdr = hdr + col.ColumnName + "|";
+                    line = line + col.ColumnName + "|";
                 }
 
                 // Drops the trailing separator, so columns A and B give "A|B" rather than "A|B|".
                 // The length check keeps a table with no columns from failing on Substring.
-                if (hdr.Length > 0 && hdr.Substring(hdr.Length - 1) == "|")
-                    hdr = hdr.Substring(0, hdr.Length - 1);
-                writer.WriteLine(hdr);
+                if (line.Length > 0 && line.Substring(line.Length - 1) == "|")
+                    line = line.Substring(0, line.Length - 1);
+                writer.WriteLine(line);
 
                 // Convert all required fields to CSV Format
                 foreach (System.Data.DataRow row in dt.Rows)
                 {
-                    hdr = "";
-                    foreach (var r in row.ItemArray)
+                    line = "";
+                    foreach (var value in row.ItemArray)
                     {
                         // The en-GB culture fixes the text format regardless of machine settings.
                         // 5 March 2021 becomes "05/03/2021 00:00:00", 12.5 becomes "12.5", and a
                         // DBNull cell becomes an empty field.
-                        hdr = hdr + Convert.ToString(r, new System.Globalization.CultureInfo("en-GB")) + "|";
+                        line = line + Convert.ToString(value, new System.Globalization.CultureInfo("en-GB")) + "|";
                     }
 
-                    if (hdr.Length > 0 && hdr.Substring(hdr.Length - 1) == "|")
-                        hdr = hdr.Substring(0, hdr.Length - 1);
-                    writer.WriteLine(hdr);
+                    if (line.Length > 0 && line.Substring(line.Length - 1) == "|")
+                        line = line.Substring(0, line.Length - 1);
+                    writer.WriteLine(line);
                 }
                 writer.Close();
             }
@@ -145,10 +145,10 @@ namespace Prompt
                 // If no such type exists, Type.GetType returns null and Activator throws, so the
                 // error lands in outFile. A type that exists but does not implement IImportFormat
                 // gives null here instead.
-                Import.IImportFormat Import = Activator.CreateInstance(Type.GetType(string.Format("Prompt.Import.{0}, {1}", ImportName, System.Reflection.Assembly.GetExecutingAssembly().FullName))) as Import.IImportFormat;
-                if (Import != null)
+                Import.IImportFormat reader = Activator.CreateInstance(Type.GetType(string.Format("Prompt.Import.{0}, {1}", ImportName, System.Reflection.Assembly.GetExecutingAssembly().FullName))) as Import.IImportFormat;
+                if (reader != null)
                 {
-                    dt = Import.Read(Common.RootFileNameAndEnsureTargetFolderExists(inFile), partyCode, partyName);
+                    dt = reader.Read(Common.RootFileNameAndEnsureTargetFolderExists(inFile), partyCode, partyName);
                     outFile = Common.RootFileNameAndEnsureTargetFolderExists(outFile);
 
                     Common.WriteCSV(outFile, dt);
