@@ -31,7 +31,7 @@ namespace Prompt.Import
         {
             if (dt.Rows.Count > 2)
             {
-                DataRow dr = (DataRow)dt.Rows[1];
+                DataRow dr = dt.Rows[1];
                 for (int i = 0; i < dt.Columns.Count; i++)
                 {
                     if (Utils.ToString(dr[i]).Trim().Equals(columnName.Trim(), StringComparison.InvariantCultureIgnoreCase))

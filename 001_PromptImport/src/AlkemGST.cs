@@ -134,7 +134,7 @@ namespace Prompt.Import
                         dr["HSN"] = Utils.ToString(dt.Rows[i][nHSN]);
 
                     dr["ProductCode"] = Utils.ToString(dt.Rows[i][nMatCode]);
-                    dr["ProductName"] = Utils.ToString(dt.Rows[i][nMatName]).Trim().Replace("\r\n", string.Empty).Replace("\n", string.Empty); ;
+                    dr["ProductName"] = Utils.ToString(dt.Rows[i][nMatName]).Trim().Replace("\r\n", string.Empty).Replace("\n", string.Empty);
                     dr["ProductPack"] = string.Empty;
                     dr["CompanyName"] = string.Empty;
                     dr["MasterProductCode"] = 0;

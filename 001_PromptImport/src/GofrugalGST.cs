@@ -92,7 +92,7 @@ namespace Prompt.Import
                     // not check.
                     drInvoice["SerialNo"] = Utils.ToInteger(dtImport.Rows[i]["sno"]);
                     drInvoice["BillNumber"] = Utils.ToString(dtImport.Rows[i]["Invoice_no"]);
-                    drInvoice["BillDate"] = Utils.ToDateTime(dtImport.Rows[i]["Invoice_date"]); ;
+                    drInvoice["BillDate"] = Utils.ToDateTime(dtImport.Rows[i]["Invoice_date"]);
                     drInvoice["ChallanNumber"] = string.Empty;
                     drInvoice["ChallanDate"] = DateTime.MinValue;
                     drInvoice["AwacsUPC"] = string.Empty;

@@ -112,7 +112,7 @@ namespace Prompt.Import
                         dtRow["HSN"] = Utils.ToString(dtIn.Rows[i][colHSN]);
                     }
                     dtRow["ProductCode"] = Utils.ToString(dtIn.Rows[i][colProductCode]);
-                    dtRow["ProductName"] = Utils.ToString(dtIn.Rows[i][colProductName]).Trim().Replace("\r\n", String.Empty).Replace("\n", String.Empty); ;
+                    dtRow["ProductName"] = Utils.ToString(dtIn.Rows[i][colProductName]).Trim().Replace("\r\n", String.Empty).Replace("\n", String.Empty);
                     dtRow["ProductPack"] = String.Empty;
                     dtRow["CompanyName"] = String.Empty;
                     dtRow["MasterProductCode"] = 0;
@@ -174,7 +174,7 @@ namespace Prompt.Import
         {
             if (dt.Rows.Count > 0)
             {
-                DataRow dr = (DataRow)dt.Rows[0];
+                DataRow dr = dt.Rows[0];
                 for (int i = 0; i < dt.Columns.Count; i++)
                 {
                     if (Utils.ToString(dr[i]).Trim().Equals(columnName.Trim(), StringComparison.InvariantCultureIgnoreCase))
@@ -206,14 +206,14 @@ namespace Prompt.Import
                 mxColumnCount = ws.Dimension.End.Column + 1;
                 for (int i = 1; i <= mxColumnCount; ++i)
                 {
-                    var ss = ws.Cells[1, i];
-                    if (ss == null)
+                    var firstRowCell = ws.Cells[1, i];
+                    if (firstRowCell == null)
                     {
                         tbl.Columns.Add(String.Format("Column {0}", ++columnIndex));
                     }
                     else
                     {
-                        tbl.Columns.Add(hasHeader ? ss.Text : String.Format("Column {0}", ++columnIndex));
+                        tbl.Columns.Add(hasHeader ? firstRowCell.Text : String.Format("Column {0}", ++columnIndex));
                     }
                 }
                 var startRow = hasHeader ? 2 : 1;
