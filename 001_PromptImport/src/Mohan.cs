@@ -36,36 +36,36 @@ namespace Prompt.Import
                 throw new Exception("\r\nMohan: Failed to Read Invoice", ex);
             }
 
-            bool InalidFormat = false;
+            bool InvalidFormat = false;
             if (dt.Rows.Count > 0)
             {
                 //Check Format is Correct for Import
-                if (!dt.Columns.Contains("MRP")) { InalidFormat = true; }
-                if (!dt.Columns.Contains("Batch No.")) { InalidFormat = true; }
-                if (!dt.Columns.Contains("Exp. Date")) { InalidFormat = true; }
-                if (!dt.Columns.Contains("Quantity")) { InalidFormat = true; }
-                if (!dt.Columns.Contains("Free")) { InalidFormat = true; }
-                if (!dt.Columns.Contains("Selling Rate")) { InalidFormat = true; }
-                if (!dt.Columns.Contains("Code")) { InalidFormat = true; }
-                if (!dt.Columns.Contains("Name")) { InalidFormat = true; }
-                if (!dt.Columns.Contains("Packing")) { InalidFormat = true; }
+                if (!dt.Columns.Contains("MRP")) { InvalidFormat = true; }
+                if (!dt.Columns.Contains("Batch No.")) { InvalidFormat = true; }
+                if (!dt.Columns.Contains("Exp. Date")) { InvalidFormat = true; }
+                if (!dt.Columns.Contains("Quantity")) { InvalidFormat = true; }
+                if (!dt.Columns.Contains("Free")) { InvalidFormat = true; }
+                if (!dt.Columns.Contains("Selling Rate")) { InvalidFormat = true; }
+                if (!dt.Columns.Contains("Code")) { InvalidFormat = true; }
+                if (!dt.Columns.Contains("Name")) { InvalidFormat = true; }
+                if (!dt.Columns.Contains("Packing")) { InvalidFormat = true; }
 
                 // The filter names include a leading space (" Code", " Inv.No."), so it matches
                 // headers and values exactly as the file spells them. Only the first matching H
                 // row is used for the bill number.
                 DataRow[] drBillNo = dt.Select("[Type]='H' AND [ Code]=' Inv.No.'");
-                if (drBillNo.Length < 1) { InalidFormat = true; }
+                if (drBillNo.Length < 1) { InvalidFormat = true; }
                 else { BillNumber = Utils.ToString(drBillNo[0]["Name"]); }
 
                 DataRow[] drBillRate = dt.Select("[Type]='H' AND [ Code]=' Inv. Date'");
                 // The invoice date is read from the Name column of the H row whose Code is " Inv.
                 // Date".
-                if (drBillRate.Length < 1) { InalidFormat = true; }
+                if (drBillRate.Length < 1) { InvalidFormat = true; }
                 else { BillDate = Utils.ToDateTime(drBillRate[0]["Name"]); }
 
                 // A missing column, invoice number or invoice date rejects the whole file and
                 // returns the table without new rows.
-                if (InalidFormat) { return dtInvoice; }
+                if (InvalidFormat) { return dtInvoice; }
 
                 DataRow drow;
                 for (int i = 0; i < dt.Rows.Count; i++)

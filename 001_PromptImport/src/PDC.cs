@@ -28,23 +28,23 @@ namespace Prompt.Import
                 throw new Exception("\r\nPDC: Failed to Read Invoice", ex);
             }
 
-            bool InalidFormat = false;
+            bool InvalidFormat = false;
             if (dt.Rows.Count > 0)
             {
                 //Check Format is Correct for Import
-                if (!dt.Columns.Contains("InvNo")) { InalidFormat = true; }
-                if (!dt.Columns.Contains("InvDate")) { InalidFormat = true; }
-                if (!dt.Columns.Contains("MRP")) { InalidFormat = true; }
-                if (!dt.Columns.Contains("BatchNo")) { InalidFormat = true; }
-                if (!dt.Columns.Contains("ExpDate")) { InalidFormat = true; }
-                if (!dt.Columns.Contains("Qty")) { InalidFormat = true; }
-                if (!dt.Columns.Contains("Free")) { InalidFormat = true; }
-                if (!dt.Columns.Contains("Rate")) { InalidFormat = true; }
-                if (!dt.Columns.Contains("PrCode")) { InalidFormat = true; }
-                if (!dt.Columns.Contains("ProductDesc")) { InalidFormat = true; }
-                if (!dt.Columns.Contains("PPack")) { InalidFormat = true; }
+                if (!dt.Columns.Contains("InvNo")) { InvalidFormat = true; }
+                if (!dt.Columns.Contains("InvDate")) { InvalidFormat = true; }
+                if (!dt.Columns.Contains("MRP")) { InvalidFormat = true; }
+                if (!dt.Columns.Contains("BatchNo")) { InvalidFormat = true; }
+                if (!dt.Columns.Contains("ExpDate")) { InvalidFormat = true; }
+                if (!dt.Columns.Contains("Qty")) { InvalidFormat = true; }
+                if (!dt.Columns.Contains("Free")) { InvalidFormat = true; }
+                if (!dt.Columns.Contains("Rate")) { InvalidFormat = true; }
+                if (!dt.Columns.Contains("PrCode")) { InvalidFormat = true; }
+                if (!dt.Columns.Contains("ProductDesc")) { InvalidFormat = true; }
+                if (!dt.Columns.Contains("PPack")) { InvalidFormat = true; }
 
-                if (InalidFormat) { return dtInvoice; }
+                if (InvalidFormat) { return dtInvoice; }
 
                 DataRow drow;
                 for (int i = 0; i < dt.Rows.Count; i++)
