@@ -35,7 +35,7 @@ namespace Prompt.Import
 			DateTime dtExpiry;
 			// Holds the cash discount for the current row. It is recomputed on every row before
 			// use.
-			double CALTemp = 0;
+			double cashDiscount = 0;
 
 			DataTable dtExcel;
 			try
@@ -280,17 +280,17 @@ namespace Prompt.Import
 						// Cash discount applies after the scheme and product discounts. With
 						// Amount 1000, ExtraScheme 50, ProductDiscount 50 and CashDiscount% 2, the
 						// base is 900 and the cash discount is 18.
-						CALTemp = Utils.ToDouble(dtExcel.Rows[indRows]["Amount"]) -
+						cashDiscount = Utils.ToDouble(dtExcel.Rows[indRows]["Amount"]) -
 							Utils.ToDouble(dtExcel.Rows[indRows]["ExtraScheme"]) -
 							Utils.ToDouble(dtExcel.Rows[indRows]["ProductDiscount"]);
-						CALTemp = CALTemp * Utils.ToDouble(dtExcel.Rows[indRows]["CashDiscount%"])/100;
+						cashDiscount = cashDiscount * Utils.ToDouble(dtExcel.Rows[indRows]["CashDiscount%"])/100;
 						dr["AddlSchemePerc"] = Utils.ToDouble(dtExcel.Rows[indRows]["ExtraScheme%"]);
 						dr["AddlSchemeAmount"] = Utils.ToDouble(dtExcel.Rows[indRows]["ExtraScheme"]);
 						// The product and cash discounts are merged into one additional discount.
 						// In the example above, the amount is 50 + 18 = 68, and the percentage is
 						// the plain sum of the two rates.
 						dr["AddlDiscountPerc"] = Utils.ToDouble(dtExcel.Rows[indRows]["ProductDiscount%"]) + Utils.ToDouble(dtExcel.Rows[indRows]["CashDiscount%"]);
-						dr["AddlDiscountAmount"] = Utils.ToDouble(dtExcel.Rows[indRows]["ProductDiscount"]) + CALTemp;
+						dr["AddlDiscountAmount"] = Utils.ToDouble(dtExcel.Rows[indRows]["ProductDiscount"]) + cashDiscount;
 						dr["DiscountPerc"] = 0;
 						dr["DiscountAmount"] = 0;
 						dr["Reason"] = Utils.ToString(dtExcel.Rows[indRows]["Type"]);
