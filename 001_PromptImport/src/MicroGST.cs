@@ -296,9 +296,9 @@ namespace Prompt.Import
                 MaxLength = ws.Dimension.End.Column + 1;
 
 
-                for (int ColCount1 = 1; ColCount1 <= MaxLength; ++ColCount1)
+                for (int columnNumber = 1; columnNumber <= MaxLength; ++columnNumber)
                 {
-                    var firstRowCell = ws.Cells[1, ColCount1];
+                    var firstRowCell = ws.Cells[1, columnNumber];
                     if (firstRowCell == null)
                     {
                         tbl.Columns.Add(string.Format("Column {0}", ++ColCount));
